@@ -328,7 +328,7 @@ namespace AntWorld
             Vector3 axis = Vector3.right;
             // Push it along the way, turning it as it rolls; it wobbles a little once it
             // comes to rest.
-            float AlongWay(float distance)
+            Vector3 AlongWay(float distance)
             {
                 for (int i = 1; i < marbleWay.Length; i++)
                 {

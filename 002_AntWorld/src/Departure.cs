@@ -211,7 +211,7 @@ namespace AntWorld
                 if (snipBody != null)
                 {
                     yield return Tween(0.6f, t => snipBody.Working = Mathf.Sin(t * Mathf.PI));
-                    snipBody.LookAt(roll != null ? roll.transform.position : glider.transform.position, turnSpeed: 1.2f);
+                    snipBody.LookAt(roll != null ? roll.transform.position : glider.transform.position, 1.2f);
                 }
                 yield return Hold(0.8f);
             }
@@ -646,7 +646,7 @@ namespace AntWorld
             var snipBody = snip != null ? snip.GetComponent<Earwig>() : null;
             if (snipBody != null)
             {
-                snipBody.LookAt(glider.antSeat.position, turnSpeed: 0.9f);
+                snipBody.LookAt(glider.antSeat.position, 0.9f);
                 yield return Tween(0.8f, t => snipBody.Working = Mathf.Sin(t * Mathf.PI));
             }
 

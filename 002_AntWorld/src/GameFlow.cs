@@ -484,7 +484,7 @@ namespace AntWorld
             _guideFromMenu = false;
             _state = State.Guide;
             SetPlaying(false);
-            controlsGuide.Open(showKeys: false);
+            controlsGuide.Open(fromMenu: false);
         }
 
         public void WatchOpening()
@@ -532,7 +532,7 @@ namespace AntWorld
             _guideFromMenu = true;
             _state = State.Guide;
             SetPlaying(false);
-            controlsGuide.Open(showKeys: true);
+            controlsGuide.Open(fromMenu: true);
         }
 
         void OnGuideDismissed()

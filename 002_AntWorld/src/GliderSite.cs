@@ -271,7 +271,7 @@ namespace AntWorld
                                 yield return Over(0.4f, t => { snip.Working = Smooth(t); snip.Leaning = Smooth(t); });
                                 yield return glider.Wings(glider.loose, glider.open, 1.4f);
                                 yield return Over(0.9f, t => snip.Working = 0.6f + 0.4f * Mathf.Abs(Mathf.Sin(t * Mathf.PI * 3f)));
-                                yield return snip.Snip(searches: 2);
+                                yield return snip.Snip(2);
                                 yield return Over(0.3f, t => { snip.Working = 1f - t; snip.Leaning = 1f - t; });
                                 yield return snip.Nod();
                         }

@@ -251,7 +251,7 @@ namespace AntWorld
             // Runs alongside and is not awaited. OverviewDone at the end closes it.
             StartCoroutine(party.Overview(26f, 1.9f, 0.8f));
 
-            yield return party.Walk(member, snipper);
+            yield return party.Walk(member, snipper, 2.8f);
             yield return party.Turn(member, snipperTurn, 260f);
 
             if (snip != null)

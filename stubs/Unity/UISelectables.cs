@@ -1,0 +1,127 @@
+// Stand-in for the Unity API (UnityEngine.UI): Selectable, Button, Toggle, ColorBlock, Navigation.
+using UnityEngine.Events;
+using UnityEngine.EventSystems;
+
+namespace UnityEngine.UI
+{
+    public struct ColorBlock
+    {
+        public Color normalColor { get; set; }
+        public Color highlightedColor { get; set; }
+        public Color pressedColor { get; set; }
+        public Color selectedColor { get; set; }
+        public Color disabledColor { get; set; }
+        public float fadeDuration { get; set; }
+    }
+
+    public struct Navigation
+    {
+        public enum Mode { None = 0, Automatic = 3, Explicit = 4 }
+
+        public Mode mode { get; set; }
+        public Selectable selectOnUp { get; set; }
+        public Selectable selectOnDown { get; set; }
+        public Selectable selectOnLeft { get; set; }
+        public Selectable selectOnRight { get; set; }
+    }
+
+    public class Selectable : UIBehaviour, IPointerDownHandler
+    {
+        public enum Transition { None, ColorTint }
+
+        bool m_Interactable = true;
+
+        public Transition transition { get; set; } = Transition.ColorTint;
+        public Graphic targetGraphic { get; set; }
+        public Navigation navigation { get; set; } = new Navigation { mode = Navigation.Mode.Automatic };
+
+        public ColorBlock colors { get; set; } = new ColorBlock
+        {
+            normalColor = Color.white,
+            highlightedColor = new Color(0.9607843f, 0.9607843f, 0.9607843f, 1f),
+            pressedColor = new Color(0.7843137f, 0.7843137f, 0.7843137f, 1f),
+            selectedColor = new Color(0.9607843f, 0.9607843f, 0.9607843f, 1f),
+            disabledColor = new Color(0.7843137f, 0.7843137f, 0.7843137f, 0.5019608f),
+            fadeDuration = 0.1f,
+        };
+
+        public bool interactable
+        {
+            get => m_Interactable;
+            set
+            {
+                if (m_Interactable == value) return;
+                m_Interactable = value;
+                // A selectable that stops being usable does not keep the selection.
+                var system = EventSystem.current;
+                if (!value && system != null && system.currentSelectedGameObject == gameObject) system.SetSelectedGameObject(null);
+            }
+        }
+
+        public virtual bool IsInteractable() => m_Interactable && CanvasGroup.Interactable(transform);
+
+        public virtual void OnPointerDown(PointerEventData eventData)
+        {
+            if (eventData.button != PointerEventData.InputButton.Left) return;
+            if (IsInteractable() && navigation.mode != Navigation.Mode.None && EventSystem.current != null)
+                EventSystem.current.SetSelectedGameObject(gameObject);
+        }
+    }
+
+    public class Button : Selectable, IPointerClickHandler, ISubmitHandler
+    {
+        public class ButtonClickedEvent : UnityEvent { }
+
+        public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
+
+        void Press()
+        {
+            if (!IsActive() || !IsInteractable()) return;
+            onClick.Invoke();
+        }
+
+        public virtual void OnPointerClick(PointerEventData eventData)
+        {
+            if (eventData.button == PointerEventData.InputButton.Left) Press();
+        }
+
+        public virtual void OnSubmit(BaseEventData eventData) => Press();
+    }
+
+    public class Toggle : Selectable, IPointerClickHandler, ISubmitHandler
+    {
+        public class ToggleEvent : UnityEvent<bool> { }
+
+        bool m_IsOn;
+
+        public ToggleEvent onValueChanged { get; set; } = new ToggleEvent();
+
+        public bool isOn
+        {
+            get => m_IsOn;
+            set => Set(value, true);
+        }
+
+        public void SetIsOnWithoutNotify(bool value) => Set(value, false);
+
+        void Set(bool value, bool notify)
+        {
+            if (m_IsOn == value) return;
+            m_IsOn = value;
+            if (notify) onValueChanged.Invoke(value);
+        }
+
+        void InternalToggle()
+        {
+            if (!IsActive() || !IsInteractable()) return;
+            isOn = !isOn;
+        }
+
+        public virtual void OnPointerClick(PointerEventData eventData)
+        {
+            if (eventData.button == PointerEventData.InputButton.Left) InternalToggle();
+        }
+
+        public virtual void OnSubmit(BaseEventData eventData) => InternalToggle();
+    }
+}
