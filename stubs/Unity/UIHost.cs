@@ -247,8 +247,18 @@ namespace UnityEngine
             return best;
         }
 
+        // Top to bottom by the middles on screen; middles less than 12 pixels apart in height make one row, read left to right.
         static IEnumerable<T> InReadingOrder<T>(IEnumerable<T> items) where T : Component
-            => items.Select(c => (c, at: c.transform is RectTransform rt && Canvas.RootAbove(rt) != null ? Middle(rt) : Vector2.zero))
-                .OrderByDescending(e => (float)Math.Round(e.at.y)).ThenBy(e => e.at.x).Select(e => e.c).ToList();
+        {
+            var placed = items.Select(c => (c, at: c.transform is RectTransform rt && Canvas.RootAbove(rt) != null ? Middle(rt) : Vector2.zero))
+                .OrderByDescending(e => e.at.y).ToList();
+            var ordered = new List<T>();
+            for (int start = 0, end; start < placed.Count; start = end)
+            {
+                for (end = start + 1; end < placed.Count && placed[end - 1].at.y - placed[end].at.y < 12f; end++) { }
+                ordered.AddRange(placed.GetRange(start, end - start).OrderBy(e => e.at.x).Select(e => e.c));
+            }
+            return ordered;
+        }
     }
 }
