@@ -1,6 +1,5 @@
 // Stand-in for the Unity API (UnityEngine): Mathf, Color, Rect, Bounds, Random.
 using System;
-using System.Globalization;
 
 namespace UnityEngine
 {
@@ -9,7 +8,7 @@ namespace UnityEngine
         public const float PI = (float)Math.PI;
         public const float Deg2Rad = PI / 180f;
         public const float Rad2Deg = 180f / PI;
-        public static readonly float Epsilon = float.Epsilon;
+        internal static readonly float Epsilon = float.Epsilon;
 
         public static float Sin(float f) => (float)Math.Sin(f);
         public static float Cos(float f) => (float)Math.Cos(f);
@@ -19,7 +18,6 @@ namespace UnityEngine
         public static float Exp(float power) => (float)Math.Exp(power);
         public static float Pow(float f, float p) => (float)Math.Pow(f, p);
         public static float Abs(float f) => Math.Abs(f);
-        public static int Abs(int value) => Math.Abs(value);
         public static float Min(float a, float b) => a < b ? a : b;
         public static int Min(int a, int b) => a < b ? a : b;
         public static float Max(float a, float b) => a > b ? a : b;
@@ -156,7 +154,7 @@ namespace UnityEngine
         }
     }
 
-    public partial struct Color : IEquatable<Color>
+    public partial struct Color
     {
         public float r;
         public float g;
@@ -197,15 +195,6 @@ namespace UnityEngine
         }
 
         public static Color operator *(Color c, float f) => new Color(c.r * f, c.g * f, c.b * f, c.a * f);
-
-        public bool Equals(Color other) => r.Equals(other.r) && g.Equals(other.g) && b.Equals(other.b) && a.Equals(other.a);
-        public override bool Equals(object other) => other is Color c && Equals(c);
-        public override int GetHashCode() => r.GetHashCode() ^ (g.GetHashCode() << 2) ^ (b.GetHashCode() >> 2) ^ (a.GetHashCode() >> 1);
-
-        public override string ToString()
-        {
-            return string.Format(CultureInfo.InvariantCulture, "RGBA({0:F3}, {1:F3}, {2:F3}, {3:F3})", r, g, b, a);
-        }
     }
 
     public partial struct Rect
@@ -247,19 +236,16 @@ namespace UnityEngine
         public Vector3 center
         {
             get => m_Center;
-            set => m_Center = value;
         }
 
         public Vector3 extents
         {
             get => m_Extent;
-            set => m_Extent = value;
         }
 
         public Vector3 size
         {
             get => m_Extent * 2f;
-            set => m_Extent = value * 0.5f;
         }
 
         public Vector3 min => m_Center - m_Extent;
@@ -283,7 +269,7 @@ namespace UnityEngine
             m_Extent = (hi - lo) * 0.5f;
         }
 
-        public Vector3 ClosestPoint(Vector3 point)
+        private Vector3 ClosestPoint(Vector3 point)
         {
             Vector3 lo = min, hi = max;
             return new Vector3(Mathf.Clamp(point.x, lo.x, hi.x), Mathf.Clamp(point.y, lo.y, hi.y), Mathf.Clamp(point.z, lo.z, hi.z));
@@ -310,18 +296,5 @@ namespace UnityEngine
         public static float value => (Next() & 0x7FFFFF) / (float)0x7FFFFF;
 
         public static float Range(float minInclusive, float maxInclusive) => minInclusive + (maxInclusive - minInclusive) * value;
-
-        public static int Range(int minInclusive, int maxExclusive)
-        {
-            if (minInclusive == maxExclusive)
-            {
-                return minInclusive;
-            }
-            if (minInclusive < maxExclusive)
-            {
-                return minInclusive + (int)(Next() % (uint)(maxExclusive - minInclusive));
-            }
-            return minInclusive - (int)(Next() % (uint)(minInclusive - maxExclusive));
-        }
     }
 }

@@ -4,16 +4,16 @@ using System.Globalization;
 
 namespace UnityEngine
 {
-    public partial struct Quaternion : IEquatable<Quaternion>
+    public partial struct Quaternion
     {
-        public const float kEpsilon = 1e-6f;
+        internal const float kEpsilon = 1e-6f;
 
         public float x;
         public float y;
         public float z;
         public float w;
 
-        public Quaternion(float x, float y, float z, float w)
+        internal Quaternion(float x, float y, float z, float w)
         {
             this.x = x;
             this.y = y;
@@ -23,7 +23,7 @@ namespace UnityEngine
 
         public static Quaternion identity => new Quaternion(0f, 0f, 0f, 1f);
 
-        public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
+        internal static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
 
         public static Quaternion AngleAxis(float angle, Vector3 axis)
         {
@@ -227,8 +227,7 @@ namespace UnityEngine
         public static bool operator ==(Quaternion a, Quaternion b) => Dot(a, b) > 1f - kEpsilon;
         public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
 
-        public bool Equals(Quaternion other) => x.Equals(other.x) && y.Equals(other.y) && z.Equals(other.z) && w.Equals(other.w);
-        public override bool Equals(object other) => other is Quaternion q && Equals(q);
+        public override bool Equals(object other) => other is Quaternion q && x.Equals(q.x) && y.Equals(q.y) && z.Equals(q.z) && w.Equals(q.w);
         public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2) ^ (w.GetHashCode() >> 1);
 
         public override string ToString()
@@ -260,7 +259,7 @@ namespace UnityEngine
             };
         }
 
-        public float this[int row, int column]
+        private float this[int row, int column]
         {
             get => Get(row + column * 4);
             set => Set(row + column * 4, value);
