@@ -143,6 +143,8 @@ namespace AntWorld
         public void Skip()
         {
             if (!Playing) return;
+            // The card is the end already: it is taken away, and Finish ends the scene.
+            if (card != null && card.Shown) { card.Hide(); return; }
             StopAllCoroutines();
             _film = null;
             // Straight to the end: Finish puts everyone in their place.
