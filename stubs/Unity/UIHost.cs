@@ -1,5 +1,5 @@
 // Stand-in for the Unity API (UnityEngine): not a Unity type; the host's pointer and eyes on the UI, dispatching
-// pointer, select and submit events the way Unity's EventSystem and input module do.
+// pointer and select events the way Unity's EventSystem and input module do.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -45,41 +45,6 @@ namespace UnityEngine
             if (pressed == UIEvents.GetEventHandler<IPointerClickHandler>(landed))
                 UIEvents.Execute<IPointerClickHandler>(pressed, h => h.OnPointerClick(data));
             return reached;
-        }
-
-        /// <summary>Moves the pointer over target (null: off the UI), sending exit and enter as Unity does. True when it reached target.</summary>
-        public static bool Hover(GameObject target)
-        {
-            if (EventSystem.current == null) return false;
-            GameObject landed = Land(target, out bool reached);
-            MovePointer(landed);
-            return reached;
-        }
-
-        /// <summary>Submit (Enter, a pad's south button) on the selected object: a selected Button clicks. True when something handled it.</summary>
-        public static bool Submit()
-        {
-            var system = EventSystem.current;
-            if (system == null || system.currentSelectedGameObject == null) return false;
-            var data = new BaseEventData(system);
-            return UIEvents.Execute<ISubmitHandler>(system.currentSelectedGameObject, h => h.OnSubmit(data));
-        }
-
-        /// <summary>
-        /// Moves the selection as arrow keys or a pad's stick do: along the selected Selectable's explicit
-        /// navigation, or for automatic navigation to the nearest interactable Selectable that way on screen.
-        /// True when the selection moved.
-        /// </summary>
-        public static bool Navigate(Vector2 direction)
-        {
-            var system = EventSystem.current;
-            GameObject selected = system != null ? system.currentSelectedGameObject : null;
-            var from = selected != null ? selected.GetComponent<Selectable>() : null;
-            if (from == null || !from.IsActive() || direction == Vector2.zero) return false;
-            Selectable to = Next(from, direction);
-            if (to == null || !to.IsActive()) return false;
-            system.SetSelectedGameObject(to.gameObject);
-            return true;
         }
 
         /// <summary>The texts a player would see: active, enabled, non-empty, not faded out by their colour or CanvasGroups; top to bottom, left to right.</summary>
@@ -220,32 +185,7 @@ namespace UnityEngine
             return path;
         }
 
-        // ---- navigation and order ----
-
-        static Selectable Next(Selectable from, Vector2 direction)
-        {
-            Navigation nav = from.navigation;
-            bool across = Mathf.Abs(direction.x) >= Mathf.Abs(direction.y);
-            if (nav.mode == Navigation.Mode.Explicit)
-                return across ? (direction.x > 0f ? nav.selectOnRight : nav.selectOnLeft)
-                              : (direction.y > 0f ? nav.selectOnUp : nav.selectOnDown);
-            if (nav.mode != Navigation.Mode.Automatic || !(from.transform is RectTransform fromRect)) return null;
-            Vector2 dir = direction.normalized;
-            Vector2 start = Middle(fromRect);
-            Selectable best = null;
-            float bestScore = float.NegativeInfinity;
-            foreach (var s in Object.FindObjectsByType<Selectable>(FindObjectsSortMode.None))
-            {
-                if (s == from || !s.IsActive() || !s.IsInteractable() || s.navigation.mode == Navigation.Mode.None) continue;
-                if (!(s.transform is RectTransform rt) || Canvas.RootAbove(rt) == null) continue;
-                Vector2 offset = Middle(rt) - start;
-                float along = Vector2.Dot(dir, offset);
-                if (along <= 0f) continue;
-                float score = along / offset.sqrMagnitude;
-                if (score > bestScore) { bestScore = score; best = s; }
-            }
-            return best;
-        }
+        // ---- order ----
 
         // Top to bottom by the middles on screen; middles less than 12 pixels apart in height make one row, read left to right.
         static IEnumerable<T> InReadingOrder<T>(IEnumerable<T> items) where T : Component
