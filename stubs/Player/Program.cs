@@ -30,6 +30,10 @@ namespace AntWorld.Player
         {
             // As a built game's: the folder beside the program, whose parent is the installation.
             Application.dataPath = Path.Combine(AppContext.BaseDirectory, "AntWorld_Data");
+            // A built game's version is baked in when it is built; the stand-in has none of its own, so it takes the
+            // version installed with it (sq.version in its folder, which an update rewrites), when there is one.
+            string shipped = Path.Combine(AppContext.BaseDirectory, "sq.version");
+            if (File.Exists(shipped)) Application.version = File.ReadAllText(shipped).Trim();
             return Run(args, Console.In, Console.Out);
         }
 
