@@ -42,11 +42,91 @@ namespace AntWorld.Tests
             }
         }
 
-        static string Play(params string[] lines)
+        [Fact]
+        public void TheMenuTellsOfASaveItCannotGoOnWithAndNewGameAsksFirst()
+        {
+            string data = Path.Combine(Path.GetTempPath(), "antworld-player-" + Guid.NewGuid().ToString("N"));
+            string kept = Application.persistentDataPath;
+            Application.persistentDataPath = data;
+            Directory.CreateDirectory(data);
+            try
+            {
+                File.WriteAllText(Path.Combine(data, "savegame.json"), "{\"world\":2,\"saveRevision\":9,\"position\":{\"x\":0,\"y\":0,\"z\":0}}");
+                Assert.Contains("Continue (dimmed) | New game | Settings | Controls | Exit | Your saved game is from a newer Ant World.", Play("wait 7"));
+                File.WriteAllText(Path.Combine(data, "savegame.json"), "{ not a save");
+                Assert.Contains("Exit | The saved game could not be read. It has been left as it is.", Play("wait 7"));
+
+                string saved = "{\"world\":2,\"saveRevision\":4,\"position\":{\"x\":0,\"y\":0,\"z\":0},\"story\":[\"intro=1\"]}";
+                File.WriteAllText(Path.Combine(data, "savegame.json"), saved);
+                float savedAt = 0f;
+                string asked = Play(() => savedAt = SaveGame.Parse(File.ReadAllText(Path.Combine(data, "savegame.json"))).position.z,
+                    "wait 7", "click New game", "click No", "click Continue", "hold w 1", "wait 10");
+                asked = asked.Replace("\r", "");
+                Assert.Contains("Start a new game? | New game | The adventure you have saved will be lost.", asked);
+                Assert.Contains("> click No\nscreen: Ant World | Continue | New game", asked);
+                Assert.True(savedAt > 1f, "saved every few seconds while playing, before the game is closed");
+            }
+            finally
+            {
+                Application.persistentDataPath = kept;
+                Engine.Reset();
+                try { Directory.Delete(data, true); } catch (IOException) { }
+            }
+        }
+
+        [Fact]
+        public void SnapshotRunsWriteTheirPictureOrTheOpeningsFrameTimesAndQuit()
+        {
+            string data = Path.Combine(Path.GetTempPath(), "antworld-snapshot-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(data);
+            try
+            {
+                string shot = Path.Combine(data, "shot.png"), times = Path.Combine(data, "times.txt");
+                Start(data, "-snapshot", shot, "-map");
+                Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, File.ReadAllBytes(shot)[..4]);
+                Start(data, "-snapshot", shot, "-opening", "1", "-frames", times);
+                Assert.Matches(@"^second 00: \d+ frames, 16\.7 ms each", File.ReadAllText(times));
+            }
+            finally { Directory.Delete(data, true); }
+        }
+
+        // The player as its own program, with a command line of its own; it must quit by itself.
+        static void Start(string data, params string[] args)
+        {
+            var start = new System.Diagnostics.ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "AntWorld.Player.exe" : "AntWorld.Player"))
+                { RedirectStandardInput = true, RedirectStandardOutput = true };
+            foreach (string arg in args) start.ArgumentList.Add(arg);
+            start.Environment["ANTWORLD_DATA"] = data;
+            using var player = System.Diagnostics.Process.Start(start);
+            player.StandardInput.Close();
+            player.StandardOutput.ReadToEnd();
+            Assert.True(player.WaitForExit(60000), "the snapshot run quits by itself");
+            Assert.Equal(0, player.ExitCode);
+        }
+
+        static string Play(params string[] lines) => Play(null, lines);
+
+        // atTheEnd runs when the player asks for a line after the last, before it closes the game.
+        static string Play(Action atTheEnd, params string[] lines)
         {
             var output = new StringWriter();
-            Assert.Equal(0, Player.Program.Run(new string[0], new StringReader(string.Join("\n", lines)), output));
+            Assert.Equal(0, Player.Program.Run(new string[0], new Lines(lines, atTheEnd), output));
             return output.ToString();
+        }
+
+        sealed class Lines : TextReader
+        {
+            readonly System.Collections.Generic.Queue<string> _lines;
+            readonly Action _atTheEnd;
+
+            public Lines(string[] lines, Action atTheEnd) { _lines = new System.Collections.Generic.Queue<string>(lines); _atTheEnd = atTheEnd; }
+
+            public override string ReadLine()
+            {
+                if (_lines.Count > 0) return _lines.Dequeue();
+                _atTheEnd?.Invoke();
+                return null;
+            }
         }
     }
 }
