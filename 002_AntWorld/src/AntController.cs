@@ -624,7 +624,6 @@ namespace AntWorld
                 if (best > rideHeight + 0.0005f)
                 {
                     _centre += PullIn(_centre, _points[holding], _normals[holding], rideHeight);
-                    settled = true;
                 }
 
                 var nose = _centre + _forward * noseLength;

@@ -253,11 +253,14 @@ namespace AntWorld.Tests
         [Fact]
         public void AntFallsWhenTheFloorEnds()
         {
+            // Walking +x off an edge at x = 2: a pull onto the edge alone used to run another pass of
+            // Settle, which Walk took for a push and stepped back, so the ant hovered past the edge.
             var ant = Stage(Vector3.zero);
-            Floor(end: 2f);
+            Box(new Vector3(-18f, -0.5f, 0f), new Vector3(40f, 1f, 40f));
             Box(new Vector3(0f, -3.5f, 0f), new Vector3(40f, 1f, 40f));
             var landed = new List<float>();
             ant.controller.Landed += landed.Add;
+            ant.controller.Teleport(Vector3.zero, Quaternion.Euler(0f, 90f, 0f));
             Run(0.1f);
             InputHost.Press("<Keyboard>/w");
             while (!ant.controller.IsAirborne)
@@ -265,7 +268,7 @@ namespace AntWorld.Tests
                 Engine.RunFrame(Dt);
                 Assert.True(Time.time < 2f);
             }
-            Assert.InRange(ant.transform.position.z, 2f, 2.7f);
+            Assert.InRange(ant.transform.position.x, 2f, 2.7f);
             while (ant.controller.IsAirborne)
             {
                 Engine.RunFrame(Dt);
@@ -273,7 +276,7 @@ namespace AntWorld.Tests
             }
             Assert.Single(landed);
             Assert.InRange(ant.transform.position.y, -3.01f, -2.99f);
-            Assert.True(ant.transform.position.z > 2f);
+            Assert.True(ant.transform.position.x > 2f);
         }
     }
 }
