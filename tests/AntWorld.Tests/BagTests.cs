@@ -19,7 +19,7 @@ namespace AntWorld.Tests
                 item.transform.SetParent(prefabs.transform, false);
                 item.id = id;
                 item.title = title;
-                item.icon = Game.Picture(id);
+                item.icon = Stage.Picture(id);
                 return item;
             }
             var light = Kind<Flashlight>("flashlight", "Flashlight");

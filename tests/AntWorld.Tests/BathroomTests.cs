@@ -1,12 +1,10 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
-using TMPro;
 using Unity.Cinemachine;
 using UnityEngine;
 using UnityEngine.InputSystem;
-using UnityEngine.UI;
 using Xunit;
+using static AntWorld.Tests.Stage;
 
 namespace AntWorld.Tests
 {
@@ -132,11 +130,7 @@ namespace AntWorld.Tests
         {
             using var s = new Bathroom(new Vector3(-6, 0, -2), Quaternion.identity);
             var caterpillar = s.Part<Caterpillar>("Caterpillar", new Vector3(-6, 0, 0));
-            caterpillar.id = "caterpillar";
-            caterpillar.story = s.Story;
-            caterpillar.screen = s.Bubbles;
-            caterpillar.ant = s.AntBody;
-            caterpillar.bubbles = new[] { Words(), Words(), Words() };
+            s.Wire(caterpillar, "caterpillar", 3);
             var body = caterpillar.transform;
             caterpillar.rings = new[] { Child("Ring", body, new Vector3(0, 0.3f, 0.4f)), Child("Ring", body, new Vector3(0, 0.3f, 0)),
                 Child("Ring", body, new Vector3(0, 0.3f, -0.4f)) };
@@ -178,7 +172,7 @@ namespace AntWorld.Tests
         [InlineData(true)]
         public void BathroomEndingPlaysWhenTheLeaderDucksThroughThePropedSealAndSkipEndsItAtTheSamePlace(bool skip)
         {
-            string save = Path.Combine(Path.GetTempPath(), "antworld-bathroom-" + Guid.NewGuid().ToString("N") + ".json");
+            string save = TempPath("bathroom") + ".json";
             SaveGame.FileOverride = save;
             try
             {
@@ -236,78 +230,30 @@ namespace AntWorld.Tests
 
         static float Flap(DoorSeal seal) => seal.hinge.localRotation.eulerAngles.x;
 
-        static void Near(Vector3 expected, Vector3 actual)
-            => Assert.True((expected - actual).magnitude < 0.02f, "expected " + expected + ", was " + actual);
-
-        static Sprite Picture() => Sprite.Create(new Texture2D(8, 8), new Rect(0, 0, 8, 8), new Vector2(0.5f, 0.5f), 100f, 0,
-            SpriteMeshType.FullRect, Vector4.zero);
-
-        static Bubble Words() => new Bubble { pictures = new[] { Picture() } };
-
-        static Transform Child(string name, Transform parent, Vector3 local)
-        {
-            var child = new GameObject(name).transform;
-            child.SetParent(parent, false);
-            child.localPosition = local;
-            return child;
-        }
-
         // The bathroom as its scene holds it: the story, the floor, the camera, the bubble screen, the ant with its
-        // bag, Roll (the woodlouse) and Snip (of the bedroom, not yet met) in the party. Built inactive and woken
-        // at once by Begin, as a scene loads.
-        sealed class Bathroom : IDisposable
+        // bag, Roll (the woodlouse) and Snip (of the bedroom, not yet met) in the party.
+        sealed class Bathroom : PartyRoom
         {
-            public readonly GameObject World;
-            public readonly Story Story;
-            public readonly Party Party;
-            public readonly PartyMember Ant, Roll, Snip;
             public readonly AntController AntBody;
-            public readonly Interactor Hands;
-            public readonly Inventory Inventory;
-            public readonly BubbleScreen Bubbles;
-            public readonly Woodlouse Louse;
-            public readonly Camera Camera;
             public readonly InputActionAsset Keys;
-            readonly List<string> _errors = new List<string>();
 
             public Bathroom(Vector3 antAt, Quaternion antFacing)
+                : base("Bubbles", new Vector3(0, 9, -9), Quaternion.LookRotation(new Vector3(3, -9, 15)))
             {
-                Engine.Reset();
-                Engine.Logged += Logged;
-                World = new GameObject("World");
-                World.SetActive(false);
-                Keys = InputActionAsset.FromJson(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "AntWorld.inputactions")));
-                Story = Part<Story>("Story");
-                Part<BoxCollider>("Floor", new Vector3(0, -0.5f, 0)).size = new Vector3(200, 1, 200);
-                Camera = Part<Camera>("Camera", new Vector3(0, 9, -9), Quaternion.LookRotation(new Vector3(3, -9, 15)));
-                Bubbles = Screen();
-
+                Keys = Actions();
                 Ant = Member("Ant", "ant", "", 0, antAt, antFacing);
                 AntBody = Ant.controller;
                 AntBody.enabled = true;
-                AntBody.moveAction = Key("Player/Move");
-                AntBody.lookAction = Key("Player/Look");
-                AntBody.sprintAction = Key("Player/Sprint");
-                AntBody.jumpAction = Key("Player/Jump");
-                AntBody.crouchAction = Key("Player/Crouch");
+                Steer(AntBody, Keys);
                 Ant.legs = Ant.gameObject.AddComponent<AntLegs>();
-                Hands = Ant.hands;
                 Hands.enabled = true;
-                Inventory = Ant.gameObject.AddComponent<Inventory>();
-                Inventory.jaws = Child("Jaws", Ant.transform, new Vector3(0, 0.4f, 0.6f));
-                Inventory.rightAntenna = Child("RightAntenna", Ant.transform, new Vector3(0.2f, 0.8f, 0.5f));
-                Inventory.leftAntenna = Child("LeftAntenna", Ant.transform, new Vector3(-0.2f, 0.8f, 0.5f));
+                Bag();
                 Inventory.catalogue = Catalogue();
                 Inventory.startingItems = new[] { "swab" };
-                Hands.inventory = Inventory;
 
                 Roll = Member("Roll", "roll", "party.roll", 0, Vector3.zero, Quaternion.identity);
                 Louse = Roll.gameObject.AddComponent<Woodlouse>();
-                Louse.id = "roll";
-                Louse.story = Story;
-                Louse.screen = Bubbles;
-                Louse.ant = AntBody;
-                Louse.bubbles = new[] { Words(), Words(), Words(), Words(), Words(), Words() };
+                Wire(Louse, "roll", 6);
                 Louse.antsHome = Words();
                 Louse.body = Child("Body", Roll.transform, new Vector3(0, 0.5f, 0));
                 Louse.head = Roll.hands.head;
@@ -328,93 +274,20 @@ namespace AntWorld.Tests
                 Roll.solid = new Collider[] { shell };
 
                 Snip = Member("Snip", "snip", "party.snip", 1, new Vector3(30, 0, 30), Quaternion.identity);
-
-                Party = Part<Party>("Party");
-                Party.story = Story;
-                Party.members = new[] { Ant, Roll, Snip };
+                Gather();
             }
 
-            void Logged(string line)
-            {
-                if (line.StartsWith("Error")) _errors.Add(line);
-            }
-
-            public InputActionReference Key(string name) => InputActionReference.Create(Keys.FindAction(name, true));
-
-            public T Part<T>(string name, Vector3 at = default, Quaternion? facing = null) where T : Component
-            {
-                var go = new GameObject(name);
-                go.transform.SetParent(World.transform, false);
-                go.transform.SetPositionAndRotation(at, facing ?? Quaternion.identity);
-                return go.AddComponent<T>();
-            }
-
-            // One of the party: its body, its hands, and the place the camera looks at. A companion's body and hands
-            // are off while the player is not it.
-            PartyMember Member(string name, string id, string mark, int home, Vector3 at, Quaternion facing)
-            {
-                var member = Part<PartyMember>(name, at, facing);
-                member.id = id;
-                member.joinedMark = mark;
-                member.homeChapter = home;
-                member.cameraTarget = Child("CameraTarget", member.transform, new Vector3(0, 0.8f, 0));
-                member.controller = member.gameObject.AddComponent<AntController>();
-                member.controller.enabled = false;
-                member.hands = member.gameObject.AddComponent<Interactor>();
-                member.hands.enabled = false;
-                member.hands.controller = member.controller;
-                member.hands.story = Story;
-                member.hands.bubbles = Bubbles;
-                member.hands.member = member;
-                member.hands.head = Child("Head", member.transform, new Vector3(0, 0.6f, 0.5f));
-                return member;
-            }
-
-            // The game's items of the bathroom, as prefabs (inactive, as prefabs are not in the scene).
-            Item[] Catalogue()
+            // The game's items of the bathroom.
+            static Item[] Catalogue()
             {
                 var prefabs = new GameObject("Prefabs");
                 prefabs.SetActive(false);
-                Item Make<T>(string id, ItemPlace place, bool stacks = false) where T : Item
-                {
-                    var go = new GameObject(id);
-                    go.transform.SetParent(prefabs.transform, false);
-                    Child("Model", go.transform, Vector3.zero);
-                    var item = go.AddComponent<T>();
-                    item.id = id;
-                    item.title = id;
-                    item.icon = Picture();
-                    item.place = place;
-                    item.stacks = stacks;
-                    return item;
-                }
                 return new[]
                 {
-                    Make<Swab>("swab", ItemPlace.RightAntenna), Make<Trinket>("cotton", ItemPlace.Jaws, true),
-                    Make<Trinket>("cork", ItemPlace.Jaws), Make<Trinket>("fringe", ItemPlace.Jaws), Make<Trinket>("bristle", ItemPlace.Jaws),
+                    Prefab<Swab>(prefabs, "swab", ItemPlace.RightAntenna), Prefab<Trinket>(prefabs, "cotton", ItemPlace.Jaws, true),
+                    Prefab<Trinket>(prefabs, "cork", ItemPlace.Jaws), Prefab<Trinket>(prefabs, "fringe", ItemPlace.Jaws),
+                    Prefab<Trinket>(prefabs, "bristle", ItemPlace.Jaws),
                 };
-            }
-
-            BubbleScreen Screen()
-            {
-                var canvas = new GameObject("Bubbles", typeof(RectTransform), typeof(Canvas));
-                canvas.transform.SetParent(World.transform, false);
-                canvas.GetComponent<Canvas>().renderMode = RenderMode.ScreenSpaceOverlay;
-                var frame = (RectTransform)canvas.transform;
-                frame.sizeDelta = new Vector2(1920, 1080);
-                var screen = canvas.AddComponent<BubbleScreen>();
-                screen.frame = frame;
-                var card = new GameObject("Card", typeof(RectTransform), typeof(CanvasGroup));
-                card.transform.SetParent(frame, false);
-                screen.bubble = (RectTransform)card.transform;
-                screen.group = card.GetComponent<CanvasGroup>();
-                Image Shown(string name) => Child(name, screen.bubble, Vector3.zero).gameObject.AddComponent<Image>();
-                screen.pictures = new[] { Shown("Picture"), Shown("Picture"), Shown("Picture") };
-                screen.joins = new[] { Shown("Join"), Shown("Join") };
-                screen.tail = Shown("Tail").rectTransform;
-                screen.puffs = new[] { Shown("Puff").rectTransform, Shown("Puff").rectTransform };
-                screen.arrowSign = screen.plusSign = screen.equalsSign = Picture();
-                return screen;
             }
 
             // The rubber flap over the way under the door, east of Roll's way to it, with the cork's place under it.
@@ -497,93 +370,10 @@ namespace AntWorld.Tests
                 flow.player = Hands;
                 flow.bubbles = Bubbles;
                 flow.ending = ending;
-                flow.selectAnt = Key("Player/SelectAnt");
-                flow.selectRoll = Key("Player/SelectRoll");
-                flow.selectSnip = Key("Player/SelectSnip");
-                flow.picturesAction = Key("Player/Portraits");
-                flow.nextAction = Key("Player/NextFriend");
-                flow.previousAction = Key("Player/PrevFriend");
-                flow.inventoryAction = Key("Player/Inventory");
-                flow.useAction = Key("Player/Use");
-                flow.mapAction = Key("Player/Map");
-                flow.menuAction = Key("UI/Menu");
-                flow.backAction = Key("UI/Back");
+                Steer(flow, Keys);
 
-                var menu = new GameObject("Menu", typeof(RectTransform), typeof(Canvas), typeof(CanvasGroup));
-                menu.transform.SetParent(World.transform, false);
-                flow.menu = menu.GetComponent<CanvasGroup>();
-                flow.menuButtons = new GameObject("Buttons", typeof(RectTransform));
-                flow.menuButtons.transform.SetParent(menu.transform, false);
-                Button MenuButton(string name)
-                {
-                    var button = new GameObject(name, typeof(RectTransform), typeof(Image), typeof(Button));
-                    button.transform.SetParent(flow.menuButtons.transform, false);
-                    var label = new GameObject("Label", typeof(RectTransform), typeof(TextMeshProUGUI));
-                    label.transform.SetParent(button.transform, false);
-                    label.GetComponent<TMP_Text>().text = name;
-                    return button.GetComponent<Button>();
-                }
-                flow.continueButton = MenuButton("Continue");
-                flow.newGameButton = MenuButton("New game");
-                flow.settingsButton = MenuButton("Settings");
-                flow.exitButton = MenuButton("Exit");
-                var settings = new GameObject("SettingsScreen", typeof(RectTransform));
-                settings.transform.SetParent(menu.transform, false);
-                settings.SetActive(false);
-                flow.settings = settings.AddComponent<SettingsScreen>();
-                var splash = new GameObject("Splash", typeof(RectTransform), typeof(Canvas), typeof(CanvasGroup));
-                splash.transform.SetParent(World.transform, false);
-                flow.splash = splash.GetComponent<CanvasGroup>();
-                var title = new GameObject("Title", typeof(RectTransform), typeof(TextMeshProUGUI));
-                title.transform.SetParent(splash.transform, false);
-                flow.splashTitle = title.GetComponent<TMP_Text>();
+                Menu(flow, World.transform);
                 return (flow, ending);
-            }
-
-            // The scene wakes; while playing, the player has the controls (as GameFlow gives them in play).
-            public void Begin(bool playing = true)
-            {
-                World.SetActive(true);
-                if (playing) Party.InputEnabled = true;
-            }
-
-            public void Frames(int count)
-            {
-                for (int i = 0; i < count; i++) Engine.RunFrame(1f / 60f);
-            }
-
-            public void RunWhile(Func<bool> going, float seconds = 60f)
-            {
-                for (int frame = 0; going(); frame++)
-                {
-                    Assert.True(frame < seconds * 60f, "still going after " + seconds + " s; " + string.Join(" | ", _errors));
-                    Engine.RunFrame(1f / 60f);
-                }
-            }
-
-            // The ant holds out an item from its bag.
-            public void Offer(string id)
-            {
-                if (!Inventory.Has(id)) Inventory.Give(id);
-                Inventory.Equip(Inventory.Kind(id));
-                Assert.Equal(id, Inventory.OfferedId);
-            }
-
-            // The mouse button, on the thing nearest whoever the player is.
-            public void UseOn(Interactable thing, Interactor hands = null)
-            {
-                hands = hands ?? Hands;
-                Frames(1);
-                Assert.Same(thing, hands.Target);
-                Assert.True(hands.Use());
-            }
-
-            public void NoErrors() => Assert.Empty(_errors);
-
-            public void Dispose()
-            {
-                Engine.Logged -= Logged;
-                Engine.Reset();
             }
         }
     }

@@ -1,8 +1,7 @@
-using System;
-using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
+using static AntWorld.Tests.Stage;
 
 namespace AntWorld.Tests
 {
@@ -203,70 +202,27 @@ namespace AntWorld.Tests
 
         static float Turned(float degrees) => degrees > 180f ? 360f - degrees : degrees;
 
-        static void Near(Vector3 expected, Vector3 actual)
-            => Assert.True((expected - actual).magnitude < 0.02f, "expected " + expected + ", was " + actual);
-
-        static Sprite Picture() => Sprite.Create(new Texture2D(8, 8), new Rect(0, 0, 8, 8), new Vector2(0.5f, 0.5f), 100f, 0,
-            SpriteMeshType.FullRect, Vector4.zero);
-
-        static Bubble Words() => new Bubble { pictures = new[] { Picture() } };
-
-        static Transform Child(string name, Transform parent, Vector3 local)
-        {
-            var child = new GameObject(name).transform;
-            child.SetParent(parent, false);
-            child.localPosition = local;
-            return child;
-        }
-
         // The bedroom as its scene holds it: the story at chapter 1, the floor, the camera, the bubble screen and the
-        // sign, the ant with its bag, Roll (the woodlouse) and Snip in the party. Built inactive and woken at once by
-        // Begin, as a scene loads.
-        sealed class Bedroom : IDisposable
+        // sign, the ant with its bag, Roll (the woodlouse) and Snip in the party.
+        sealed class Bedroom : PartyRoom
         {
-            public readonly GameObject World;
-            public readonly Story Story;
-            public readonly Party Party;
-            public readonly PartyMember Ant, Roll, Snip;
-            public readonly Interactor Hands;
-            public readonly Inventory Inventory;
-            public readonly BubbleScreen Bubbles;
             public readonly Hud Hud;
-            public readonly Woodlouse Louse;
-            readonly List<string> _errors = new List<string>();
 
             public Bedroom(Vector3 antAt, Quaternion antFacing)
+                : base("Canvas", new Vector3(0, 12, -6), Quaternion.LookRotation(new Vector3(0, -12, 16)))
             {
-                Engine.Reset();
-                Engine.Logged += Logged;
-                World = new GameObject("World");
-                World.SetActive(false);
-                Story = Part<Story>("Story");
                 Story.Chapter = 1;
-                Part<BoxCollider>("Floor", new Vector3(0, -0.5f, 0)).size = new Vector3(200, 1, 200);
-                Part<Camera>("Camera", new Vector3(0, 12, -6), Quaternion.LookRotation(new Vector3(0, -12, 16)));
-                var canvas = new GameObject("Canvas", typeof(RectTransform), typeof(Canvas));
-                canvas.transform.SetParent(World.transform, false);
-                canvas.GetComponent<Canvas>().renderMode = RenderMode.ScreenSpaceOverlay;
-                var frame = (RectTransform)canvas.transform;
-                frame.sizeDelta = new Vector2(1920, 1080);
-                Bubbles = Screen(frame);
-                Hud = Sign(frame);
+                Hud = Sign(Canvas);
 
-                Ant = Member("Ant", "ant", "", 0, antAt, antFacing);
+                Ant = Member("Ant", "ant", "", 0, antAt, antFacing, Picture());
                 Ant.controller.enabled = true;
-                Hands = Ant.hands;
                 Hands.enabled = true;
                 Hands.hud = Hud;
-                Inventory = Ant.gameObject.AddComponent<Inventory>();
-                Inventory.jaws = Child("Jaws", Ant.transform, new Vector3(0, 0.4f, 0.6f));
-                Inventory.rightAntenna = Child("RightAntenna", Ant.transform, new Vector3(0.2f, 0.8f, 0.5f));
-                Inventory.leftAntenna = Child("LeftAntenna", Ant.transform, new Vector3(-0.2f, 0.8f, 0.5f));
+                Bag();
                 Inventory.catalogue = Catalogue();
-                Hands.inventory = Inventory;
                 Hud.inventory = Inventory;
 
-                Roll = Member("Roll", "roll", "party.roll", 0, antAt + new Vector3(-2.5f, 0, -2.5f), antFacing);
+                Roll = Member("Roll", "roll", "party.roll", 0, antAt + new Vector3(-2.5f, 0, -2.5f), antFacing, Picture());
                 Louse = Roll.gameObject.AddComponent<Woodlouse>();
                 Wire(Louse, "roll", 6);
                 Louse.body = Child("Body", Roll.transform, new Vector3(0, 0.5f, 0));
@@ -275,97 +231,20 @@ namespace AntWorld.Tests
                 Louse.eyes = new[] { Child("Eye", Louse.head, new Vector3(0, 0.1f, 0.2f)) };
                 Story["roll"] = Woodlouse.WayOpen;
 
-                Snip = Member("Snip", "snip", "party.snip", 1, new Vector3(7, 0, 4), Quaternion.LookRotation(Vector3.left));
-
-                Party = Part<Party>("Party");
-                Party.story = Story;
-                Party.members = new[] { Ant, Roll, Snip };
+                Snip = Member("Snip", "snip", "party.snip", 1, new Vector3(7, 0, 4), Quaternion.LookRotation(Vector3.left), Picture());
+                Gather();
             }
 
-            void Logged(string line)
-            {
-                if (line.StartsWith("Error")) _errors.Add(line);
-            }
-
-            public T Part<T>(string name, Vector3 at = default, Quaternion? facing = null) where T : Component
-            {
-                var go = new GameObject(name);
-                go.transform.SetParent(World.transform, false);
-                go.transform.SetPositionAndRotation(at, facing ?? Quaternion.identity);
-                return go.GetComponent<T>() ?? go.AddComponent<T>();
-            }
-
-            // What every creature is given by its scene: its name in the story, the game's parts, and its lines.
-            public void Wire(Creature creature, string id, int lines)
-            {
-                creature.id = id;
-                creature.story = Story;
-                creature.screen = Bubbles;
-                creature.ant = Ant.controller;
-                creature.bubbles = new Bubble[lines];
-                for (int i = 0; i < lines; i++) creature.bubbles[i] = Words();
-            }
-
-            // One of the party: its body, its hands, its face and the place the camera looks at. A companion's body
-            // and hands are off while the player is not it.
-            PartyMember Member(string name, string id, string mark, int home, Vector3 at, Quaternion facing)
-            {
-                var member = Part<PartyMember>(name, at, facing);
-                member.id = id;
-                member.joinedMark = mark;
-                member.homeChapter = home;
-                member.portrait = Picture();
-                member.cameraTarget = Child("CameraTarget", member.transform, new Vector3(0, 0.8f, 0));
-                member.controller = member.gameObject.AddComponent<AntController>();
-                member.controller.enabled = false;
-                member.hands = member.gameObject.AddComponent<Interactor>();
-                member.hands.enabled = false;
-                member.hands.controller = member.controller;
-                member.hands.story = Story;
-                member.hands.bubbles = Bubbles;
-                member.hands.member = member;
-                member.hands.head = Child("Head", member.transform, new Vector3(0, 0.6f, 0.5f));
-                return member;
-            }
-
-            // The items these jobs reach, as prefabs (inactive, as prefabs are not in the scene).
-            Item[] Catalogue()
+            // The items these jobs reach.
+            static Item[] Catalogue()
             {
                 var prefabs = new GameObject("Prefabs");
                 prefabs.SetActive(false);
-                Item Make(string id)
-                {
-                    var go = new GameObject(id);
-                    go.transform.SetParent(prefabs.transform, false);
-                    Child("Model", go.transform, Vector3.zero);
-                    var item = go.AddComponent<Trinket>();
-                    item.id = item.title = id;
-                    item.icon = Picture();
-                    item.place = ItemPlace.Jaws;
-                    return item;
-                }
-                return new[] { Make("bristle"), Make("bedroom.repair_strand") };
-            }
-
-            BubbleScreen Screen(RectTransform frame)
-            {
-                var screen = frame.gameObject.AddComponent<BubbleScreen>();
-                screen.frame = frame;
-                var card = new GameObject("Card", typeof(RectTransform), typeof(CanvasGroup));
-                card.transform.SetParent(frame, false);
-                screen.bubble = (RectTransform)card.transform;
-                screen.group = card.GetComponent<CanvasGroup>();
-                Image Shown(string name) => Child(name, screen.bubble, Vector3.zero).gameObject.AddComponent<Image>();
-                screen.pictures = new[] { Shown("Picture"), Shown("Picture"), Shown("Picture") };
-                screen.joins = new[] { Shown("Join"), Shown("Join") };
-                screen.tail = Shown("Tail").rectTransform;
-                screen.puffs = new[] { Shown("Puff").rectTransform, Shown("Puff").rectTransform };
-                screen.arrowSign = screen.plusSign = screen.equalsSign = Picture();
-                return screen;
+                return new[] { Prefab<Trinket>(prefabs, "bristle", ItemPlace.Jaws), Prefab<Trinket>(prefabs, "bedroom.repair_strand", ItemPlace.Jaws) };
             }
 
             // The sign over what can be used, with the face of the friend whose work it is, and the card of what is got.
-            Hud Sign(RectTransform frame)
+            static Hud Sign(RectTransform frame)
             {
                 var hud = frame.gameObject.AddComponent<Hud>();
                 hud.frame = frame;
@@ -386,52 +265,6 @@ namespace AntWorld.Tests
                 hud.gotGroup = hud.gotCard.GetComponent<CanvasGroup>();
                 hud.gotPicture = Child("Picture", hud.gotCard, Vector3.zero).gameObject.AddComponent<Image>();
                 return hud;
-            }
-
-            // The scene wakes; the player has the controls (as GameFlow gives them in play).
-            public void Begin()
-            {
-                World.SetActive(true);
-                Party.InputEnabled = true;
-            }
-
-            public void Frames(int count)
-            {
-                for (int i = 0; i < count; i++) Engine.RunFrame(1f / 60f);
-            }
-
-            public void RunWhile(Func<bool> going, float seconds = 60f)
-            {
-                for (int frame = 0; going(); frame++)
-                {
-                    Assert.True(frame < seconds * 60f, "still going after " + seconds + " s; " + string.Join(" | ", _errors));
-                    Engine.RunFrame(1f / 60f);
-                }
-            }
-
-            // The ant holds out an item from its bag.
-            public void Offer(string id)
-            {
-                if (!Inventory.Has(id)) Inventory.Give(id);
-                Inventory.Equip(Inventory.Kind(id));
-                Assert.Equal(id, Inventory.OfferedId);
-            }
-
-            // The mouse button, on the thing nearest whoever the player is.
-            public void UseOn(Interactable thing, Interactor hands = null)
-            {
-                hands = hands ?? Hands;
-                Frames(1);
-                Assert.Same(thing, hands.Target);
-                Assert.True(hands.Use());
-            }
-
-            public void NoErrors() => Assert.Empty(_errors);
-
-            public void Dispose()
-            {
-                Engine.Logged -= Logged;
-                Engine.Reset();
             }
         }
     }

@@ -2,6 +2,7 @@ using System;
 using Unity.Cinemachine;
 using UnityEngine;
 using Xunit;
+using static AntWorld.Tests.Stage;
 
 namespace AntWorld.Tests
 {
@@ -76,7 +77,7 @@ namespace AntWorld.Tests
             Assert.False(room.flow.IsPlaying);
 
             room.RunUntil(() => room.card.Shown);
-            for (int i = 0; i < 3; i++) Room.Near(room.departure.onLedge[i], room.party.members[i].transform.position);
+            for (int i = 0; i < 3; i++) Near(room.departure.onLedge[i], room.party.members[i].transform.position, 1e-3f);
             Assert.Equal(room.departure.landed, room.glider.transform.position);
             Assert.Equal(room.bird.aside, room.bird.transform.position);
             room.Run(3f);
@@ -118,8 +119,6 @@ namespace AntWorld.Tests
             public readonly GameFlow flow;
             public readonly GameObject chaseView;
             readonly bool _readOnly = SaveGame.ReadOnly;
-            static readonly Sprite Picture = Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), Vector2.zero, 100f, 0,
-                SpriteMeshType.FullRect, Vector4.zero);
 
             /// <summary>The glider built and looked over, Flick at the site; and other marks.</summary>
             public static (string, int)[] GliderReady(params (string, int)[] more)
@@ -140,9 +139,7 @@ namespace AntWorld.Tests
                 foreach (var (mark, value) in new[] { ("party.roll", 1), ("roll", Woodlouse.WayOpen), ("party.snip", 1), ("snip", Earwig.Mended) })
                     story[mark] = value;
                 foreach (var (mark, value) in marks) story[mark] = value;
-                var floor = new GameObject("Floor").AddComponent<BoxCollider>();
-                floor.center = new Vector3(0f, -0.5f, 0f);
-                floor.size = new Vector3(400f, 1f, 400f);
+                Floor(400f);
 
                 var bubbles = new GameObject("Bubbles", typeof(RectTransform));
                 bubbles.SetActive(false);
@@ -155,21 +152,19 @@ namespace AntWorld.Tests
                 ant = Member("Ant", "ant", "", new Vector3(0f, 0f, -3f));
                 roll = Member("Roll", "roll", "party.roll", new Vector3(3f, 0f, -6f));
                 snip = Member("Snip", "snip", "party.snip", new Vector3(-3f, 0f, -6f));
-                Body<Woodlouse>(roll.gameObject, "roll").body = Part(roll.transform, "Body", Vector3.up * 0.5f);
-                Body<Earwig>(snip.gameObject, "snip").body = Part(snip.transform, "Body", Vector3.up * 0.4f);
+                Body<Woodlouse>(roll.gameObject, "roll").body = Child("Body", roll.transform, Vector3.up * 0.5f);
+                Body<Earwig>(snip.gameObject, "snip").body = Child("Body", snip.transform, Vector3.up * 0.4f);
                 bag = ant.gameObject.AddComponent<Inventory>();
                 bag.catalogue = new Item[] { Item("bedroom.spar"), Item("swab"), Item("hook"), Item("bedroom.leaf", stacks: true) };
                 ant.hands.inventory = bag;
-                var host = new GameObject("Party");
-                host.SetActive(false);
-                party = host.AddComponent<Party>();
+                party = Off<Party>("Party", null);
                 party.members = new[] { ant, roll, snip };
                 party.story = story;
-                host.SetActive(true);
+                party.gameObject.SetActive(true);
                 foreach (var other in new[] { roll, snip }) { other.controller.enabled = false; other.hands.enabled = false; }
 
                 chirp = Body<Cricket>(new GameObject("Chirp"), "chirp");
-                chirp.body = Part(chirp.transform, "Body", Vector3.up * 0.5f);
+                chirp.body = Child("Body", chirp.transform, Vector3.up * 0.5f);
                 chirp.stagePlace = new Vector3(-20f, 0f, 0f);
                 chirp.stageTurn = Quaternion.Euler(0f, 180f, 0f);
                 chirp.perchPlace = new Vector3(-32f, 0f, -9f);
@@ -182,22 +177,22 @@ namespace AntWorld.Tests
                 chirp.musicBox.transform.position = new Vector3(-32f, 0f, -12f);
                 chirp.crank = crank = Point("Crank", new Vector3(-31f, 0f, -12f), chirp);
                 chirp.cranker = new Vector3(-31f, 0f, -13.5f);
-                chirp.missing = Said();
+                chirp.missing = Words();
                 chirp.voice = chirp.gameObject.AddComponent<AudioSource>();
                 chirp.answer = Clip("answer", 1.6f);
 
                 flick = Body<Moth>(new GameObject("Flick"), "flick");
-                flick.body = Part(flick.transform, "Body", Vector3.up * 0.6f);
+                flick.body = Child("Body", flick.transform, Vector3.up * 0.6f);
                 flick.caughtPlace = new Vector3(25f, 0f, 25f);
                 flick.freePlace = new Vector3(20f, 0f, 20f);
                 flick.sitePlace = new Vector3(3f, 0f, -1f);
 
                 bird = Body<Bird>(new GameObject("Bird"), "bird");
-                bird.body = Part(bird.transform, "Body", Vector3.up * 0.8f);
-                bird.wings = new[] { Part(bird.body, "LeftWing", Vector3.left * 0.3f), Part(bird.body, "RightWing", Vector3.right * 0.3f) };
-                bird.tail = Part(bird.body, "Tail", Vector3.back * 0.5f);
-                bird.beak = Part(bird.head, "Beak", Vector3.forward * 0.2f);
-                bird.eyes = new[] { Part(bird.head, "LeftEye", new Vector3(-0.1f, 0.1f, 0.1f)), Part(bird.head, "RightEye", new Vector3(0.1f, 0.1f, 0.1f)) };
+                bird.body = Child("Body", bird.transform, Vector3.up * 0.8f);
+                bird.wings = new[] { Child("LeftWing", bird.body, Vector3.left * 0.3f), Child("RightWing", bird.body, Vector3.right * 0.3f) };
+                bird.tail = Child("Tail", bird.body, Vector3.back * 0.5f);
+                bird.beak = Child("Beak", bird.head, Vector3.forward * 0.2f);
+                bird.eyes = new[] { Child("LeftEye", bird.head, new Vector3(-0.1f, 0.1f, 0.1f)), Child("RightEye", bird.head, new Vector3(0.1f, 0.1f, 0.1f)) };
                 bird.sill = new Vector3(0f, 0f, 10f);
                 bird.sillTurn = Quaternion.Euler(0f, 180f, 0f);
                 bird.aside = new Vector3(4f, 0f, 10f);
@@ -208,23 +203,19 @@ namespace AntWorld.Tests
 
                 glider = new GameObject("Glider").AddComponent<Glider>();
                 glider.story = story;
-                glider.wings = new[] { Part(glider.transform, "LeftWing", Vector3.left), Part(glider.transform, "RightWing", Vector3.right) };
-                glider.rollSeat = Part(glider.transform, "RollSeat", new Vector3(0f, 0.6f, 1.2f));
-                glider.antSeat = Part(glider.transform, "AntSeat", new Vector3(0f, 0.6f, 0f));
-                glider.snipSeat = Part(glider.transform, "SnipSeat", new Vector3(0f, 0.6f, -1.2f));
+                glider.wings = new[] { Child("LeftWing", glider.transform, Vector3.left), Child("RightWing", glider.transform, Vector3.right) };
+                glider.rollSeat = Child("RollSeat", glider.transform, new Vector3(0f, 0.6f, 1.2f));
+                glider.antSeat = Child("AntSeat", glider.transform, new Vector3(0f, 0.6f, 0f));
+                glider.snipSeat = Child("SnipSeat", glider.transform, new Vector3(0f, 0.6f, -1.2f));
                 glider.landedAt = new Vector3(-10f, 0f, 52f);
 
                 card = new GameObject("ChapterCard").AddComponent<ChapterCard>();
-                var flowHost = new GameObject("Flow");
-                flowHost.SetActive(false);
-                flow = flowHost.AddComponent<GameFlow>();
+                flow = LeastFlow("Flow");
                 flow.ant = ant.controller;
                 flow.party = party;
                 flow.story = story;
-                flow.orbit = flowHost.AddComponent<CinemachineOrbitalFollow>();
-                flow.cameraInput = flowHost.AddComponent<CinemachineInputAxisController>();
-                flow.view = flowHost.AddComponent<CameraFrame>();
-                flow.followCamera = flowHost.AddComponent<CinemachineCamera>();
+                flow.view = flow.gameObject.AddComponent<CameraFrame>();
+                flow.followCamera = flow.gameObject.AddComponent<CinemachineCamera>();
 
                 departure = new GameObject("Departure").AddComponent<Departure>();
                 flow.departure = departure;
@@ -260,9 +251,9 @@ namespace AntWorld.Tests
                 site.rollStands = new Vector3(1.5f, 0f, -1f);
                 site.snipStands = new Vector3(-1.5f, 0f, -1f);
                 site.flickStands = flick.sitePlace;
-                site.noDesign = Said();
-                site.lacking = Said();
-                site.needsTheBird = Said();
+                site.noDesign = Words();
+                site.lacking = Words();
+                site.needsTheBird = Words();
 
                 flow.FinishEnding(); // the game is being played
             }
@@ -284,15 +275,7 @@ namespace AntWorld.Tests
             }
 
             /// <summary>The mouse button, once a frame has shown what is nearest: it must be this thing.</summary>
-            public void Use(PartyMember who, Interactable thing)
-            {
-                Engine.RunFrame(Step);
-                Assert.Same(thing, who.hands.Target);
-                Assert.True(who.hands.Use());
-            }
-
-            public static void Near(Vector3 expected, Vector3 actual) =>
-                Assert.True((expected - actual).magnitude < 1e-3f, $"expected {expected}, was {actual}");
+            public void Use(PartyMember who, Interactable thing) => UseOn(thing, who.hands);
 
             public void Run(float seconds)
             {
@@ -312,28 +295,16 @@ namespace AntWorld.Tests
             {
                 var body = new GameObject(name);
                 body.transform.position = at;
-                var member = body.AddComponent<PartyMember>();
-                member.id = id;
-                member.joinedMark = mark;
-                member.controller = body.AddComponent<AntController>();
-                member.hands = body.AddComponent<Interactor>();
-                member.hands.controller = member.controller;
-                member.hands.story = story;
-                member.hands.bubbles = screen;
-                member.hands.member = member;
-                member.hands.head = member.cameraTarget = Part(body.transform, "Head", new Vector3(0f, 0.8f, 0.6f));
+                var member = Stage.Member(body, id, mark, story, screen, null);
+                member.hands.head = member.cameraTarget = Child("Head", body.transform, new Vector3(0f, 0.8f, 0.6f));
                 return member;
             }
 
             T Body<T>(GameObject body, string id) where T : Creature
             {
-                var creature = body.AddComponent<T>();
-                creature.id = id;
-                creature.story = story;
-                creature.screen = screen;
-                creature.ant = ant.controller;
-                creature.head = Part(body.transform, "Head", new Vector3(0f, 0.9f, 0.3f));
-                creature.bubbles = new[] { Said(), Said(), Said(), Said(), Said(), Said() };
+                var creature = Wire(body.AddComponent<T>(), id, story, screen, ant.controller);
+                creature.head = Child("Head", body.transform, new Vector3(0f, 0.9f, 0.3f));
+                creature.bubbles = new[] { Words(), Words(), Words(), Words(), Words(), Words() };
                 return creature;
             }
 
@@ -354,16 +325,6 @@ namespace AntWorld.Tests
                 item.stacks = stacks;
                 return item;
             }
-
-            static Transform Part(Transform parent, string name, Vector3 local)
-            {
-                var part = new GameObject(name).transform;
-                part.SetParent(parent, false);
-                part.localPosition = local;
-                return part;
-            }
-
-            static Bubble Said() => new Bubble { pictures = new[] { Picture } };
 
             static AudioClip Clip(string name, float seconds) => AudioClip.Create(name, (int)(seconds * 8000), 1, 8000, false);
         }

@@ -1,7 +1,4 @@
-using System;
-using System.IO;
 using UnityEngine;
-using UnityEngine.InputSystem;
 using Xunit;
 
 namespace AntWorld.Tests
@@ -12,8 +9,7 @@ namespace AntWorld.Tests
         public void RebindingIsRefusedWhenTakenAndKeptThroughChangesResetAndLoad()
         {
             Engine.Reset();
-            var actions = InputActionAsset.FromJson(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "AntWorld.inputactions")));
-            Bindings.Use(actions);
+            Bindings.Use(Stage.Actions());
             Assert.Equal("Space", Bindings.Label("Jump", "<Keyboard>/space"));
             Assert.Equal("", Bindings.Label("Jump", "<Keyboard>/q"));
 

@@ -1,5 +1,6 @@
 using UnityEngine;
 using Xunit;
+using static AntWorld.Tests.Stage;
 using Room = AntWorld.Tests.BedroomTests.Room;
 
 namespace AntWorld.Tests
@@ -33,7 +34,7 @@ namespace AntWorld.Tests
             room.Stand(room.ant, new Vector3(0f, 0f, 8f));
             room.Use(room.ant, room.bird);
             room.RunUntil(() => room.chirp.voice.isPlaying);
-            Room.Near(room.chirp.windowPlace, room.chirp.transform.position); // brought to the window, he sings
+            Near(room.chirp.windowPlace, room.chirp.transform.position, 1e-3f); // brought to the window, he sings
             Assert.Equal(room.chirp.windowTurn, room.chirp.transform.rotation);
             Assert.False(room.bird.voice.isPlaying);
             room.RunUntil(() => room.bird.voice.isPlaying); // and it answers

@@ -1,12 +1,11 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
-using TMPro;
 using Unity.Cinemachine;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UI;
 using Xunit;
+using static AntWorld.Tests.Stage;
 
 namespace AntWorld.Tests
 {
@@ -19,8 +18,6 @@ namespace AntWorld.Tests
     // Party.Select and Interactor.Use.
     public class KitchenTests : IDisposable
     {
-        const float Dt = 1f / 60;
-
         static readonly Vector3[] Window = { new Vector3(0f, 0f, 0f), new Vector3(2f, 0f, 0f), new Vector3(-2f, 0f, 0f) };
         static readonly Vector3[] NearTheDoor = { new Vector3(0f, 0f, 15f), new Vector3(2f, 0f, 15f), new Vector3(-2f, 0f, 15f) };
         static readonly Vector3[] AtTheDoor = { new Vector3(0f, 0f, 22f), new Vector3(2.5f, 0f, 22f), new Vector3(-2.5f, 0f, 22f) };
@@ -28,9 +25,8 @@ namespace AntWorld.Tests
         static readonly Vector3 PipAtHome = new Vector3(6f, 1.2f, 2f), PipAtTheMachine = new Vector3(8f, 0f, 12f);
         static readonly Vector3 ViewFrom = new Vector3(4f, 3f, 4f);
 
-        readonly string _folder = Path.Combine(Path.GetTempPath(), "antworld-kitchen-" + Guid.NewGuid().ToString("N"));
-        readonly bool _readOnly = SaveGame.ReadOnly;
-        readonly List<string> _log = new List<string>();
+        readonly SaveFolder _saves;
+        readonly Log _log;
 
         InputActionAsset _actions;
         Story _story;
@@ -53,24 +49,16 @@ namespace AntWorld.Tests
         public KitchenTests()
         {
             Engine.Reset();
-            Directory.CreateDirectory(_folder);
-            SaveGame.FileOverride = Path.Combine(_folder, "savegame.json");
-            SaveGame.ReadOnly = false;
-            GameSettings.FileOverride = Path.Combine(_folder, "settings.json");
-            Engine.Logged += Log;
+            _saves = new SaveFolder("kitchen", settings: true);
+            _log = new Log();
         }
-
-        void Log(string line) => _log.Add(line);
 
         public void Dispose()
         {
-            Engine.Logged -= Log;
+            _log.Dispose();
             Engine.Reset();
-            SaveGame.FileOverride = "";
-            SaveGame.ReadOnly = _readOnly;
-            GameSettings.FileOverride = "";
-            Directory.Delete(_folder, true);
-            Assert.DoesNotContain(_log, line => line.StartsWith("Error"));
+            _saves.Dispose();
+            Assert.DoesNotContain(_log.Lines, line => line.StartsWith("Error"));
         }
 
         [Fact]
@@ -235,7 +223,7 @@ namespace AntWorld.Tests
                 Near(AtTheDoor[companion.id == "roll" ? 1 : 2], companion.position);
 
             // Esc: the run is at its end at once.
-            Tap("<Keyboard>/escape");
+            Press("<Keyboard>/escape");
             Assert.False(_kitchen.Playing);
             AtTheEnd();
             Assert.True(_flow.AtTheEnd);
@@ -371,7 +359,7 @@ namespace AntWorld.Tests
             Run(0.1f);
             _flow.ContinueGame();
             Engine.RunFrame(Dt);
-            Assert.True(_flow.IsPlaying || _kitchen.Playing, string.Join("\n", _log));
+            Assert.True(_flow.IsPlaying || _kitchen.Playing, string.Join("\n", _log.Lines));
         }
 
         void Be(PartyMember member)
@@ -381,20 +369,12 @@ namespace AntWorld.Tests
 
         void Build()
         {
-            _actions = InputActionAsset.FromJson(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "AntWorld.inputactions")));
-            var floor = new GameObject("Floor").AddComponent<BoxCollider>();
-            floor.center = new Vector3(0f, -0.5f, 0f);
-            floor.size = new Vector3(200f, 1f, 200f);
+            _actions = Actions();
+            Floor();
             _story = new GameObject("Story").AddComponent<Story>();
             var canvas = new GameObject("Canvas", typeof(RectTransform), typeof(Canvas)).transform;
 
-            var hud = Off<Hud>("Hud", canvas);
-            hud.sign = Ui<RectTransform>("Sign", hud.transform);
-            hud.signGroup = hud.sign.gameObject.AddComponent<CanvasGroup>();
-            hud.gotGroup = Ui<CanvasGroup>("Got", hud.transform);
-            hud.signFriend = Ui<RectTransform>("Friend", hud.transform).gameObject;
-            hud.signFriendFace = hud.signFriend.AddComponent<Image>();
-            hud.gameObject.SetActive(true);
+            var hud = LeastHud(canvas);
             _bubbles = Off<BubbleScreen>("Bubbles", canvas);
             _bubbles.frame = (RectTransform)_bubbles.transform;
             _bubbles.bubble = Ui<RectTransform>("Card", _bubbles.transform);
@@ -429,7 +409,7 @@ namespace AntWorld.Tests
             _party.view = _view;
             _party.orbit = orbit;
             _party.followCamera = follow;
-            _party.moveAction = InputActionReference.Create(_actions.FindAction("Move"));
+            _party.moveAction = Key(_actions, "Move");
             _party.gameObject.SetActive(true);
 
             Kitchen();
@@ -449,15 +429,7 @@ namespace AntWorld.Tests
             _flow.inventory = _bag;
             _flow.kitchen = _kitchen;
             _flow.toBeContinued = _card;
-            _flow.menu = Ui<CanvasGroup>("Menu", canvas);
-            _flow.menuButtons = Ui<RectTransform>("Buttons", _flow.menu.transform).gameObject;
-            _flow.continueButton = Button("Continue", _flow.menuButtons.transform);
-            _flow.newGameButton = Button("New game", _flow.menuButtons.transform);
-            _flow.settingsButton = Button("Settings", _flow.menuButtons.transform);
-            _flow.exitButton = Button("Exit", _flow.menuButtons.transform);
-            _flow.settings = Off<SettingsScreen>("Settings screen", canvas);   // never opened here
-            _flow.splash = Ui<CanvasGroup>("Splash", canvas);
-            _flow.splashTitle = Ui<TextMeshProUGUI>("Title", _flow.splash.transform);
+            Menu(_flow, canvas);
             _flow.titleFadeIn = _flow.titleHold = _flow.titleFadeOut = 0f;
             _kitchen.flow = _flow;
             _flow.gameObject.SetActive(true);
@@ -469,9 +441,9 @@ namespace AntWorld.Tests
 
             // The cat, and what is under him as he lies.
             _cat = Off<Cat>("Cat", null);
-            _cat.spine = new[] { Part("Chest", _cat.transform, Vector3.up) };
-            _cat.head = Part("Head", _cat.spine[0], new Vector3(0f, 1f, 3f));
-            _underTheCat = Part("Under him", _cat.transform, new Vector3(0f, 0.5f, 0f)).gameObject.AddComponent<BoxCollider>();
+            _cat.spine = new[] { Child("Chest", _cat.transform, Vector3.up) };
+            _cat.head = Child("Head", _cat.spine[0], new Vector3(0f, 1f, 3f));
+            _underTheCat = Child("Under him", _cat.transform, new Vector3(0f, 0.5f, 0f)).gameObject.AddComponent<BoxCollider>();
             ((BoxCollider)_underTheCat).size = new Vector3(3f, 1f, 6f);
             _cat.lying = new[] { _underTheCat };
             _cat.story = _story;
@@ -481,31 +453,28 @@ namespace AntWorld.Tests
 
             // Pip, his teaser and what he carries, his home on the bar and his hole down to the floor.
             _pip = Off<HouseMouse>("Pip", null);
-            _pip.id = "pip";
             _pip.reach = 8f;
-            _pip.body = Part("Body", _pip.transform, Vector3.zero);
-            _pip.head = Part("Head", _pip.body, new Vector3(0f, 0.6f, 1f));
-            _pip.cameraPoint = Part("Camera point", _pip.transform, new Vector3(0f, 1.5f, 0f));
-            _pip.hands = Part("Hands", _pip.transform, new Vector3(0f, 1f, 1f));
+            _pip.body = Child("Body", _pip.transform, Vector3.zero);
+            _pip.head = Child("Head", _pip.body, new Vector3(0f, 0.6f, 1f));
+            _pip.cameraPoint = Child("Camera point", _pip.transform, new Vector3(0f, 1.5f, 0f));
+            _pip.hands = Child("Hands", _pip.transform, new Vector3(0f, 1f, 1f));
             _carried.Clear();
             foreach (var name in new[] { "Teaser", "Sachet", "Toy" })
             {
-                var thing = Part(name, _pip.hands, Vector3.zero).gameObject;
+                var thing = Child(name, _pip.hands, Vector3.zero).gameObject;
                 thing.SetActive(false);
                 _carried[name] = thing;
             }
             _pip.carried = new[] { _carried["Teaser"], _carried["Sachet"], _carried["Toy"] };
             _pip.teaser = _carried["Teaser"].transform;
-            _pip.butterfly = Part("Butterfly", _pip.teaser, new Vector3(0f, -0.5f, 2f));
+            _pip.butterfly = Child("Butterfly", _pip.teaser, new Vector3(0f, -0.5f, 2f));
             _pip.homeUp = PipAtHome;
             _pip.homeUpTurn = Quaternion.Euler(0f, -90f, 0f);
             _pip.holeUp = new Vector3(7f, 1.2f, 2f);
             _pip.holeDown = new Vector3(7f, 0f, 3f);
             _pip.holeUpIn = _pip.holeDownIn = Vector3.right;
             _pip.levelBetween = 0.6f;
-            _pip.story = _story;
-            _pip.screen = _bubbles;
-            _pip.ant = _ant.controller;
+            Wire(_pip, "pip", _story, _bubbles, _ant.controller);
             _pip.kitchen = _kitchen;
 
             // The machine: a piece for each place, the sachet and the toy; and the sketch's pages.
@@ -517,11 +486,11 @@ namespace AntWorld.Tests
             parts.Add(Piece("Sachet", false, Vector3.zero, new Vector3(1f, 2f, 0f), new Vector3(1f, 0f, 0f)));
             parts.Add(Piece("Toy", false, Vector3.zero, new Vector3(0f, 0f, 1f), new Vector3(1f, 0f, 7f)));
             _machine.parts = parts.ToArray();
-            _machine.sketch = Part("Sketch", _machine.transform, Vector3.up).gameObject.AddComponent<MeshRenderer>();
+            _machine.sketch = Child("Sketch", _machine.transform, Vector3.up).gameObject.AddComponent<MeshRenderer>();
             _pages = new Material[4];
             for (int i = 0; i < _pages.Length; i++) _pages[i] = new Material((Shader)null) { name = "Page " + i };
             _machine.sketchPages = _pages;
-            _machine.toyWheels = new[] { Part("Wheel", _machine.Pivot("Toy"), Vector3.zero) };
+            _machine.toyWheels = new[] { Child("Wheel", _machine.Pivot("Toy"), Vector3.zero) };
 
             // The places, each with the stand of the one whose work it is.
             _tape = Place("tape", 0, new Vector3(-4f, 0f, 6f));
@@ -562,9 +531,7 @@ namespace AntWorld.Tests
             var bubble = new Bubble { pictures = new Sprite[pictures.Length] };
             for (int i = 0; i < pictures.Length; i++)
             {
-                bubble.pictures[i] = Sprite.Create(new Texture2D(1, 1), new Rect(0f, 0f, 1f, 1f), new Vector2(0.5f, 0.5f), 100f, 0,
-                    SpriteMeshType.FullRect, Vector4.zero);
-                bubble.pictures[i].name = pictures[i];
+                bubble.pictures[i] = Picture(pictures[i], 1);
             }
             return bubble;
         }
@@ -573,7 +540,7 @@ namespace AntWorld.Tests
         {
             var poses = new Machine.Pose[at.Length];
             for (int i = 0; i < at.Length; i++) poses[i] = new Machine.Pose { position = at[i], shown = alwaysShown || i > 0 };
-            return new Machine.Part { name = name, pivot = Part(name, _machine.transform, at[0]), poses = poses };
+            return new Machine.Part { name = name, pivot = Child(name, _machine.transform, at[0]), poses = poses };
         }
 
         KitchenPoint Place(string id, int doer, Vector3 at)
@@ -592,84 +559,14 @@ namespace AntWorld.Tests
         {
             var body = new GameObject(id);
             body.SetActive(false);
-            var member = body.AddComponent<PartyMember>();
-            member.id = id;
-            member.joinedMark = joined;
-            member.portrait = Sprite.Create(new Texture2D(1, 1), new Rect(0f, 0f, 1f, 1f), new Vector2(0.5f, 0.5f), 100f, 0,
-                SpriteMeshType.FullRect, Vector4.zero);
-            member.cameraTarget = Part("Camera target", body.transform, new Vector3(0f, 0.8f, 0f));
-            var controller = member.controller = body.AddComponent<AntController>();
-            controller.moveAction = InputActionReference.Create(_actions.FindAction("Move"));
-            controller.lookAction = InputActionReference.Create(_actions.FindAction("Look"));
-            controller.sprintAction = InputActionReference.Create(_actions.FindAction("Sprint"));
-            controller.jumpAction = InputActionReference.Create(_actions.FindAction("Jump"));
-            controller.crouchAction = InputActionReference.Create(_actions.FindAction("Crouch"));
-            var hands = member.hands = body.AddComponent<Interactor>();
-            hands.controller = controller;
-            hands.story = _story;
-            hands.hud = hud;
-            hands.bubbles = _bubbles;
-            hands.member = member;
+            var member = Stage.Member(body, id, joined, _story, _bubbles, hud);
+            member.portrait = Picture(size: 1);
+            member.cameraTarget = Child("Camera target", body.transform, new Vector3(0f, 0.8f, 0f));
+            Steer(member.controller, _actions);
             body.SetActive(true);
             return member;
         }
 
-        static Button Button(string name, Transform parent)
-        {
-            var button = Ui<Image>(name, parent).gameObject.AddComponent<Button>();
-            button.targetGraphic = button.GetComponent<Image>();
-            Ui<TextMeshProUGUI>("Label", button.transform).text = name;
-            return button;
-        }
-
-        // A component on an object of its own, left switched off so that it can be wired before it wakes.
-        static T Off<T>(string name, Transform parent) where T : Component
-        {
-            var thing = parent != null ? new GameObject(name, typeof(RectTransform)) : new GameObject(name);
-            thing.SetActive(false);
-            if (parent != null) thing.transform.SetParent(parent, false);
-            return thing.AddComponent<T>();
-        }
-
-        static T Ui<T>(string name, Transform parent) where T : Component
-        {
-            var thing = new GameObject(name, typeof(RectTransform));
-            thing.transform.SetParent(parent, false);
-            return thing.GetComponent<T>() ?? thing.AddComponent<T>();
-        }
-
-        static Transform Part(string name, Transform parent, Vector3 at)
-        {
-            var part = new GameObject(name).transform;
-            part.SetParent(parent, false);
-            part.localPosition = at;
-            return part;
-        }
-
-        static void Near(Vector3 expected, Vector3 actual, float within = 0.05f)
-            => Assert.True((expected - actual).magnitude < within, "at " + actual + ", not " + expected);
-
-        static void Tap(string key)
-        {
-            InputHost.Press(key);
-            Engine.RunFrame(Dt);
-            InputHost.Release(key);
-            Engine.RunFrame(Dt);
-        }
-
-        static bool RunUntil(Func<bool> done, float seconds)
-        {
-            for (int frame = 0; frame < Mathf.RoundToInt(seconds * 60f); frame++)
-            {
-                if (done()) return true;
-                Engine.RunFrame(Dt);
-            }
-            return done();
-        }
-
-        static void Run(float seconds)
-        {
-            for (int frame = 0; frame < Mathf.RoundToInt(seconds * 60f); frame++) Engine.RunFrame(Dt);
-        }
+        static void Near(Vector3 expected, Vector3 actual, float within = 0.05f) => Stage.Near(expected, actual, within);
     }
 }

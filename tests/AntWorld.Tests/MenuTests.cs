@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -9,6 +8,7 @@ using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Xunit;
+using static AntWorld.Tests.Stage;
 using Object = UnityEngine.Object;
 
 namespace AntWorld.Tests
@@ -18,15 +18,14 @@ namespace AntWorld.Tests
     // folder of the test's own.
     public class MenuTests : IDisposable
     {
-        const float Step = 1f / 60f;
         const string Ctrl = "<Keyboard>/leftCtrl";
 
         // A game at the start of the bathroom, its opening had.
         const string Saved = "{\"world\":2,\"saveRevision\":4,\"chapter\":\"bathroom\",\"position\":{\"x\":0,\"y\":0,\"z\":0}," +
                              "\"rotation\":{\"x\":0,\"y\":0,\"z\":0,\"w\":1},\"cameraZoom\":1,\"story\":[\"intro=1\"]}";
 
-        readonly string _folder = Path.Combine(Path.GetTempPath(), "antworld-menus-" + Guid.NewGuid().ToString("N"));
-        readonly List<string> _log = new List<string>();
+        readonly string _folder = TempPath("menus");
+        readonly Log _log;
         readonly bool _fullScreen = Screen.fullScreen;
         readonly int _vSync = QualitySettings.vSyncCount;
         GameFlow _flow;
@@ -38,14 +37,14 @@ namespace AntWorld.Tests
         public MenuTests()
         {
             Directory.CreateDirectory(_folder);
-            Engine.Logged += Log;
+            _log = new Log();
             // A built game starts full screen.
             Screen.SetResolution(1920, 1080, FullScreenMode.FullScreenWindow);
         }
 
         public void Dispose()
         {
-            Engine.Logged -= Log;
+            _log.Dispose();
             Engine.Reset();
             BeforeTheFirstScene();
             Application.dataPath = null;
@@ -53,8 +52,6 @@ namespace AntWorld.Tests
             QualitySettings.vSyncCount = _vSync;
             Directory.Delete(_folder, true);
         }
-
-        void Log(string line) => _log.Add(line);
 
         // ---- the jobs ----
 
@@ -76,7 +73,7 @@ namespace AntWorld.Tests
             Click("Save here");
             Assert.True(_flow.IsPlaying);
             Assert.Equal(1f, Time.timeScale);
-            Frames(0.5f);
+            Run(0.5f);
             Assert.Contains("Adventure saved in slot 1", Texts());
             Assert.True(File.Exists(SlotPath(1)));
 
@@ -158,24 +155,24 @@ namespace AntWorld.Tests
             Assert.True(kept.crouchToggle);
             Assert.False(kept.runToggle);
 
-            Frames(0.3f); // the guide does not close within 0.3 s of opening
+            Run(0.3f); // the guide does not close within 0.3 s of opening
             Click("Back to menu");
             Click("Continue");
             Assert.True(_flow.IsPlaying);
             int jumps = 0;
             _flow.ant.JumpStarted += () => jumps++;
             Press("<Keyboard>/space");
-            Frames(1f);
+            Run(1f);
             Assert.Equal(0, jumps);
             Press("<Keyboard>/j");
-            Frames(1f);
+            Run(1f);
             Assert.Equal(1, jumps);
             // One press crouches, and the ant stays down until the next.
             Press("<Keyboard>/ctrl");
-            Frames(0.5f);
+            Run(0.5f);
             Assert.Equal(1f, _flow.ant.Crouch);
             Press("<Keyboard>/ctrl");
-            Frames(0.5f);
+            Run(0.5f);
             Assert.Equal(0f, _flow.ant.Crouch);
 
             // The next run has them, until everything is put back.
@@ -205,9 +202,9 @@ namespace AntWorld.Tests
 
             // The piece runs its half minute, then after the gap it is played again.
             Until(() => !source.isPlaying, 31f);
-            Frames(1f);
+            Run(1f);
             Assert.False(source.isPlaying);
-            Frames(1f);
+            Run(1f);
             Assert.True(source.isPlaying);
             Assert.Equal("Silence", source.clip.name);
 
@@ -306,7 +303,7 @@ namespace AntWorld.Tests
             Press(Ctrl, "<Keyboard>/s");
             string error = "The picture could not be taken. Close this screen and try again.";
             Assert.Contains(error, Texts());
-            Assert.Contains(_log, l => l.Contains("could not photograph a manual save"));
+            Assert.Contains(_log.Lines, l => l.Contains("could not photograph a manual save"));
             Click("01");
             Click("Save here");
             Assert.Contains(error, Texts());
@@ -323,7 +320,7 @@ namespace AntWorld.Tests
             // A file that cannot be read: every setting as the game came, and a warning.
             File.WriteAllText(SettingsPath, "{ not settings");
             Start();
-            Assert.Contains(_log, l => l.Contains("could not read the settings"));
+            Assert.Contains(_log.Lines, l => l.Contains("could not read the settings"));
             Click("Settings");
             foreach (string row in new[] { "Fullscreen", "Vsync", "Shadows", "Sound", "Music" })
                 Assert.Equal(new[] { row, "On" }, TextsOf(row));
@@ -333,11 +330,11 @@ namespace AntWorld.Tests
             // Fields it leaves out stay as they came; fullscreen is the window's, not the file's; changed keys that
             // cannot be read leave the game's own.
             File.WriteAllText(SettingsPath, "{\"fullscreen\":false,\"sound\":false,\"runToggle\":true,\"bindings\":\"{ not bindings\"}");
-            _log.Clear();
+            _log.Lines.Clear();
             Start();
             Assert.Equal(0f, AudioListener.volume);
             Assert.True(Screen.fullScreen);
-            Assert.Contains(_log, l => l.Contains("could not read the changed controls"));
+            Assert.Contains(_log.Lines, l => l.Contains("could not read the changed controls"));
             Click("Settings");
             Assert.Equal(new[] { "Fullscreen", "On" }, TextsOf("Fullscreen"));
             Assert.Equal(new[] { "Sound", "Off" }, TextsOf("Sound"));
@@ -347,7 +344,7 @@ namespace AntWorld.Tests
             GameSettings.ReadOnly = true;
             string before = File.ReadAllText(SettingsPath);
             Click("Music");
-            Frames(0.1f);
+            Run(0.1f);
             Assert.True(Object.FindAnyObjectByType<MusicPlayer>().source.mute);
             Assert.Equal(before, File.ReadAllText(SettingsPath));
             Click("Back");
@@ -405,7 +402,7 @@ namespace AntWorld.Tests
             Assert.NotNull(Find("Space"));
             Assert.DoesNotContain("?", Texts());
 
-            Frames(0.3f);
+            Run(0.3f);
             Click("Let's explore!");
             Assert.True(_flow.IsPlaying);
         }
@@ -422,14 +419,14 @@ namespace AntWorld.Tests
             Assert.Equal(new[] { "A", "b" }, music.Pieces.Select(p => p.name));
             Until(() => source.clip.name == "b", 5f);
             AudioListener.pause = true;
-            Frames(5f);
+            Run(5f);
             Assert.Equal("b", source.clip.name);
             AudioListener.pause = false;
             Until(() => source.clip.name == "A", 5f);
 
             // With nothing in the folder, nothing plays.
             Start(() => Resources.Folders[MusicPlayer.Folder] = new Object[0]);
-            Frames(1f);
+            Run(1f);
             Assert.False(Object.FindAnyObjectByType<MusicPlayer>().source.isPlaying);
         }
 
@@ -461,34 +458,9 @@ namespace AntWorld.Tests
                     method.Invoke(null, null);
         }
 
-        static void Frame() => Engine.RunFrame(Step);
+        static void Frame() => Engine.RunFrame(Dt);
 
-        static void Frames(float seconds)
-        {
-            for (int n = Mathf.RoundToInt(seconds / Step); n > 0; n--) Frame();
-        }
-
-        static void Until(Func<bool> done, float seconds)
-        {
-            for (int n = Mathf.RoundToInt(seconds / Step); n > 0 && !done(); n--) Frame();
-            Assert.True(done(), "waited " + seconds + " s");
-        }
-
-        static void Press(params string[] keys)
-        {
-            foreach (string key in keys) InputHost.Press(key);
-            Frame();
-            foreach (string key in keys) InputHost.Release(key);
-            Frame();
-        }
-
-        static void Hold(string key, float seconds)
-        {
-            InputHost.Press(key);
-            Frames(seconds);
-            InputHost.Release(key);
-            Frame();
-        }
+        static void Until(Func<bool> done, float seconds) => Assert.True(RunUntil(done, seconds), "waited " + seconds + " s");
 
         // A click as the player gives it: the mouse's button down, then up over the button.
         static void Click(string label)

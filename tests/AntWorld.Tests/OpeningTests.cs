@@ -3,6 +3,7 @@ using Unity.Cinemachine;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
+using static AntWorld.Tests.Stage;
 
 namespace AntWorld.Tests
 {
@@ -23,14 +24,10 @@ namespace AntWorld.Tests
             Engine.Reset();
             SaveGame.ReadOnly = true; // the new game's save is not written
 
-            var host = new GameObject("Flow");
-            host.SetActive(false);
-            _flow = host.AddComponent<GameFlow>();
-            _flow.ant = host.AddComponent<AntController>();
-            _flow.orbit = host.AddComponent<CinemachineOrbitalFollow>();
-            _flow.cameraInput = host.AddComponent<CinemachineInputAxisController>();
-            _flow.menu = host.AddComponent<CanvasGroup>();
-            _flow.continueButton = host.AddComponent<Button>();
+            _flow = LeastFlow("Flow");
+            _flow.ant = _flow.gameObject.AddComponent<AntController>();
+            _flow.menu = _flow.gameObject.AddComponent<CanvasGroup>();
+            _flow.continueButton = _flow.gameObject.AddComponent<Button>();
 
             _towel = new GameObject("Towel", typeof(MeshFilter), typeof(MeshRenderer)).AddComponent<OpeningTowel>();
             _towel.cloth = _towel.GetComponent<MeshFilter>();
@@ -132,11 +129,6 @@ namespace AntWorld.Tests
             view.transform.position = at;
             view.SetActive(false);
             return view;
-        }
-
-        static void Run(float seconds)
-        {
-            for (int frame = 0; frame < Mathf.RoundToInt(seconds * 60f); frame++) Engine.RunFrame(1f / 60);
         }
     }
 }

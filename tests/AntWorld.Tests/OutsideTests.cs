@@ -1,10 +1,10 @@
 using System;
 using System.IO;
-using Unity.Cinemachine;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UI;
 using Xunit;
+using static AntWorld.Tests.Stage;
 
 namespace AntWorld.Tests
 {
@@ -16,11 +16,9 @@ namespace AntWorld.Tests
     // them: Party.Select and Interactor.Use.
     public class OutsideTests : IDisposable
     {
-        const float Dt = 1f / 60;
         const string W = "<Keyboard>/w", S = "<Keyboard>/s", Space = "<Keyboard>/space";
 
-        readonly string _folder = Path.Combine(Path.GetTempPath(), "antworld-outside-" + Guid.NewGuid().ToString("N"));
-        readonly bool _readOnly = SaveGame.ReadOnly;
+        readonly SaveFolder _saves;
         readonly InputActionAsset _actions;
         readonly Story _story;
         readonly Hud _hud;
@@ -37,10 +35,8 @@ namespace AntWorld.Tests
         public OutsideTests()
         {
             Engine.Reset();
-            Directory.CreateDirectory(_folder);
-            SaveGame.FileOverride = Path.Combine(_folder, "savegame.json");
-            SaveGame.ReadOnly = false;
-            _actions = InputActionAsset.FromJson(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "AntWorld.inputactions")));
+            _saves = new SaveFolder("outside");
+            _actions = Actions();
 
             _story = new GameObject("Story").AddComponent<Story>();
             _story.Chapter = 2;
@@ -52,27 +48,17 @@ namespace AntWorld.Tests
             Box("Path", new Vector3(0f, -0.5f, 10f), new Vector3(10f, 1f, 10f));               // z 5..15
             Box("Far side", new Vector3(13.75f, -0.5f, 0f), new Vector3(10.5f, 1f, 10f));       // x 8.5..19
 
-            var hud = new GameObject("Hud", typeof(RectTransform));
-            hud.SetActive(false);
-            _hud = hud.AddComponent<Hud>();
-            _hud.sign = (RectTransform)new GameObject("Sign", typeof(RectTransform)).transform;
-            _hud.signGroup = _hud.sign.gameObject.AddComponent<CanvasGroup>();
-            _hud.gotGroup = new GameObject("Got").AddComponent<CanvasGroup>();
-            _hud.signFriend = new GameObject("Friend", typeof(RectTransform));
-            _hud.signFriendFace = _hud.signFriend.AddComponent<Image>();
-            hud.SetActive(true);
+            _hud = LeastHud(null);
 
             _ant = Member("ant", "", Ledge[0]);
             _roll = Member("roll", "party.roll", Ledge[1]);
             _snip = Member("snip", "party.snip", Ledge[2]);
-            var party = new GameObject("Party");
-            party.SetActive(false);
-            _party = party.AddComponent<Party>();
+            _party = Off<Party>("Party", null);
             _party.members = new[] { _ant, _roll, _snip };
             _party.story = _story;
-            _party.moveAction = Ref("Move");
+            _party.moveAction = Key(_actions, "Move");
             _party.curtain = new GameObject("Blink").AddComponent<CanvasGroup>();
-            party.SetActive(true);
+            _party.gameObject.SetActive(true);
 
             _window = new GameObject("Change window").AddComponent<ChangeWindow>();
             var sign = new GameObject("Saved", typeof(RectTransform));
@@ -85,12 +71,8 @@ namespace AntWorld.Tests
             sign.SetActive(true);
 
             _exterior = new GameObject("Exterior").AddComponent<Exterior>();
-            var host = new GameObject("Game");
-            host.SetActive(false);
-            _flow = host.AddComponent<GameFlow>();
+            _flow = LeastFlow("Game");
             _flow.ant = _ant.controller;
-            _flow.orbit = host.AddComponent<CinemachineOrbitalFollow>();
-            _flow.cameraInput = host.AddComponent<CinemachineInputAxisController>();
             _flow.party = _party;
             _flow.story = _story;
             _flow.exterior = _exterior;
@@ -118,9 +100,7 @@ namespace AntWorld.Tests
         public void Dispose()
         {
             Engine.Reset();
-            SaveGame.FileOverride = "";
-            SaveGame.ReadOnly = _readOnly;
-            Directory.Delete(_folder, true);
+            _saves.Dispose();
         }
 
         [Fact]
@@ -282,11 +262,8 @@ namespace AntWorld.Tests
         {
             var pivot = new GameObject("Vine").transform;
             pivot.position = new Vector3(0f, 14f, 1f);
-            var upper = new GameObject("Upper").transform;
-            upper.SetParent(pivot, false);
-            var lower = new GameObject("Lower").transform;
-            lower.SetParent(upper, false);
-            lower.localPosition = new Vector3(0f, -6.6f, 0f);
+            var upper = Child("Upper", pivot, Vector3.zero);
+            var lower = Child("Lower", upper, new Vector3(0f, -6.6f, 0f));
             var vine = pivot.gameObject.AddComponent<Vine>();
             vine.exterior = _exterior;
             vine.story = _story;
@@ -294,8 +271,8 @@ namespace AntWorld.Tests
             vine.upper = upper;
             vine.lower = lower;
             vine.gripBelow = 5.4f;                                                              // held 12 below where it hangs from
-            vine.moveAction = Ref("Move");
-            vine.jumpAction = Ref("Jump");
+            vine.moveAction = Key(_actions, "Move");
+            vine.jumpAction = Key(_actions, "Jump");
             vine.sagTo = new Vector3(1.5f, 0f, 3.5f);
             vine.watchArea = new Bounds(new Vector3(0f, 8f, 1f), new Vector3(8f, 12f, 4f));
             vine.watchFrom = new Vector3(0f, 6f, -10f);
@@ -398,22 +375,9 @@ namespace AntWorld.Tests
             var body = new GameObject(id);
             body.SetActive(false);
             body.transform.position = at;
-            var member = body.AddComponent<PartyMember>();
-            member.id = id;
-            member.joinedMark = joined;
-            member.portrait = Sprite.Create(new Texture2D(1, 1), new Rect(0f, 0f, 1f, 1f), new Vector2(0.5f, 0.5f), 100f, 0,
-                SpriteMeshType.FullRect, Vector4.zero);
-            var controller = member.controller = body.AddComponent<AntController>();
-            controller.moveAction = Ref("Move");
-            controller.lookAction = Ref("Look");
-            controller.sprintAction = Ref("Sprint");
-            controller.jumpAction = Ref("Jump");
-            controller.crouchAction = Ref("Crouch");
-            var hands = member.hands = body.AddComponent<Interactor>();
-            hands.controller = controller;
-            hands.story = _story;
-            hands.hud = _hud;
-            hands.member = member;
+            var member = Stage.Member(body, id, joined, _story, null, _hud);
+            member.portrait = Picture(size: 1);
+            Steer(member.controller, _actions);
             body.SetActive(true);
             return member;
         }
@@ -455,16 +419,6 @@ namespace AntWorld.Tests
             return point;
         }
 
-        static BoxCollider Box(string name, Vector3 centre, Vector3 size)
-        {
-            var box = new GameObject(name).AddComponent<BoxCollider>();
-            box.transform.position = centre;
-            box.size = size;
-            return box;
-        }
-
-        InputActionReference Ref(string action) => InputActionReference.Create(_actions.FindAction(action, true));
-
         static SaveGame Saved() => SaveGame.Parse(File.ReadAllText(SaveGame.FilePath));
 
         static void Grounded(PartyMember member, Vector3 at)
@@ -474,27 +428,7 @@ namespace AntWorld.Tests
             Assert.True(member.controller.enabled && !member.controller.IsAirborne);
         }
 
-        static void Tap(string key)
-        {
-            InputHost.Press(key);
-            Run(0.05f);
-            InputHost.Release(key);
-            Engine.RunFrame(Dt);
-        }
-
-        static bool RunUntil(Func<bool> done, float seconds)
-        {
-            for (int frame = 0; frame < Mathf.RoundToInt(seconds * 60f); frame++)
-            {
-                if (done()) return true;
-                Engine.RunFrame(Dt);
-            }
-            return done();
-        }
-
-        static void Run(float seconds)
-        {
-            for (int frame = 0; frame < Mathf.RoundToInt(seconds * 60f); frame++) Engine.RunFrame(Dt);
-        }
+        // A key's tap: three frames down.
+        static void Tap(string key) => Hold(key, 0.05f);
     }
 }

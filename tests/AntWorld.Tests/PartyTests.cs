@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using TMPro;
 using Unity.Cinemachine;
@@ -10,6 +9,7 @@ using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Xunit;
+using static AntWorld.Tests.Stage;
 
 namespace AntWorld.Tests
 {
@@ -156,8 +156,9 @@ namespace AntWorld.Tests
     /// </summary>
     internal sealed class Game : IDisposable
     {
-        public readonly string Folder;
-        public readonly List<string> Errors = new List<string>(), Lines = new List<string>();
+        public string Folder => _saves.Folder;
+        public List<string> Errors => _log.Errors;
+        public List<string> Lines => _log.Lines;
         public InputActionAsset Actions;
         public GameFlow Flow;
         public Story Story;
@@ -173,40 +174,24 @@ namespace AntWorld.Tests
         public BubbleScreen Bubbles, MapBubbles;
         public RectTransform Canvas;
         public Button NewGame, Continue;
-        readonly Action<string> _log;
-        readonly bool _own;
+        readonly SaveFolder _saves;
+        readonly Log _log;
 
         public Game(string folder = null)
         {
             Engine.Reset();
-            _own = folder == null;
-            Folder = folder ?? Path.Combine(Path.GetTempPath(), "antworld-play-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Folder);
-            SaveGame.FileOverride = Path.Combine(Folder, "savegame.json");
-            SaveGame.ReadOnly = false;
-            GameSettings.FileOverride = Path.Combine(Folder, "settings.json");
+            _saves = new SaveFolder("play", settings: true, folder);
             GameSettings.ReadOnly = true;
-            _log = line => { Lines.Add(line); if (line.StartsWith("Error")) Errors.Add(line); };
-            Engine.Logged += _log;
+            _log = new Log();
         }
 
         public void Dispose()
         {
-            Engine.Logged -= _log;
+            _log.Dispose();
             Engine.Reset();
-            SaveGame.FileOverride = "";
-            GameSettings.FileOverride = "";
             GameSettings.ReadOnly = false;
             Bindings.Reset();
-            if (_own && Directory.Exists(Folder)) Directory.Delete(Folder, true);
-        }
-
-        public static Sprite Picture(string name)
-        {
-            var texture = new Texture2D(8, 8);
-            var sprite = Sprite.Create(texture, new Rect(0, 0, 8, 8), new Vector2(0.5f, 0.5f), 100f, 0, SpriteMeshType.FullRect, Vector4.zero);
-            sprite.name = name;
-            return sprite;
+            _saves.Dispose();
         }
 
         /// <summary>The scarf's fringe: its strand's end here, where Roll stands to lean on it too.</summary>
@@ -215,7 +200,7 @@ namespace AntWorld.Tests
             var fringe = new GameObject("Fringe").AddComponent<ScarfFringe>();
             fringe.story = Story;
             fringe.strandEnd = fringe.rollStands = strandEnd;
-            fringe.takesTwo = new Bubble { pictures = new[] { Picture("roll"), Picture("ant"), Picture("strand") }, signs = "+=", thought = true };
+            fringe.takesTwo = new Bubble { pictures = new[] { Stage.Picture("roll"), Stage.Picture("ant"), Stage.Picture("strand") }, signs = "+=", thought = true };
             return fringe;
         }
 
@@ -224,27 +209,14 @@ namespace AntWorld.Tests
         {
             var caterpillar = new GameObject(id).AddComponent<Caterpillar>();
             caterpillar.transform.position = at;
-            caterpillar.id = id;
-            caterpillar.story = Story;
-            caterpillar.screen = Bubbles;
-            caterpillar.ant = Ant.controller;
-            caterpillar.bristle = new GameObject("Bristle").transform;
-            caterpillar.bristle.SetParent(caterpillar.transform, false);
+            Wire(caterpillar, id, Story, Bubbles, Ant.controller);
+            caterpillar.bristle = Child("Bristle", caterpillar.transform, Vector3.zero);
             caterpillar.bubbles = new[]
             {
-                new Bubble { pictures = new[] { Picture("bristle"), Picture("ouch") } },
-                new Bubble { pictures = new[] { Picture("sleep") } },
+                new Bubble { pictures = new[] { Stage.Picture("bristle"), Stage.Picture("ouch") } },
+                new Bubble { pictures = new[] { Stage.Picture("sleep") } },
             };
             return caterpillar;
-        }
-
-        public InputActionReference Action(string name) => InputActionReference.Create(Actions.FindAction(name));
-
-        public static T Ui<T>(string name, Transform parent) where T : Component
-        {
-            var go = new GameObject(name, typeof(RectTransform));
-            go.transform.SetParent(parent, false);
-            return go.GetComponent<T>() ?? go.AddComponent<T>();
         }
 
         static RectTransform Screenful(string name, Transform parent)
@@ -288,28 +260,10 @@ namespace AntWorld.Tests
         {
             var body = new GameObject(id);
             body.transform.position = at;
-            var controller = body.AddComponent<AntController>();
-            controller.moveAction = Action("Move");
-            controller.lookAction = Action("Look");
-            controller.sprintAction = Action("Sprint");
-            controller.jumpAction = Action("Jump");
-            controller.crouchAction = Action("Crouch");
-            var member = body.AddComponent<PartyMember>();
-            member.id = id;
-            member.joinedMark = mark;
-            member.controller = controller;
-            member.portrait = Picture(id + " face");
-            member.cameraTarget = new GameObject("Camera target").transform;
-            member.cameraTarget.SetParent(body.transform, false);
-            member.cameraTarget.localPosition = new Vector3(0, 0.8f, 0);
-            var hands = body.AddComponent<Interactor>();
-            hands.controller = controller;
-            hands.member = member;
-            hands.story = Story;
-            hands.hud = Hud;
-            hands.bubbles = Bubbles;
-            hands.head = member.cameraTarget;
-            member.hands = hands;
+            Steer(body.AddComponent<AntController>(), Actions);
+            var member = Stage.Member(body, id, mark, Story, Bubbles, Hud);
+            member.portrait = Stage.Picture(id + " face");
+            member.hands.head = member.cameraTarget = Child("Camera target", body.transform, new Vector3(0, 0.8f, 0));
             return member;
         }
 
@@ -323,13 +277,11 @@ namespace AntWorld.Tests
 
         void Make(Action<Game> more)
         {
-            Actions = InputActionAsset.FromJson(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "AntWorld.inputactions")));
+            Actions = Stage.Actions();
             new GameObject("Controls").AddComponent<Controls>().actions = Actions;
             Story = new GameObject("Story").AddComponent<Story>();
 
-            var floor = new GameObject("Floor");
-            floor.transform.position = new Vector3(0, -0.5f, 0);
-            floor.AddComponent<BoxCollider>().size = new Vector3(200, 1, 200);
+            Floor();
 
             var eye = new GameObject("Main Camera");
             eye.transform.SetPositionAndRotation(new Vector3(0, 25, -25), Quaternion.Euler(45, 0, 0));
@@ -347,8 +299,8 @@ namespace AntWorld.Tests
             Hud.sign = Ui<RectTransform>("Sign", Hud.transform);
             Hud.signGroup = Hud.sign.gameObject.AddComponent<CanvasGroup>();
             Hud.signPicture = Picture("Mouse", Hud.sign, new Vector2(60, 60));
-            Hud.signMouse = Picture("mouse");
-            Hud.signPad = Picture("pad");
+            Hud.signMouse = Stage.Picture("mouse");
+            Hud.signPad = Stage.Picture("pad");
             Hud.signKey = Picture("Key", Hud.sign, new Vector2(60, 60)).gameObject;
             Hud.signKeyLabel = Words("Key label", Hud.signKey.transform);
             Hud.signItem = Picture("Item", Hud.sign, new Vector2(60, 60));
@@ -373,8 +325,7 @@ namespace AntWorld.Tests
             Ant.legs = legs;
 
             Bag = Ant.gameObject.AddComponent<Inventory>();
-            Bag.rightAntenna = new GameObject("Right antenna").transform;
-            Bag.rightAntenna.SetParent(Ant.transform, false);
+            Bag.rightAntenna = Child("Right antenna", Ant.transform, Vector3.zero);
             Ant.hands.inventory = Bag;
             Hud.inventory = Bag;
 
@@ -394,7 +345,7 @@ namespace AntWorld.Tests
             Party.view = View;
             Party.orbit = orbit;
             Party.followCamera = followCamera;
-            Party.moveAction = Action("Move");
+            Party.moveAction = Key(Actions, "Move");
 
             Strip = Ui<PartyStrip>("Strip", Canvas);
             Strip.party = Party;
@@ -495,24 +446,14 @@ namespace AntWorld.Tests
             Flow.cameraInput = turning;
             Flow.party = Party;
             Flow.strip = Strip;
-            Flow.selectAnt = Action("SelectAnt");
-            Flow.selectRoll = Action("SelectRoll");
-            Flow.selectSnip = Action("SelectSnip");
-            Flow.picturesAction = Action("Portraits");
-            Flow.nextAction = Action("NextFriend");
-            Flow.previousAction = Action("PrevFriend");
+            Steer(Flow, Actions);
             Flow.inventory = Bag;
             Flow.inventoryScreen = BagScreen;
-            Flow.inventoryAction = Action("Inventory");
-            Flow.useAction = Action("Use");
             Flow.story = Story;
             Flow.player = Ant.hands;
             Flow.bubbles = Bubbles;
             Flow.mapMemory = Memory;
             Flow.mapScreen = Map;
-            Flow.mapAction = Action("Map");
-            Flow.menuAction = Action("Menu");
-            Flow.backAction = Action("Back");
             Flow.splash = splash.gameObject.AddComponent<CanvasGroup>();
             Flow.splashTitle = Words("Title", splash, "Ant World");
             Flow.menu = menu.gameObject.AddComponent<CanvasGroup>();
@@ -538,9 +479,9 @@ namespace AntWorld.Tests
             for (int i = 0; i < 4; i++) bubbles.pictures[i] = Picture("Picture " + (i + 1), bubbles.bubble, Vector2.zero);
             bubbles.joins = new Image[3];
             for (int i = 0; i < 3; i++) bubbles.joins[i] = Picture("Join " + (i + 1), bubbles.bubble, Vector2.zero);
-            bubbles.arrowSign = Picture(">");
-            bubbles.plusSign = Picture("+");
-            bubbles.equalsSign = Picture("=");
+            bubbles.arrowSign = Stage.Picture(">");
+            bubbles.plusSign = Stage.Picture("+");
+            bubbles.equalsSign = Stage.Picture("=");
             bubbles.tail = Ui<RectTransform>("Tail", bubbles.bubble);
             bubbles.puffs = new[] { Ui<RectTransform>("Puff", bubbles.bubble) };
             return bubbles;
@@ -562,27 +503,12 @@ namespace AntWorld.Tests
             Assert.True(Flow.IsPlaying);
         }
 
-        public void Frames(float seconds)
-        {
-            for (int n = Mathf.Max(1, Mathf.RoundToInt(seconds * 60)); n > 0; n--) Engine.RunFrame(1f / 60);
-        }
+        public void Frames(float seconds) => Run(seconds);
 
         /// <summary>A key or button down for a frame, and up again.</summary>
-        public void Press(string path)
-        {
-            InputHost.Press(path);
-            Engine.RunFrame(1f / 60);
-            InputHost.Release(path);
-            Engine.RunFrame(1f / 60);
-        }
+        public void Press(string path) => Stage.Press(path);
 
-        public void Hold(string path, float seconds)
-        {
-            InputHost.Press(path);
-            Frames(seconds);
-            InputHost.Release(path);
-            Engine.RunFrame(1f / 60);
-        }
+        public void Hold(string path, float seconds) => Stage.Hold(path, seconds);
 
         public void Click(GameObject target)
         {

@@ -10,74 +10,50 @@ namespace AntWorld.Tests
     public class PlayerTests
     {
         [Fact]
-        public void NewGameIsSavedAndContinuedOnTheNextStart()
+        public void NewGameIsSavedAndContinuedOnTheNextStart() => InData(data =>
         {
-            string data = Path.Combine(Path.GetTempPath(), "antworld-player-" + Guid.NewGuid().ToString("N"));
-            string kept = Application.persistentDataPath;
-            Application.persistentDataPath = data;
-            try
-            {
-                string first = Play("wait 7", "click New game", "wait 7", "click Let's explore!", "hold w 1", "press Escape",
-                    "click Settings", "click Music", "click Back", "click Exit");
-                Assert.Contains("screen: Ant World | Continue (dimmed) | New game | Settings | Controls | Exit", first);
-                Assert.Contains("screen: Your first steps | A little help before a big adventure.", first);
-                Assert.Contains("| Sound | On | Music | Off | Back", first);
-                Assert.EndsWith("quit", first.TrimEnd());
-                Assert.Contains("\"music\": false", File.ReadAllText(Path.Combine(data, "settings.json")));
-                var saved = SaveGame.Parse(File.ReadAllText(Path.Combine(data, "savegame.json")));
-                Assert.Equal("bathroom", saved.chapter);
-                Assert.Contains("intro=1", saved.story);
-                Assert.True(saved.position.z > 1f, "the ant walked forwards before the menu saved");
+            string first = Play("wait 7", "click New game", "wait 7", "click Let's explore!", "hold w 1", "press Escape",
+                "click Settings", "click Music", "click Back", "click Exit");
+            Assert.Contains("screen: Ant World | Continue (dimmed) | New game | Settings | Controls | Exit", first);
+            Assert.Contains("screen: Your first steps | A little help before a big adventure.", first);
+            Assert.Contains("| Sound | On | Music | Off | Back", first);
+            Assert.EndsWith("quit", first.TrimEnd());
+            Assert.Contains("\"music\": false", File.ReadAllText(Path.Combine(data, "settings.json")));
+            var saved = SaveGame.Parse(File.ReadAllText(Path.Combine(data, "savegame.json")));
+            Assert.Equal("bathroom", saved.chapter);
+            Assert.Contains("intro=1", saved.story);
+            Assert.True(saved.position.z > 1f, "the ant walked forwards before the menu saved");
 
-                string second = Play("press Escape", "wait 7", "click Continue", "press Escape");
-                Assert.Contains("screen: Ant World | Continue | New game | Settings | Controls | Exit", second);
-                Assert.DoesNotContain("(dimmed)", second.Substring(second.IndexOf("> click Continue", StringComparison.Ordinal)));
-                Assert.Contains("> click Continue\nscreen: (nothing)", second.Replace("\r", ""));
-            }
-            finally
-            {
-                Application.persistentDataPath = kept;
-                Engine.Reset();
-                try { Directory.Delete(data, true); } catch (IOException) { }
-            }
-        }
+            string second = Play("press Escape", "wait 7", "click Continue", "press Escape");
+            Assert.Contains("screen: Ant World | Continue | New game | Settings | Controls | Exit", second);
+            Assert.DoesNotContain("(dimmed)", second.Substring(second.IndexOf("> click Continue", StringComparison.Ordinal)));
+            Assert.Contains("> click Continue\nscreen: (nothing)", second.Replace("\r", ""));
+        });
 
         [Fact]
-        public void TheMenuTellsOfASaveItCannotGoOnWithAndNewGameAsksFirst()
+        public void TheMenuTellsOfASaveItCannotGoOnWithAndNewGameAsksFirst() => InData(data =>
         {
-            string data = Path.Combine(Path.GetTempPath(), "antworld-player-" + Guid.NewGuid().ToString("N"));
-            string kept = Application.persistentDataPath;
-            Application.persistentDataPath = data;
             Directory.CreateDirectory(data);
-            try
-            {
-                File.WriteAllText(Path.Combine(data, "savegame.json"), "{\"world\":2,\"saveRevision\":9,\"position\":{\"x\":0,\"y\":0,\"z\":0}}");
-                Assert.Contains("Continue (dimmed) | New game | Settings | Controls | Exit | Your saved game is from a newer Ant World.", Play("wait 7"));
-                File.WriteAllText(Path.Combine(data, "savegame.json"), "{ not a save");
-                Assert.Contains("Exit | The saved game could not be read. It has been left as it is.", Play("wait 7"));
+            File.WriteAllText(Path.Combine(data, "savegame.json"), "{\"world\":2,\"saveRevision\":9,\"position\":{\"x\":0,\"y\":0,\"z\":0}}");
+            Assert.Contains("Continue (dimmed) | New game | Settings | Controls | Exit | Your saved game is from a newer Ant World.", Play("wait 7"));
+            File.WriteAllText(Path.Combine(data, "savegame.json"), "{ not a save");
+            Assert.Contains("Exit | The saved game could not be read. It has been left as it is.", Play("wait 7"));
 
-                string saved = "{\"world\":2,\"saveRevision\":4,\"position\":{\"x\":0,\"y\":0,\"z\":0},\"story\":[\"intro=1\"]}";
-                File.WriteAllText(Path.Combine(data, "savegame.json"), saved);
-                float savedAt = 0f;
-                string asked = Play(() => savedAt = SaveGame.Parse(File.ReadAllText(Path.Combine(data, "savegame.json"))).position.z,
-                    "wait 7", "click New game", "click No", "click Continue", "hold w 1", "wait 10");
-                asked = asked.Replace("\r", "");
-                Assert.Contains("Start a new game? | New game | The adventure you have saved will be lost.", asked);
-                Assert.Contains("> click No\nscreen: Ant World | Continue | New game", asked);
-                Assert.True(savedAt > 1f, "saved every few seconds while playing, before the game is closed");
-            }
-            finally
-            {
-                Application.persistentDataPath = kept;
-                Engine.Reset();
-                try { Directory.Delete(data, true); } catch (IOException) { }
-            }
-        }
+            string saved = "{\"world\":2,\"saveRevision\":4,\"position\":{\"x\":0,\"y\":0,\"z\":0},\"story\":[\"intro=1\"]}";
+            File.WriteAllText(Path.Combine(data, "savegame.json"), saved);
+            float savedAt = 0f;
+            string asked = Play(() => savedAt = SaveGame.Parse(File.ReadAllText(Path.Combine(data, "savegame.json"))).position.z,
+                "wait 7", "click New game", "click No", "click Continue", "hold w 1", "wait 10");
+            asked = asked.Replace("\r", "");
+            Assert.Contains("Start a new game? | New game | The adventure you have saved will be lost.", asked);
+            Assert.Contains("> click No\nscreen: Ant World | Continue | New game", asked);
+            Assert.True(savedAt > 1f, "saved every few seconds while playing, before the game is closed");
+        });
 
         [Fact]
         public void SnapshotRunsWriteTheirPictureOrTheOpeningsFrameTimesAndQuit()
         {
-            string data = Path.Combine(Path.GetTempPath(), "antworld-snapshot-" + Guid.NewGuid().ToString("N"));
+            string data = Stage.TempPath("snapshot");
             Directory.CreateDirectory(data);
             try
             {
@@ -88,6 +64,21 @@ namespace AntWorld.Tests
                 Assert.Matches(@"^second 00: \d+ frames, 16\.7 ms each", File.ReadAllText(times));
             }
             finally { Directory.Delete(data, true); }
+        }
+
+        // The player's data (Application.persistentDataPath) in a folder of the test's own while it runs.
+        static void InData(Action<string> test)
+        {
+            string data = Stage.TempPath("player");
+            string kept = Application.persistentDataPath;
+            Application.persistentDataPath = data;
+            try { test(data); }
+            finally
+            {
+                Application.persistentDataPath = kept;
+                Engine.Reset();
+                try { Directory.Delete(data, true); } catch (IOException) { }
+            }
         }
 
         // The player as its own program, with a command line of its own; it must quit by itself.

@@ -7,21 +7,10 @@ namespace AntWorld.Tests
 {
     public class SaveTests : IDisposable
     {
-        readonly string _folder = Path.Combine(Path.GetTempPath(), "antworld-save-" + Guid.NewGuid().ToString("N"));
+        readonly SaveFolder _saves = new SaveFolder("save");
         readonly Vector3 _door = new Vector3(1, 0, 2);
 
-        public SaveTests()
-        {
-            Directory.CreateDirectory(_folder);
-            SaveGame.FileOverride = Path.Combine(_folder, "savegame.json");
-            SaveGame.ReadOnly = false;
-        }
-
-        public void Dispose()
-        {
-            SaveGame.FileOverride = "";
-            Directory.Delete(_folder, true);
-        }
+        public void Dispose() => _saves.Dispose();
 
         SaveGame Open(string text, out SaveGame.Problem problem)
         {
@@ -58,7 +47,7 @@ namespace AntWorld.Tests
             Assert.Equal(new[] { "hook", "swab", "cork" }, game.items);
             Assert.Contains("roll=2", game.story);
             Assert.DoesNotContain("out=1", game.story);
-            Assert.Equal(old, File.ReadAllText(Path.Combine(_folder, "savegame.before-revision-4.json")));
+            Assert.Equal(old, File.ReadAllText(Path.Combine(_saves.Folder, "savegame.before-revision-4.json")));
 
             var again = SaveGame.Open(_door, Quaternion.identity, out problem);
             Assert.Equal(SaveGame.Problem.None, problem);

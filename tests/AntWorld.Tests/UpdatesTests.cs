@@ -18,7 +18,7 @@ namespace AntWorld.Tests
         [Fact]
         public void PanelFollowsTheServiceFromCheckToDownloadAndABrokenPackage()
         {
-            string root = Path.Combine(Path.GetTempPath(), "antworld-updates-" + Guid.NewGuid().ToString("N"));
+            string root = Stage.TempPath("updates");
             string game = Path.Combine(root, "game"), feed = Path.Combine(root, "feed");
             Directory.CreateDirectory(game);
             Directory.CreateDirectory(feed);

@@ -102,7 +102,7 @@ namespace AntWorld.Tests
                 var thorn = new GameObject("Thorn").AddComponent<Trinket>();
                 thorn.transform.SetParent(prefabs.transform, false);
                 thorn.id = "thorn";
-                thorn.icon = Game.Picture("thorn");
+                thorn.icon = Stage.Picture("thorn");
                 g.Bag.catalogue = new Item[] { thorn };
                 g.Bag.startingItems = new[] { "thorn" };
                 caterpillar = g.Caterpillar("caterpillar", new Vector3(0, 0, 2f));
