@@ -44,18 +44,8 @@ namespace UnityEngine.InputSystem
             control.device.Changed();
         }
 
-        /// <summary>Plugs in a gamepad, in place of any other. The layout, product and maker are
-        /// what the game reads to name its buttons ("DualShock4GamepadHID", "Sony", ...).</summary>
-        public static Gamepad ConnectGamepad(string layout = "Gamepad", string product = "", string manufacturer = "")
-        {
-            gamepad = new Gamepad(layout, product, manufacturer);
-            return gamepad;
-        }
-
-        public static void DisconnectGamepad() => gamepad = null;
-
         /// <summary>Lets go of everything and unplugs the gamepad.</summary>
-        public static void Reset()
+        static void Reset()
         {
             keyboard.Clear();
             mouse.Clear();
@@ -74,7 +64,7 @@ namespace UnityEngine.InputSystem
 
         static InputControl Control(string controlPath)
         {
-            if (gamepad == null && Layout(controlPath) == "gamepad") ConnectGamepad();
+            if (gamepad == null && Layout(controlPath) == "gamepad") gamepad = new Gamepad("Gamepad", "", "");
             return Find(controlPath) ?? throw new ArgumentException("No such control: " + controlPath);
         }
 
