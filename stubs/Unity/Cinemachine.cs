@@ -142,12 +142,11 @@ namespace Unity.Cinemachine
     public class CinemachineOrbitalFollow : MonoBehaviour
     {
         public float Radius = 10f;
-        public InputAxis HorizontalAxis = new InputAxis { Value = 0f };
         public InputAxis VerticalAxis = new InputAxis { Value = 17.5f };
         public InputAxis RadialAxis = new InputAxis { Value = 1f };
 
         internal Vector3 Place(Transform target)
-            => target.position + target.rotation * (Quaternion.Euler(VerticalAxis.Value, HorizontalAxis.Value, 0f)
+            => target.position + target.rotation * (Quaternion.Euler(VerticalAxis.Value, 0f, 0f)
                 * new Vector3(0f, 0f, -Radius * RadialAxis.Value));
     }
 

@@ -9,8 +9,6 @@ using UnityEngine.InputSystem.Controls;
 
 namespace UnityEngine.InputSystem
 {
-    public enum InputActionType { Value, Button, PassThrough }
-
     public struct InputBinding
     {
         internal Guid id;
@@ -28,15 +26,13 @@ namespace UnityEngine.InputSystem
         bool _held, _down;
 
         public string name { get; }
-        internal readonly InputActionType type;
         public InputActionMap actionMap { get; internal set; }
         public IReadOnlyList<InputBinding> bindings => list.AsReadOnly();
         public bool enabled { get; private set; }
 
-        internal InputAction(string name, InputActionType type)
+        internal InputAction(string name)
         {
             this.name = name;
-            this.type = type;
         }
 
         /// <summary>The bound control pushed furthest now, or null.</summary>
@@ -188,8 +184,7 @@ namespace UnityEngine.InputSystem
                 asset._maps.Add(map);
                 foreach (var a in Items(m, "actions"))
                 {
-                    var type = Enum.TryParse(Text(a, "type"), true, out InputActionType t) ? t : InputActionType.Value;
-                    map.list.Add(new InputAction(Text(a, "name"), type) { actionMap = map });
+                    map.list.Add(new InputAction(Text(a, "name")) { actionMap = map });
                 }
                 foreach (var b in Items(m, "bindings"))
                 {
@@ -265,9 +260,9 @@ namespace UnityEngine.InputSystem
         }
 
         /// <summary>Lays the overrides written by SaveBindingOverridesAsJson over the bindings, found by their id.</summary>
-        public void LoadBindingOverridesFromJson(string json, bool removeExisting = true)
+        public void LoadBindingOverridesFromJson(string json)
         {
-            if (removeExisting) RemoveAllBindingOverrides();
+            RemoveAllBindingOverrides();
             using var document = JsonDocument.Parse(json, Options);
             foreach (var entry in Items(document.RootElement, "bindings"))
             {

@@ -1,6 +1,5 @@
 // Stand-in for the Unity API (UnityEngine.InputSystem): controls, the parts of a device that hold a state.
 using System;
-using UnityEngine.InputSystem.Controls;
 
 namespace UnityEngine.InputSystem
 {
@@ -18,14 +17,6 @@ namespace UnityEngine.InputSystem
 
         /// <summary>The control's value as a vector: a button's on x.</summary>
         internal virtual Vector2 Vector => new Vector2(0f, 0f);
-        internal float Actuation
-        {
-            get
-            {
-                var v = Vector;
-                return MathF.Sqrt(v.x * v.x + v.y * v.y);
-            }
-        }
         internal virtual void Latch() { }
         internal virtual void Clear() { }
     }

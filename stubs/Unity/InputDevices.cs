@@ -9,14 +9,8 @@ namespace UnityEngine.InputSystem.Layouts
 {
     public struct InputDeviceDescription
     {
-        public string product { get; }
-        public string manufacturer { get; }
-
-        internal InputDeviceDescription(string product, string manufacturer)
-        {
-            this.product = product ?? "";
-            this.manufacturer = manufacturer ?? "";
-        }
+        public string product => "";
+        public string manufacturer => "";
     }
 }
 
@@ -27,14 +21,12 @@ namespace UnityEngine.InputSystem
         readonly Dictionary<string, InputControl> _controls = new Dictionary<string, InputControl>(StringComparer.OrdinalIgnoreCase);
         bool _touched, _updated;
 
-        public string layout { get; }
-        public InputDeviceDescription description { get; }
+        public string layout => name;
+        public InputDeviceDescription description => default;
         public bool wasUpdatedThisFrame => _updated;
 
-        internal InputDevice(string name, string layout, InputDeviceDescription description) : base(name, name)
+        internal InputDevice(string name) : base(name, name)
         {
-            this.layout = layout;
-            this.description = description;
             device = this;
         }
 
@@ -113,7 +105,7 @@ namespace UnityEngine.InputSystem
         public KeyControl digit5Key => Get(Key.Digit5);
         public KeyControl digit6Key => Get(Key.Digit6);
 
-        internal Keyboard() : base("Keyboard", "Keyboard", new InputDeviceDescription("", ""))
+        internal Keyboard() : base("Keyboard")
         {
             var keys = (Key[])Enum.GetValues(typeof(Key));
             _keys = new KeyControl[keys.Length - 1];
@@ -176,12 +168,11 @@ namespace UnityEngine.InputSystem
 
     public class Pointer : InputDevice
     {
-        public Vector2Control position { get; }
         public Vector2Control delta { get; }
 
-        internal Pointer(string name) : base(name, name, new InputDeviceDescription("", ""))
+        internal Pointer(string name) : base(name)
         {
-            position = Add(new Vector2Control("position", "Position"));
+            Add(new Vector2Control("position", "Position"));
             delta = Add(new Vector2Control("delta", "Delta", perFrame: true));
         }
     }
@@ -230,8 +221,7 @@ namespace UnityEngine.InputSystem
         public StickControl rightStick { get; }
         public DpadControl dpad { get; }
 
-        internal Gamepad(string layout, string product, string manufacturer)
-            : base("Gamepad", layout, new InputDeviceDescription(product, manufacturer))
+        internal Gamepad() : base("Gamepad")
         {
             buttonSouth = Button("buttonSouth");
             buttonEast = Button("buttonEast");

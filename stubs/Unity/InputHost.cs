@@ -64,7 +64,7 @@ namespace UnityEngine.InputSystem
 
         static InputControl Control(string controlPath)
         {
-            if (gamepad == null && Layout(controlPath) == "gamepad") gamepad = new Gamepad("Gamepad", "", "");
+            if (gamepad == null && Layout(controlPath) == "gamepad") gamepad = new Gamepad();
             return Find(controlPath) ?? throw new ArgumentException("No such control: " + controlPath);
         }
 
@@ -83,7 +83,7 @@ namespace UnityEngine.InputSystem
             {
                 case "keyboard": device = keyboard; break;
                 case "mouse": case "pointer": device = mouse; break;
-                case "gamepad": device = gamepad ?? (anyGamepad ? s_layout ??= new Gamepad("Gamepad", "", "") : null); break;
+                case "gamepad": device = gamepad ?? (anyGamepad ? s_layout ??= new Gamepad() : null); break;
                 default: return null;
             }
             return device?.Find(path.Substring(path.IndexOf('/', 1) + 1));
@@ -104,7 +104,7 @@ namespace UnityEngine.InputSystem
         public enum HumanReadableStringOptions { None = 0, OmitDevice = 2 }
 
         /// <summary>"&lt;Keyboard&gt;/space" as "Space [Keyboard]", or "Space" without the device.</summary>
-        public static string ToHumanReadableString(string path, HumanReadableStringOptions options = HumanReadableStringOptions.None)
+        public static string ToHumanReadableString(string path, HumanReadableStringOptions options)
         {
             if (string.IsNullOrEmpty(path)) return "";
             var control = InputHost.Find(path, anyGamepad: true);

@@ -17,7 +17,6 @@ namespace UnityEngine
         public int value
         {
             get => _mask;
-            set => _mask = value;
         }
 
         public static implicit operator int(LayerMask mask) => mask._mask;

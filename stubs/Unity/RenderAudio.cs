@@ -29,7 +29,7 @@ namespace UnityEngine
         public AudioClip clip { get; set; }
         public bool loop { get; set; }
         public bool mute { get; set; }
-        public float volume { get; set; } = 1f;
+        public float volume { get; set; }
         public float pitch { get; set; } = 1f;
 
         // True from Play until Stop or until the clip has run its length; a looping clip runs until Stop.

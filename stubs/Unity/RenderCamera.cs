@@ -92,7 +92,7 @@ namespace UnityEngine
     public static class GL
     {
         // Clears the active render texture's kept pixels; the screen keeps none.
-        public static void Clear(bool clearDepth, bool clearColor, Color backgroundColor, float depth = 1f)
+        public static void Clear(bool clearDepth, bool clearColor, Color backgroundColor)
         {
             if (clearColor && RenderTexture.active != null) RenderTexture.active.Fill(backgroundColor);
         }

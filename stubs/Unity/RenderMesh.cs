@@ -1,4 +1,4 @@
-// Stand-in for the Unity API (UnityEngine): Mesh, MeshFilter, Renderer, Material, MaterialPropertyBlock and Shader, keeping their state; nothing is drawn.
+// Stand-in for the Unity API (UnityEngine): Mesh, MeshFilter, Renderer, Material, MaterialPropertyBlock and Shader, keeping the state that is read; nothing is drawn.
 using System;
 using System.Collections.Generic;
 
@@ -13,8 +13,6 @@ namespace UnityEngine
     public partial class Mesh : Object
     {
         Vector3[] m_vertices = new Vector3[0];
-        Vector3[] m_normals = new Vector3[0];
-        Vector4[][] m_uvs = new Vector4[8][];
         int[][] m_triangles = { new int[0] };
 
         public bool isReadable => true;
@@ -27,27 +25,10 @@ namespace UnityEngine
             set => m_vertices = (Vector3[])value.Clone();
         }
 
-        public Vector2[] uv
-        {
-            get
-            {
-                var uvs = m_uvs[0] ?? new Vector4[0];
-                var result = new Vector2[uvs.Length];
-                for (int i = 0; i < uvs.Length; i++) result[i] = new Vector2(uvs[i].x, uvs[i].y);
-                return result;
-            }
-            set
-            {
-                var uvs = new Vector4[value.Length];
-                for (int i = 0; i < value.Length; i++) uvs[i] = new Vector4(value[i].x, value[i].y, 0f, 0f);
-                m_uvs = (Vector4[][])m_uvs.Clone();
-                m_uvs[0] = uvs;
-            }
-        }
+        public Vector2[] uv { get; set; }
 
         public int subMeshCount
         {
-            get => m_triangles.Length;
             set
             {
                 var triangles = new int[Math.Max(value, 0)][];
@@ -61,28 +42,17 @@ namespace UnityEngine
         public void Clear()
         {
             m_vertices = new Vector3[0];
-            m_normals = new Vector3[0];
-            m_uvs = new Vector4[8][];
             m_triangles = new[] { new int[0] };
             bounds = default;
         }
 
         public void SetVertices(List<Vector3> inVertices) => m_vertices = inVertices.ToArray();
 
-        public void SetNormals(List<Vector3> inNormals) => m_normals = inNormals.ToArray();
+        public void SetNormals(List<Vector3> inNormals) { }
 
-        public void SetUVs(int channel, List<Vector3> uvs)
-        {
-            var values = new Vector4[uvs.Count];
-            for (int i = 0; i < values.Length; i++) values[i] = new Vector4(uvs[i].x, uvs[i].y, uvs[i].z, 0f);
-            m_uvs = (Vector4[][])m_uvs.Clone();
-            m_uvs[channel] = values;
-        }
+        public void SetUVs(int channel, List<Vector3> uvs) { }
 
         public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds = true)
-            => SetTriangles(triangles.ToArray(), submesh, calculateBounds);
-
-        public void SetTriangles(int[] triangles, int submesh, bool calculateBounds = true)
         {
             if (submesh < 0 || submesh >= m_triangles.Length)
             {
@@ -96,7 +66,7 @@ namespace UnityEngine
                     return;
                 }
             var all = (int[][])m_triangles.Clone();
-            all[submesh] = (int[])triangles.Clone();
+            all[submesh] = triangles.ToArray();
             m_triangles = all;
             if (calculateBounds) RecalculateBounds();
         }
@@ -109,20 +79,7 @@ namespace UnityEngine
             bounds = new Bounds((lo + hi) * 0.5f, hi - lo);
         }
 
-        // Each vertex gets the sum of its triangles' area-weighted normals, made unit length.
-        public void RecalculateNormals()
-        {
-            var normals = new Vector3[m_vertices.Length];
-            foreach (var triangles in m_triangles)
-                for (int i = 0; i + 2 < triangles.Length; i += 3)
-                {
-                    int a = triangles[i], b = triangles[i + 1], c = triangles[i + 2];
-                    Vector3 n = Vector3.Cross(m_vertices[b] - m_vertices[a], m_vertices[c] - m_vertices[a]);
-                    normals[a] += n; normals[b] += n; normals[c] += n;
-                }
-            for (int i = 0; i < normals.Length; i++) normals[i] = normals[i].normalized;
-            m_normals = normals;
-        }
+        public void RecalculateNormals() { }
     }
 
     public partial class MeshFilter : Component
@@ -132,8 +89,6 @@ namespace UnityEngine
 
     public partial class Renderer : Component
     {
-        readonly MaterialPropertyBlock m_block = new MaterialPropertyBlock();
-
         public bool enabled { get; set; } = true;
         public Material sharedMaterial { get; set; }
         public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
@@ -159,9 +114,9 @@ namespace UnityEngine
             }
         }
 
-        public void GetPropertyBlock(MaterialPropertyBlock properties) => properties.CopyFrom(m_block);
+        public void GetPropertyBlock(MaterialPropertyBlock properties) { }
 
-        public void SetPropertyBlock(MaterialPropertyBlock properties) => m_block.CopyFrom(properties);
+        public void SetPropertyBlock(MaterialPropertyBlock properties) { }
     }
 
     public partial class MeshRenderer : Renderer
@@ -170,22 +125,11 @@ namespace UnityEngine
 
     public partial class MaterialPropertyBlock
     {
-        internal readonly Dictionary<int, object> m_values = new Dictionary<int, object>();
-
-        internal void CopyFrom(MaterialPropertyBlock other)
-        {
-            m_values.Clear();
-            if (other == null) return;
-            foreach (var pair in other.m_values) m_values[pair.Key] = pair.Value;
-        }
-
-        public void SetColor(string name, Color value) => m_values[Shader.PropertyToID(name)] = value;
+        public void SetColor(string name, Color value) { }
     }
 
     public partial class Material : Object
     {
-        readonly Dictionary<int, object> m_values = new Dictionary<int, object>();
-
         public Material(Shader shader)
         {
         }
@@ -194,23 +138,16 @@ namespace UnityEngine
         {
             if (source is null) return;
             name = source.name;
-            foreach (var pair in source.m_values) m_values[pair.Key] = pair.Value;
         }
 
-        public void SetFloat(int nameID, float value) => m_values[nameID] = value;
+        public void SetFloat(int nameID, float value) { }
 
-        public void SetTexture(int nameID, Texture value) => m_values[nameID] = value;
+        public void SetTexture(int nameID, Texture value) { }
     }
 
     public partial class Shader : Object
     {
         static readonly Dictionary<string, int> s_ids = new Dictionary<string, int>();
-        static readonly Dictionary<int, Vector4> s_globalVectors = new Dictionary<int, Vector4>();
-
-        static Shader()
-        {
-            Engine.Resetting += () => s_globalVectors.Clear();
-        }
 
         // The same name always gives the same number, for the whole run.
         public static int PropertyToID(string name)
@@ -222,6 +159,6 @@ namespace UnityEngine
             }
         }
 
-        public static void SetGlobalVector(int nameID, Vector4 value) => s_globalVectors[nameID] = value;
+        public static void SetGlobalVector(int nameID, Vector4 value) { }
     }
 }

@@ -17,7 +17,7 @@ namespace UnityEngine
 
         public int width => m_width;
         public int height => m_height;
-        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
+        public FilterMode filterMode { get; set; }
         public TextureWrapMode wrapMode { get; set; }
 
         // Four bytes a pixel, RGBA, the bottom row first; blank (all zero) until written.
@@ -69,9 +69,9 @@ namespace UnityEngine
         }
 
         // The raw bytes in the texture's own format: one a pixel for R8, three for RGB24, four for RGBA32.
-        public void SetPixelData<T>(T[] data, int mipLevel, int sourceDataStartIndex = 0) where T : struct
+        public void SetPixelData<T>(T[] data, int mipLevel) where T : struct
         {
-            ReadOnlySpan<byte> bytes = MemoryMarshal.AsBytes(data.AsSpan(sourceDataStartIndex));
+            ReadOnlySpan<byte> bytes = MemoryMarshal.AsBytes(data.AsSpan());
             int size = m_format == TextureFormat.R8 ? 1 : m_format == TextureFormat.RGB24 ? 3 : 4;
             if (mipLevel != 0 || bytes.Length < m_width * m_height * size)
                 throw new ArgumentException("SetPixelData: the data is too small for the texture, or the mip level is not 0.");
@@ -84,7 +84,7 @@ namespace UnityEngine
         }
 
         // Copies from the active render texture's kept pixels; the screen keeps none, so it reads as blank.
-        public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true)
+        public void ReadPixels(Rect source, int destX, int destY)
         {
             var from = RenderTexture.active;
             int sx = Mathf.RoundToInt(source.x), sy = Mathf.RoundToInt(source.y);
@@ -112,7 +112,7 @@ namespace UnityEngine
         public byte[] EncodeToJPG(int quality) => ImageFiles.EncodeJpg(m_width, m_height, Pixels, quality);
 
         // PNG or baseline JPEG; the texture takes the picture's size, and RGBA32 (PNG) or RGB24 (JPEG).
-        public bool LoadImage(byte[] data, bool markNonReadable = false)
+        public bool LoadImage(byte[] data, bool markNonReadable)
         {
             if (!ImageFiles.Decode(data, out int w, out int h, out byte[] pixels, out bool png)) return false;
             m_width = w;
@@ -138,8 +138,8 @@ namespace UnityEngine
 
         public static RenderTexture active { get; set; }
 
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0,
-            RenderTextureFormat format = RenderTextureFormat.ARGB32) => new RenderTexture(width, height, depthBuffer, format);
+        public static RenderTexture GetTemporary(int width, int height, int depthBuffer,
+            RenderTextureFormat format) => new RenderTexture(width, height, depthBuffer, format);
 
         public static void ReleaseTemporary(RenderTexture temp) => temp?.Release();
 

@@ -12,8 +12,6 @@ namespace UnityEngine.Events
         readonly List<UnityAction> m_Calls = new List<UnityAction>();
 
         public void AddListener(UnityAction call) => m_Calls.Add(call);
-        public void RemoveListener(UnityAction call) => m_Calls.RemoveAll(c => c == call);
-        public void RemoveAllListeners() => m_Calls.Clear();
 
         public void Invoke()
         {
@@ -26,8 +24,6 @@ namespace UnityEngine.Events
         readonly List<UnityAction<T0>> m_Calls = new List<UnityAction<T0>>();
 
         public void AddListener(UnityAction<T0> call) => m_Calls.Add(call);
-        public void RemoveListener(UnityAction<T0> call) => m_Calls.RemoveAll(c => c == call);
-        public void RemoveAllListeners() => m_Calls.Clear();
 
         public void Invoke(T0 arg0)
         {
@@ -46,18 +42,12 @@ namespace UnityEngine.EventSystems
     public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
     public interface ISelectHandler : IEventSystemHandler { void OnSelect(BaseEventData eventData); }
     public interface IDeselectHandler : IEventSystemHandler { void OnDeselect(BaseEventData eventData); }
-    public interface ISubmitHandler : IEventSystemHandler { void OnSubmit(BaseEventData eventData); }
 
-    public class BaseEventData
-    {
-        public BaseEventData(EventSystem eventSystem) { }
-    }
+    public class BaseEventData { }
 
     public class PointerEventData : BaseEventData
     {
         public enum InputButton { Left = 0, Right = 1, Middle = 2 }
-
-        public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
 
         public InputButton button { get; set; }
     }
@@ -90,7 +80,7 @@ namespace UnityEngine.EventSystems
             m_Selecting = true;
             try
             {
-                var data = new BaseEventData(this);
+                var data = new BaseEventData();
                 UIEvents.Execute<IDeselectHandler>(m_Selected, h => h.OnDeselect(data));
                 m_Selected = selected;
                 UIEvents.Execute<ISelectHandler>(m_Selected, h => h.OnSelect(data));

@@ -23,28 +23,21 @@ namespace UnityEngine.UI
     {
         public enum Type { Simple, Sliced, Tiled, Filled }
 
-        float m_FillAmount = 1f;
-
         public Sprite sprite { get; set; }
         public Type type { get; set; }
-        public float pixelsPerUnitMultiplier { get; set; } = 1f;
-
-        public float fillAmount
-        {
-            get => m_FillAmount;
-            set => m_FillAmount = Mathf.Clamp01(value);
-        }
+        public float pixelsPerUnitMultiplier { get; set; }
+        public float fillAmount { get; set; }
     }
 
     public class RawImage : Graphic
     {
         public Texture texture { get; set; }
-        public Rect uvRect { get; set; } = new Rect(0f, 0f, 1f, 1f);
+        public Rect uvRect { get; set; }
     }
 
     public class Mask : UIBehaviour
     {
-        public bool showMaskGraphic { get; set; } = true;
+        public bool showMaskGraphic { get; set; }
     }
 
     public class LayoutElement : UIBehaviour

@@ -1,6 +1,5 @@
 // Stand-in for the Unity API (UnityEngine): not a Unity type; the host's pointer and eyes on the UI, dispatching
 // pointer and select events the way Unity's EventSystem and input module do.
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using TMPro;
@@ -33,7 +32,7 @@ namespace UnityEngine
             if (system == null) return false;
             GameObject landed = Land(target, out bool reached);
             MovePointer(landed);
-            var data = new PointerEventData(system) { button = PointerEventData.InputButton.Left };
+            var data = new PointerEventData { button = PointerEventData.InputButton.Left };
             if (UIEvents.GetEventHandler<ISelectHandler>(landed) != system.currentSelectedGameObject)
                 system.SetSelectedGameObject(null);
             if (landed == null) return false;
@@ -85,7 +84,7 @@ namespace UnityEngine
         {
             GameObject old = s_Hovered;
             if (old == target) return;
-            var data = new PointerEventData(EventSystem.current);
+            var data = new PointerEventData();
             // Everything from the old object up to the root both share gets exit, and from the new one enter.
             Transform common = null;
             if (old != null && target != null)

@@ -130,7 +130,7 @@ namespace UnityEngine
 
         public RenderMode renderMode { get; set; }
         public Camera worldCamera { get; set; }
-        public float planeDistance { get; set; } = 100f;
+        public float planeDistance { get; set; }
         public int sortingOrder { get; set; }
 
         // The canvas on t when it is a root canvas laid over the screen.

@@ -31,19 +31,11 @@ namespace UnityEngine.UI
 
         bool m_Interactable = true;
 
-        public Transition transition { get; set; } = Transition.ColorTint;
+        public Transition transition { get; set; }
         public Graphic targetGraphic { get; set; }
         public Navigation navigation { get; set; } = new Navigation { mode = Navigation.Mode.Automatic };
 
-        public ColorBlock colors { get; set; } = new ColorBlock
-        {
-            normalColor = Color.white,
-            highlightedColor = new Color(0.9607843f, 0.9607843f, 0.9607843f, 1f),
-            pressedColor = new Color(0.7843137f, 0.7843137f, 0.7843137f, 1f),
-            selectedColor = new Color(0.9607843f, 0.9607843f, 0.9607843f, 1f),
-            disabledColor = new Color(0.7843137f, 0.7843137f, 0.7843137f, 0.5019608f),
-            fadeDuration = 0.1f,
-        };
+        public ColorBlock colors { get; set; }
 
         public bool interactable
         {
@@ -68,7 +60,7 @@ namespace UnityEngine.UI
         }
     }
 
-    public class Button : Selectable, IPointerClickHandler, ISubmitHandler
+    public class Button : Selectable, IPointerClickHandler
     {
         public class ButtonClickedEvent : UnityEvent { }
 
@@ -84,23 +76,15 @@ namespace UnityEngine.UI
         {
             if (eventData.button == PointerEventData.InputButton.Left) Press();
         }
-
-        public virtual void OnSubmit(BaseEventData eventData) => Press();
     }
 
-    public class Toggle : Selectable, IPointerClickHandler, ISubmitHandler
+    public class Toggle : Selectable, IPointerClickHandler
     {
         public class ToggleEvent : UnityEvent<bool> { }
 
         bool m_IsOn;
 
-        public ToggleEvent onValueChanged { get; set; } = new ToggleEvent();
-
-        public bool isOn
-        {
-            get => m_IsOn;
-            set => Set(value, true);
-        }
+        public ToggleEvent onValueChanged { get; } = new ToggleEvent();
 
         public void SetIsOnWithoutNotify(bool value) => Set(value, false);
 
@@ -114,14 +98,12 @@ namespace UnityEngine.UI
         void InternalToggle()
         {
             if (!IsActive() || !IsInteractable()) return;
-            isOn = !isOn;
+            Set(!m_IsOn, true);
         }
 
         public virtual void OnPointerClick(PointerEventData eventData)
         {
             if (eventData.button == PointerEventData.InputButton.Left) InternalToggle();
         }
-
-        public virtual void OnSubmit(BaseEventData eventData) => InternalToggle();
     }
 }

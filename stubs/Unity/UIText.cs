@@ -34,17 +34,16 @@ namespace TMPro
 
         public TMP_FontAsset font { get; set; }
         public float fontSize { get; set; } = 36f;
-        public float fontSizeMin { get; set; } = 18f;
+        public float fontSizeMin { get; set; }
         public float fontSizeMax { get; set; } = 72f;
         public bool enableAutoSizing { get; set; }
         public float characterSpacing { get; set; }
-        public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
+        public TextAlignmentOptions alignment { get; set; }
         public TextWrappingModes textWrappingMode { get; set; } = TextWrappingModes.Normal;
         public TextOverflowModes overflowMode { get; set; }
 
         public float alpha
         {
-            get => color.a;
             set { Color c = color; color = new Color(c.r, c.g, c.b, value); }
         }
 
