@@ -10,7 +10,7 @@ namespace UnityEngine
     public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }
     public enum ColorSpace { Uninitialized = -1, Gamma = 0, Linear = 1 }
 
-    public static partial class Application
+    public static class Application
     {
         static string s_persistentDataPath;
         static string s_dataPath;
@@ -47,7 +47,7 @@ namespace UnityEngine
         public static void Quit() => Engine.RequestQuit();
     }
 
-    public static partial class Debug
+    public static class Debug
     {
         public static void Log(object message) => Engine.Log(message?.ToString() ?? "Null");
         public static void LogWarning(object message) => Engine.Log("Warning: " + (message?.ToString() ?? "Null"));
@@ -88,7 +88,7 @@ namespace UnityEngine
         public static ColorSpace activeColorSpace => ColorSpace.Linear;
     }
 
-    public static partial class Resources
+    public static class Resources
     {
         /// <summary>Not Unity: the host registers the objects of each Resources folder here, by path.</summary>
         public static readonly Dictionary<string, Object[]> Folders = new Dictionary<string, Object[]>();
@@ -153,7 +153,7 @@ namespace UnityEngine
 
 namespace UnityEngine.SceneManagement
 {
-    public static partial class SceneManager
+    public static class SceneManager
     {
         /// <summary>Not Unity: the host's scene builders by scene name. A load destroys every object not kept
         /// with DontDestroyOnLoad, then runs the builder; Awake/OnEnable of what it makes run after it returns.</summary>

@@ -9,7 +9,7 @@ using System.Text.Json;
 
 namespace UnityEngine
 {
-    public static partial class JsonUtility
+    public static class JsonUtility
     {
         public static string ToJson(object obj) => ToJson(obj, false);
 

@@ -9,7 +9,7 @@ namespace UnityEngine
     public enum FindObjectsSortMode { None, InstanceID }
     public enum FindObjectsInactive { Exclude, Include }
 
-    public partial class Object
+    public class Object
     {
         static int s_nextId;
         internal readonly int m_id = ++s_nextId;
@@ -84,9 +84,9 @@ namespace UnityEngine
         }
     }
 
-    public partial class ScriptableObject : Object { }
+    public class ScriptableObject : Object { }
 
-    public partial class GameObject : Object
+    public class GameObject : Object
     {
         internal readonly List<Component> m_components = new List<Component>();
         internal Transform m_transform;
@@ -200,7 +200,7 @@ namespace UnityEngine
         }
     }
 
-    public partial class Component : Object
+    public class Component : Object
     {
         [ThreadStatic] internal static GameObject s_constructing;
         internal GameObject m_gameObject;
@@ -223,7 +223,7 @@ namespace UnityEngine
         public T GetComponentInParent<T>() => m_gameObject.GetComponentInParent<T>(false);
     }
 
-    public partial class Behaviour : Component
+    public class Behaviour : Component
     {
         internal bool m_enabled = true;
 
@@ -245,7 +245,7 @@ namespace UnityEngine
         public bool isActiveAndEnabled => m_enabled && !m_destroyed && m_gameObject != null && m_gameObject.m_activeInHierarchy;
     }
 
-    public partial class MonoBehaviour : Behaviour
+    public class MonoBehaviour : Behaviour
     {
         internal Engine.Messages m_messages;
         internal bool m_awoken, m_onEnabled, m_started, m_startQueued;

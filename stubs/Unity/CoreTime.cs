@@ -5,7 +5,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public static partial class Time
+    public static class Time
     {
         static float s_time, s_unscaledTime, s_deltaTime, s_unscaledDeltaTime;
         static int s_frameCount;
@@ -36,7 +36,7 @@ namespace UnityEngine
         }
     }
 
-    public partial class YieldInstruction { }
+    public class YieldInstruction { }
 
     public sealed class WaitForSeconds : YieldInstruction
     {
@@ -60,7 +60,7 @@ namespace UnityEngine
         void IEnumerator.Reset() { m_until = -1f; }
     }
 
-    public sealed partial class Coroutine : YieldInstruction
+    public sealed class Coroutine : YieldInstruction
     {
         internal readonly MonoBehaviour m_owner;
         readonly Stack<IEnumerator> m_stack = new Stack<IEnumerator>();
@@ -134,7 +134,7 @@ namespace UnityEngine
         }
     }
 
-    public partial class AsyncOperation : YieldInstruction
+    public class AsyncOperation : YieldInstruction
     {
         internal bool m_done;
         internal float m_progress;

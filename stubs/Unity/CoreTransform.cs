@@ -6,7 +6,7 @@ namespace UnityEngine
 {
     public enum Space { World, Self }
 
-    public partial class Transform : Component, IEnumerable
+    public class Transform : Component, IEnumerable
     {
         internal Vector3 m_localPosition = Vector3.zero;
         internal Quaternion m_localRotation = Quaternion.identity;

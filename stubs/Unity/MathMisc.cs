@@ -3,7 +3,7 @@ using System;
 
 namespace UnityEngine
 {
-    public static partial class Mathf
+    public static class Mathf
     {
         public const float PI = (float)Math.PI;
         public const float Deg2Rad = PI / 180f;
@@ -154,7 +154,7 @@ namespace UnityEngine
         }
     }
 
-    public partial struct Color
+    public struct Color
     {
         public float r;
         public float g;
@@ -197,7 +197,7 @@ namespace UnityEngine
         public static Color operator *(Color c, float f) => new Color(c.r * f, c.g * f, c.b * f, c.a * f);
     }
 
-    public partial struct Rect
+    public struct Rect
     {
         public float x;
         public float y;
@@ -222,7 +222,7 @@ namespace UnityEngine
         public bool Contains(Vector2 point) => point.x >= x && point.x < x + width && point.y >= y && point.y < y + height;
     }
 
-    public partial struct Bounds
+    public struct Bounds
     {
         private Vector3 m_Center;
         private Vector3 m_Extent;
@@ -278,7 +278,7 @@ namespace UnityEngine
         public float SqrDistance(Vector3 point) => (ClosestPoint(point) - point).sqrMagnitude;
     }
 
-    public static partial class Random
+    public static class Random
     {
         private static uint _x = 123456789u, _y = 362436069u, _z = 521288629u, _w = 88675123u;
 

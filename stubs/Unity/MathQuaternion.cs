@@ -4,7 +4,7 @@ using System.Globalization;
 
 namespace UnityEngine
 {
-    public partial struct Quaternion
+    public struct Quaternion
     {
         internal const float kEpsilon = 1e-6f;
 
@@ -236,7 +236,7 @@ namespace UnityEngine
         }
     }
 
-    public partial struct Matrix4x4
+    public struct Matrix4x4
     {
         public float m00, m10, m20, m30;
         public float m01, m11, m21, m31;

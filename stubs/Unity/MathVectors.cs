@@ -4,7 +4,7 @@ using System.Globalization;
 
 namespace UnityEngine
 {
-    public partial struct Vector3
+    public struct Vector3
     {
         internal const float kEpsilon = 1e-5f;
         internal const float kEpsilonNormalSqrt = 1e-15f;
@@ -171,7 +171,7 @@ namespace UnityEngine
         }
     }
 
-    public partial struct Vector2
+    public struct Vector2
     {
         public float x;
         public float y;
@@ -257,7 +257,7 @@ namespace UnityEngine
         }
     }
 
-    public partial struct Vector2Int
+    public struct Vector2Int
     {
         public int x;
         public int y;
@@ -269,7 +269,7 @@ namespace UnityEngine
         }
     }
 
-    public partial struct Vector4
+    public struct Vector4
     {
         public float x;
         public float y;

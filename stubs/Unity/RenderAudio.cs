@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public partial class AudioClip : Object
+    public class AudioClip : Object
     {
         public float length { get; private set; }
 
@@ -11,7 +11,7 @@ namespace UnityEngine
             => new AudioClip { name = name, length = frequency > 0 ? (float)lengthSamples / frequency : 0f };
     }
 
-    public partial class AudioSource : Behaviour
+    public class AudioSource : Behaviour
     {
         // The sources with something playing; each frame moves them on by the real time that passed.
         static readonly List<AudioSource> s_sounding = new List<AudioSource>();
@@ -83,7 +83,7 @@ namespace UnityEngine
         }
     }
 
-    public partial class AudioListener : Behaviour
+    public class AudioListener : Behaviour
     {
         static AudioListener()
         {

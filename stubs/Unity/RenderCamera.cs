@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public partial class Camera : Behaviour
+    public class Camera : Behaviour
     {
         // Every camera made, in the order made: Camera.main is the first one that is active and enabled.
         static readonly List<Camera> s_cameras = new List<Camera>();
@@ -74,7 +74,7 @@ namespace UnityEngine
 
     public enum LightShadows { None, Hard, Soft }
 
-    public partial class Light : Behaviour
+    public class Light : Behaviour
     {
         public LightShadows shadows { get; set; }
     }

@@ -10,7 +10,7 @@ namespace UnityEngine.Rendering
 namespace UnityEngine
 {
     // The arrays held are never changed in place, only replaced, so a copy made member by member stays apart.
-    public partial class Mesh : Object
+    public class Mesh : Object
     {
         Vector3[] m_vertices = new Vector3[0];
         int[][] m_triangles = { new int[0] };
@@ -82,12 +82,12 @@ namespace UnityEngine
         public void RecalculateNormals() { }
     }
 
-    public partial class MeshFilter : Component
+    public class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
     }
 
-    public partial class Renderer : Component
+    public class Renderer : Component
     {
         public bool enabled { get; set; } = true;
         public Material sharedMaterial { get; set; }
@@ -119,16 +119,16 @@ namespace UnityEngine
         public void SetPropertyBlock(MaterialPropertyBlock properties) { }
     }
 
-    public partial class MeshRenderer : Renderer
+    public class MeshRenderer : Renderer
     {
     }
 
-    public partial class MaterialPropertyBlock
+    public class MaterialPropertyBlock
     {
         public void SetColor(string name, Color value) { }
     }
 
-    public partial class Material : Object
+    public class Material : Object
     {
         public Material(Shader shader)
         {
@@ -145,7 +145,7 @@ namespace UnityEngine
         public void SetTexture(int nameID, Texture value) { }
     }
 
-    public partial class Shader : Object
+    public class Shader : Object
     {
         static readonly Dictionary<string, int> s_ids = new Dictionary<string, int>();
 

@@ -10,7 +10,7 @@ namespace UnityEngine
     public enum TextureWrapMode { Repeat, Clamp }
     public enum SpriteMeshType { FullRect }
 
-    public partial class Texture : Object
+    public class Texture : Object
     {
         internal int m_width, m_height;
         internal byte[] m_pixels;
@@ -33,7 +33,7 @@ namespace UnityEngine
         internal static byte To8(float value) => (byte)Mathf.RoundToInt(Mathf.Clamp01(value) * 255f);
     }
 
-    public partial class Texture2D : Texture
+    public class Texture2D : Texture
     {
         TextureFormat m_format;
 
@@ -123,7 +123,7 @@ namespace UnityEngine
         }
     }
 
-    public partial class RenderTexture : Texture
+    public class RenderTexture : Texture
     {
         static RenderTexture()
         {
@@ -147,7 +147,7 @@ namespace UnityEngine
         public void Release() => m_pixels = null;
     }
 
-    public partial class Sprite : Object
+    public class Sprite : Object
     {
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine.Video
 {
-    public partial class VideoClip : Object
+    public class VideoClip : Object
     {
         // For the host, which has no other way to make one: a film of this many seconds and pixels.
         public VideoClip(string name, double length, uint width, uint height)
@@ -19,7 +19,7 @@ namespace UnityEngine.Video
         public uint height { get; }
     }
 
-    public partial class VideoPlayer : Behaviour
+    public class VideoPlayer : Behaviour
     {
         public delegate void EventHandler(VideoPlayer source);
         public delegate void ErrorEventHandler(VideoPlayer source, string message);
