@@ -1033,6 +1033,7 @@ namespace AntWorld
                 card.Show();
                 while (card.Shown) yield return null;
             }
+            if (view != null) view.Let();
             flow.FinishEnding();
         }
 

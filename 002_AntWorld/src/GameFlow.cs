@@ -972,6 +972,7 @@ namespace AntWorld
             _bagOpenedBy = null;
             Apply(loaded);
             _hasGame = true;
+            if (notice != null) notice.text = "";
             // OpenMenu comes first because ContinueGame only acts from the menu. A loaded game
             // that has reached the end shows the card instead of being played.
             OpenMenu();

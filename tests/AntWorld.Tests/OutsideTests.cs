@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Unity.Cinemachine;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UI;
@@ -335,6 +336,18 @@ namespace AntWorld.Tests
         {
             _roll.transform.position = new Vector3(2.5f, 0f, 13f);
             _snip.transform.position = new Vector3(-2.5f, 0f, 13f);
+            // The follow camera, with the outside's camera on it, which holds the view on the window for the finale.
+            _party.view = new GameObject("View").AddComponent<CameraFrame>();
+            foreach (var member in new[] { _ant, _roll, _snip }) member.cameraTarget = member.transform;
+            _party.view.target = _ant.cameraTarget;
+            var follow = new GameObject("Follow camera").AddComponent<CinemachineCamera>();
+            follow.Follow = _party.view.transform;
+            _exterior.view = follow.gameObject.AddComponent<ExteriorCamera>();
+            _exterior.view.exterior = _exterior;
+            _exterior.view.party = _party;
+            _exterior.finaleFrom = new Vector3(0f, 4f, 30f);
+            _exterior.finaleAt = new Vector3(0f, 0f, 13f);
+            var camera = new GameObject("Camera").AddComponent<CinemachineBrain>().transform;
             Begin();
 
             InputHost.Press(W);
@@ -348,6 +361,8 @@ namespace AntWorld.Tests
             Be("snip");
             Assert.True(RunUntil(() => !_flow.IsPlaying, 1f));                                  // the ending takes over
             Assert.True(_ant.Scripted && _roll.Scripted && _snip.Scripted);
+            Run(2f);
+            Assert.True((camera.position - _exterior.finaleFrom).magnitude < 0.01f);                // held on the window
             Assert.True(RunUntil(() => _story["ext.done"] == 1, 8f));
             Assert.True(_flow.IsPlaying);
             Assert.False(_ant.Scripted || _roll.Scripted || _snip.Scripted);
@@ -355,6 +370,8 @@ namespace AntWorld.Tests
             Run(0.1f);
             Assert.False(_party.Waiting);
             Assert.Contains("ext.done=1", Saved().story);
+            Run(2f);
+            Assert.True((camera.position - _exterior.finaleFrom).magnitude > 1f);                    // and let go after the card
         }
 
         // ---- staging ----

@@ -36,6 +36,11 @@ namespace AntWorld.Tests
             Directory.CreateDirectory(data);
             File.WriteAllText(Path.Combine(data, "savegame.json"), "{\"world\":2,\"saveRevision\":9,\"position\":{\"x\":0,\"y\":0,\"z\":0}}");
             Assert.Contains("Continue (dimmed) | New game | Settings | Controls | Exit | Your saved game is from a newer Ant World.", Play("wait 7"));
+            // A slot loaded in its place becomes the save, and the notice goes with the newer one.
+            var slot = SaveGame.Parse("{\"world\":2,\"saveRevision\":4,\"position\":{\"x\":0,\"y\":0,\"z\":0},\"rotation\":{\"w\":1}}");
+            Assert.True(SaveSlots.Write(0, slot, new Texture2D(1, 1).EncodeToPNG(), 1, out _));
+            string loaded = Play("wait 7", "press ctrl+o", "click 01", "click Load adventure", "press Escape").Replace("\r", "");
+            Assert.Contains("> press Escape\nscreen: Ant World | Continue | New game | Settings | Controls | Exit | Watch", loaded);
             File.WriteAllText(Path.Combine(data, "savegame.json"), "{ not a save");
             Assert.Contains("Exit | The saved game could not be read. It has been left as it is.", Play("wait 7"));
 
