@@ -54,6 +54,7 @@ namespace AntWorld.Player
                 Engine.Reset();
                 Application.isBatchMode = Array.IndexOf(args ?? new string[0], "-batchmode") >= 0;
                 Scenes.Register();
+                KeepScreen(true);
                 Start();
                 Show(output, logged);
                 bool any = false;
@@ -75,6 +76,7 @@ namespace AntWorld.Player
                     Application.Quit();
                     Engine.RunFrame(Step);
                 }
+                KeepScreen(false);
                 Show(output, logged, screen: false);
                 output.WriteLine("quit");
                 return 0;
@@ -111,13 +113,31 @@ namespace AntWorld.Player
             Engine.RunFrame(Step);
         }
 
+        // Unity's player keeps the window mode between runs itself, and the game only reads it from the screen: this one
+        // keeps it in a small file of its own in the game's data folder ("Windowed 1280 720"). The first run is full screen.
+        static void KeepScreen(bool starting)
+        {
+            string file = Path.Combine(Application.persistentDataPath, "player-screen.txt");
+            if (!starting)
+            {
+                try { File.WriteAllText(file, (Screen.fullScreen ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed) + " " + Screen.width + " " + Screen.height); }
+                catch (IOException e) { Debug.LogWarning("The window mode could not be kept. " + e.Message); }
+                return;
+            }
+            string[] kept = File.Exists(file) ? File.ReadAllText(file).Split(' ', StringSplitOptions.RemoveEmptyEntries) : new string[0];
+            if (kept.Length == 3 && Enum.TryParse(kept[0], out FullScreenMode mode) && int.TryParse(kept[1], out int width) && int.TryParse(kept[2], out int height))
+                Screen.SetResolution(width, height, mode);
+            else Screen.SetResolution(Display.main.systemWidth, Display.main.systemHeight, FullScreenMode.FullScreenWindow);
+        }
+
         // Runs frames for so many seconds, or until the game quits.
         static void Frames(float seconds)
         {
             for (int n = Mathf.Max(1, Mathf.RoundToInt(seconds / Step)); n > 0 && !Engine.QuitRequested; n--) Engine.RunFrame(Step);
         }
 
-        // One line of input: press KEY, hold KEY SECONDS, click LABEL, wait SECONDS. Keys may be joined with '+'.
+        // One line of input: press KEY, hold KEY SECONDS, down KEY, up KEY, move CONTROL X Y SECONDS, click LABEL,
+        // wait SECONDS. Keys may be joined with '+'.
         static string Do(string line)
         {
             int space = line.IndexOf(' ');
@@ -138,16 +158,34 @@ namespace AntWorld.Player
                         rest = rest.Substring(0, last).Trim();
                     }
                     var paths = new List<string>();
-                    foreach (string key in rest.Split('+', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
-                    {
-                        string path = Control(key);
-                        if (path == null) return "(no key called " + key + ")";
-                        paths.Add(path);
-                    }
-                    if (paths.Count == 0) return "(press which key?)";
-                    foreach (string path in paths) InputHost.Press(path);
+                    string pressed = Keys(rest, paths, InputHost.Press);
+                    if (pressed != null) return pressed;
                     Frames(held > 0f ? held : Tap);
                     for (int i = paths.Count - 1; i >= 0; i--) InputHost.Release(paths[i]);
+                    Frames(Settle);
+                    return null;
+                case "down":
+                case "up":
+                    string put = Keys(rest, new List<string>(), verb.ToLowerInvariant() == "down" ? InputHost.Press : InputHost.Release);
+                    if (put != null) return put;
+                    Frames(Settle);
+                    return null;
+                case "move":
+                    string[] parts = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                    if (parts.Length != 4 || !Number(parts[1], out float x) || !Number(parts[2], out float y) || !Seconds(parts[3], out float moved))
+                        return "(move which control, to what x and y, for how many seconds?)";
+                    string control = Control(parts[0]) ?? parts[0];
+                    try { InputHost.SetVector(control, new Vector2(x, y)); }
+                    catch (ArgumentException e) { return "(" + e.Message + ")"; }
+                    // A stick stays where it is put; the mouse's delta counts for the next frame only, so it is given
+                    // again before each.
+                    bool delta = control.EndsWith("/delta", StringComparison.OrdinalIgnoreCase);
+                    for (int n = Mathf.Max(1, Mathf.RoundToInt(moved / Step)); n > 0 && !Engine.QuitRequested; n--)
+                    {
+                        Engine.RunFrame(Step);
+                        if (delta && n > 1) InputHost.SetVector(control, new Vector2(x, y));
+                    }
+                    if (!delta) InputHost.SetVector(control, new Vector2(0f, 0f));
                     Frames(Settle);
                     return null;
                 case "click":
@@ -161,12 +199,32 @@ namespace AntWorld.Player
                     Frames(Settle);
                     return reached ? null : "(" + rest + " could not be clicked)";
                 default:
-                    return "(say: press KEY, hold KEY SECONDS, click LABEL, wait SECONDS)";
+                    return "(say: press KEY, hold KEY SECONDS, down KEY, up KEY, move CONTROL X Y SECONDS, click LABEL, wait SECONDS)";
             }
         }
 
-        static bool Seconds(string text, out float seconds)
-            => float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out seconds) && seconds >= 0f;
+        // Puts the keys joined with '+' down (or up), into paths; a key that can't be is said, and the keys put down
+        // before it are let go.
+        static string Keys(string keys, List<string> paths, Action<string> put)
+        {
+            foreach (string key in keys.Split('+', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+            {
+                string path = Control(key);
+                if (path == null) return "(no key called " + key + ")";
+                try { put(path); }
+                catch (ArgumentException e)
+                {
+                    foreach (string done in paths) InputHost.Release(done);
+                    return "(" + e.Message + ")";
+                }
+                paths.Add(path);
+            }
+            return paths.Count == 0 ? "(which key?)" : null;
+        }
+
+        static bool Seconds(string text, out float seconds) => Number(text, out seconds) && seconds >= 0f;
+
+        static bool Number(string text, out float value) => float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out value);
 
         // A key by its Input System name ("escape", "w", "leftShift", "ctrl", "1") or shown name ("Esc"); a mouse
         // button ("leftButton"); or a whole control path ("<Gamepad>/buttonSouth").

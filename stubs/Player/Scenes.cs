@@ -92,6 +92,7 @@ namespace AntWorld.Player
             var orbit = follow.gameObject.AddComponent<CinemachineOrbitalFollow>();
             orbit.Radius = ant.cameraRadius;
             var cameraInput = follow.gameObject.AddComponent<CinemachineInputAxisController>();
+            cameraInput.Look = Reference("Look");
 
             var party = Thing("Party").AddComponent<Party>();
             party.members = new[] { ant, roll, snip };

@@ -1,6 +1,7 @@
 // Stand-in for the Unity API (Unity.Cinemachine): virtual cameras, an orbit, extensions, and a brain that puts the Unity camera where the live one looks from.
 using System.Collections.Generic;
 using UnityEngine;
+using UnityEngine.InputSystem;
 
 namespace Unity.Cinemachine
 {
@@ -34,6 +35,8 @@ namespace Unity.Cinemachine
     public struct InputAxis
     {
         public float Value;
+        /// <summary>The least and the most the player's hand takes Value to.</summary>
+        public Vector2 Range;
     }
 
     public static class CinemachineCore
@@ -142,7 +145,7 @@ namespace Unity.Cinemachine
     public class CinemachineOrbitalFollow : MonoBehaviour
     {
         public float Radius = 10f;
-        public InputAxis VerticalAxis = new InputAxis { Value = 17.5f };
+        public InputAxis VerticalAxis = new InputAxis { Value = 17.5f, Range = new Vector2(-10f, 45f) };
         public InputAxis RadialAxis = new InputAxis { Value = 1f };
 
         internal Vector3 Place(Transform target)
@@ -150,9 +153,27 @@ namespace Unity.Cinemachine
                 * new Vector3(0f, 0f, -Radius * RadialAxis.Value));
     }
 
-    // Turning the orbit by the player's hand is not simulated; this only keeps whether it is enabled.
+    // The player's hand on the orbit beside it: while enabled, the y of the look action the scene gives it tilts the
+    // orbit's VerticalAxis, within its Range. A pointer's count (the mouse's delta) tilts PointerGain degrees, a stick
+    // pushed all the way StickGain degrees a second; pushed up, the camera comes down to look up. Not laid out as Unity
+    // lays it (a list of controllers, one an axis): only the tilt is kept.
     public class CinemachineInputAxisController : MonoBehaviour
     {
+        public InputActionReference Look;
+        public float PointerGain = -0.1f, StickGain = -100f;
+
+        void Update()
+        {
+            var orbit = GetComponent<CinemachineOrbitalFollow>();
+            var action = Look != null ? Look.action : null;
+            if (orbit == null || action == null) return;
+            float y = action.ReadValue<Vector2>().y;
+            if (y == 0f) return;
+            bool pointer = action.activeControl == null || action.activeControl.device is Pointer;
+            var axis = orbit.VerticalAxis;
+            axis.Value = Mathf.Clamp(axis.Value + y * (pointer ? PointerGain : StickGain * Time.deltaTime), axis.Range.x, axis.Range.y);
+            orbit.VerticalAxis = axis;
+        }
     }
 
     // Each LateUpdate puts its own transform (the Unity camera's) where the live virtual camera looks from. A change of

@@ -1,6 +1,8 @@
 // Stand-in for the Unity API (UnityEngine.Events, UnityEngine.EventSystems): UnityEvent, EventSystem, event data and handlers.
 using System;
 using System.Collections.Generic;
+using UnityEngine.InputSystem;
+using UnityEngine.UI;
 
 namespace UnityEngine.Events
 {
@@ -87,6 +89,36 @@ namespace UnityEngine.EventSystems
             }
             finally { m_Selecting = false; }
         }
+
+        // What Unity's input module beside the event system does with its default actions: Submit (Enter, the pad's
+        // south button) goes to the selected object, and Navigate (the arrows, the d-pad, the left stick) moves the
+        // selection, at once and again after half a second held, then every tenth of a second.
+        Vector2 m_Way;
+        float m_NextMove;
+
+        void Update()
+        {
+            if (this != current) return;
+            var selected = m_Selected != null && m_Selected.activeInHierarchy ? m_Selected.GetComponent<Selectable>() : null;
+            Keyboard keys = Keyboard.current;
+            Gamepad pad = Gamepad.current;
+            if (selected != null && (Pressed(keys, "enter") || Pressed(keys, "numpadEnter") || pad != null && pad.buttonSouth.wasPressedThisFrame))
+                selected.Submit();
+            Vector2 push = pad != null ? pad.leftStick.ReadValue() + pad.dpad.Vector : Vector2.zero;
+            push += new Vector2(Held(keys, "rightArrow") - Held(keys, "leftArrow"), Held(keys, "upArrow") - Held(keys, "downArrow"));
+            Vector2 way = Mathf.Abs(push.x) < 0.6f && Mathf.Abs(push.y) < 0.6f ? Vector2.zero
+                : Mathf.Abs(push.x) > Mathf.Abs(push.y) ? new Vector2(Mathf.Sign(push.x), 0f) : new Vector2(0f, Mathf.Sign(push.y));
+            bool move = way != Vector2.zero && (way != m_Way || Time.unscaledTime >= m_NextMove);
+            if (move) m_NextMove = Time.unscaledTime + (way != m_Way ? 0.5f : 0.1f);
+            m_Way = way;
+            if (!move || selected == null || !selected.IsActive()) return;
+            var next = selected.Next(way);
+            if (next != null && next.IsActive() && next.IsInteractable()) SetSelectedGameObject(next.gameObject);
+        }
+
+        static bool Pressed(Keyboard keys, string key) => ((InputSystem.Controls.ButtonControl)keys.Find(key)).wasPressedThisFrame;
+
+        static float Held(Keyboard keys, string key) => ((InputSystem.Controls.ButtonControl)keys.Find(key)).ReadValue();
 
         void OnEnable() => s_Systems.Add(this);
 

@@ -1,4 +1,5 @@
 // Stand-in for the Unity API (UnityEngine.UI): Selectable, Button, Toggle, ColorBlock, Navigation.
+using System.Linq;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
 
@@ -58,6 +59,36 @@ namespace UnityEngine.UI
             if (IsInteractable() && navigation.mode != Navigation.Mode.None && EventSystem.current != null)
                 EventSystem.current.SetSelectedGameObject(gameObject);
         }
+
+        /// <summary>Not a Unity member: what the event system's Submit does to the selected one.</summary>
+        internal virtual void Submit() { }
+
+        /// <summary>
+        /// Not a Unity member: where Navigate (up, down, left or right on the screen) goes from here. Explicit
+        /// navigation names it; automatic finds the usable selectable that lies most nearly that way from this one's
+        /// edge, the nearer the better (the dot of the way and the offset, over the offset's square).
+        /// </summary>
+        internal Selectable Next(Vector2 way)
+        {
+            var nav = navigation;
+            if (nav.mode == Navigation.Mode.Explicit)
+                return way.y > 0f ? nav.selectOnUp : way.y < 0f ? nav.selectOnDown : way.x < 0f ? nav.selectOnLeft : nav.selectOnRight;
+            if (nav.mode != Navigation.Mode.Automatic || !(transform is RectTransform own)) return null;
+            Rect r = own.rect;
+            Vector2 from = RectTransformUtility.LocalPointToScreenPoint(own, r.min + Vector2.Scale(r.size, (way + Vector2.one) * 0.5f));
+            Selectable best = null;
+            float bestScore = 0f;
+            foreach (var other in Object.FindObjectsByType<Selectable>(FindObjectsSortMode.None).Where(s => s != this && s.IsActive()))
+            {
+                if (!other.IsInteractable() || other.navigation.mode == Navigation.Mode.None || !(other.transform is RectTransform rect)) continue;
+                Vector2 offset = RectTransformUtility.LocalPointToScreenPoint(rect, rect.rect.min + rect.rect.size * 0.5f) - from;
+                float dot = Vector2.Dot(way, offset);
+                if (dot <= 0f) continue;
+                float score = dot / offset.sqrMagnitude;
+                if (score > bestScore) { bestScore = score; best = other; }
+            }
+            return best;
+        }
     }
 
     public class Button : Selectable, IPointerClickHandler
@@ -76,6 +107,8 @@ namespace UnityEngine.UI
         {
             if (eventData.button == PointerEventData.InputButton.Left) Press();
         }
+
+        internal override void Submit() => Press();
     }
 
     public class Toggle : Selectable, IPointerClickHandler
@@ -105,5 +138,7 @@ namespace UnityEngine.UI
         {
             if (eventData.button == PointerEventData.InputButton.Left) InternalToggle();
         }
+
+        internal override void Submit() => InternalToggle();
     }
 }

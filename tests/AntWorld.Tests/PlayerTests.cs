@@ -56,6 +56,28 @@ namespace AntWorld.Tests
         });
 
         [Fact]
+        public void TheKeysAloneWorkTheMenusTheMouseTurnsTheAntAPictureWithAltChangesWhoIsPlayedAndTheWindowIsKept() => InData(data =>
+        {
+            // Enter starts a new game, Escape skips the opening, Enter leaves the guide; the mouse turns the ant a quarter
+            // right and tilts the camera, and the walk goes the new way.
+            string first = Play("wait 7", "press enter", "press Escape", "press enter", "move <Mouse>/delta 30 -20 0.5", "hold w 1",
+                "press Escape", "click New game", "press enter", "click Settings", "press downArrow", "press enter", "click Fullscreen",
+                "click Back", "click Exit").Replace("\r", "");
+            var saved = SaveGame.Parse(File.ReadAllText(Path.Combine(data, "savegame.json")));
+            Assert.True(saved.position.x > 1f && Mathf.Abs(saved.position.z) < 0.5f, "walked to the right: " + saved.position);
+            Assert.True(saved.cameraPitch > 17.5f);
+            // "Start a new game?" is answered No by Enter; in Settings the arrows and Enter switch the row below.
+            Assert.Contains("> press enter\nscreen: Ant World | Continue | New game | Settings", first);
+            Assert.Contains("> press enter\nscreen: Settings | Fullscreen | On | Vsync | Off", first);
+
+            // Started again, the window is as it was left; Roll, who has joined, is played by his picture with Alt held.
+            File.WriteAllText(Path.Combine(data, "savegame.json"), File.ReadAllText(Path.Combine(data, "savegame.json")).Replace("\"intro=1\"", "\"intro=1\",\"party.roll=1\""));
+            string second = Play("wait 7", "click Settings", "click Back", "click Continue", "down alt", "click 2", "up alt");
+            Assert.Contains("screen: Settings | Fullscreen | Off", second);
+            Assert.Equal("roll", SaveGame.Parse(File.ReadAllText(Path.Combine(data, "savegame.json"))).party.selected);
+        });
+
+        [Fact]
         public void SnapshotRunsWriteTheirPictureOrTheOpeningsFrameTimesAndQuit()
         {
             string data = Stage.TempPath("snapshot");
