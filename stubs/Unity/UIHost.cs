@@ -147,7 +147,7 @@ namespace UnityEngine
             => RectTransformUtility.ScreenPointToLocalPointInRectangle(g.rectTransform, screen, null, out Vector2 local)
                && g.rectTransform.rect.Contains(local);
 
-        static Vector2 Middle(RectTransform rt)
+        internal static Vector2 Middle(RectTransform rt)
         {
             Rect r = rt.rect;
             return RectTransformUtility.LocalPointToScreenPoint(rt, new Vector2(r.x + r.width * 0.5f, r.y + r.height * 0.5f));

@@ -1,5 +1,4 @@
 // Stand-in for the Unity API (UnityEngine.UI): Selectable, Button, Toggle, ColorBlock, Navigation.
-using System.Linq;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
 
@@ -78,10 +77,11 @@ namespace UnityEngine.UI
             Vector2 from = RectTransformUtility.LocalPointToScreenPoint(own, r.min + Vector2.Scale(r.size, (way + Vector2.one) * 0.5f));
             Selectable best = null;
             float bestScore = 0f;
-            foreach (var other in Object.FindObjectsByType<Selectable>(FindObjectsSortMode.None).Where(s => s != this && s.IsActive()))
+            foreach (var other in Object.FindObjectsByType<Selectable>(FindObjectsSortMode.None))
             {
-                if (!other.IsInteractable() || other.navigation.mode == Navigation.Mode.None || !(other.transform is RectTransform rect)) continue;
-                Vector2 offset = RectTransformUtility.LocalPointToScreenPoint(rect, rect.rect.min + rect.rect.size * 0.5f) - from;
+                if (other == this || !other.IsActive() || !other.IsInteractable() || other.navigation.mode == Navigation.Mode.None
+                    || !(other.transform is RectTransform rect)) continue;
+                Vector2 offset = UIHost.Middle(rect) - from;
                 float dot = Vector2.Dot(way, offset);
                 if (dot <= 0f) continue;
                 float score = dot / offset.sqrMagnitude;

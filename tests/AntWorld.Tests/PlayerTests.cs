@@ -63,7 +63,8 @@ namespace AntWorld.Tests
             string first = Play("wait 7", "press enter", "press Escape", "press enter", "move <Mouse>/delta 30 -20 0.5", "hold w 1",
                 "press Escape", "click New game", "press enter", "click Settings", "press downArrow", "press enter", "click Fullscreen",
                 "click Back", "click Exit").Replace("\r", "");
-            var saved = SaveGame.Parse(File.ReadAllText(Path.Combine(data, "savegame.json")));
+            string save = Path.Combine(data, "savegame.json");
+            var saved = SaveGame.Parse(File.ReadAllText(save));
             Assert.True(saved.position.x > 1f && Mathf.Abs(saved.position.z) < 0.5f, "walked to the right: " + saved.position);
             Assert.True(saved.cameraPitch > 17.5f);
             // "Start a new game?" is answered No by Enter; in Settings the arrows and Enter switch the row below.
@@ -71,10 +72,10 @@ namespace AntWorld.Tests
             Assert.Contains("> press enter\nscreen: Settings | Fullscreen | On | Vsync | Off", first);
 
             // Started again, the window is as it was left; Roll, who has joined, is played by his picture with Alt held.
-            File.WriteAllText(Path.Combine(data, "savegame.json"), File.ReadAllText(Path.Combine(data, "savegame.json")).Replace("\"intro=1\"", "\"intro=1\",\"party.roll=1\""));
+            File.WriteAllText(save, File.ReadAllText(save).Replace("\"intro=1\"", "\"intro=1\",\"party.roll=1\""));
             string second = Play("wait 7", "click Settings", "click Back", "click Continue", "down alt", "click 2", "up alt");
             Assert.Contains("screen: Settings | Fullscreen | Off", second);
-            Assert.Equal("roll", SaveGame.Parse(File.ReadAllText(Path.Combine(data, "savegame.json"))).party.selected);
+            Assert.Equal("roll", SaveGame.Parse(File.ReadAllText(save)).party.selected);
         });
 
         [Fact]
