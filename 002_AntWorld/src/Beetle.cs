@@ -367,8 +367,10 @@ namespace AntWorld
                 marble.position = at;
                 travelled = at;
             });
+            // The wobble turns about where it came to rest, so it ends there.
+            Quaternion rest = marble.rotation;
             yield return Over(0.5f, t => marble.rotation =
-                Quaternion.AngleAxis(Mathf.Sin(t * Mathf.PI * 2) * 8 * (1 - t), axis) * marble.rotation);
+                Quaternion.AngleAxis(Mathf.Sin(t * Mathf.PI * 2) * 8 * (1 - t), axis) * rest);
         }
 
         IEnumerator Toss()

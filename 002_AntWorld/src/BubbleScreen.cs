@@ -307,9 +307,10 @@ namespace AntWorld
             Camera ui_camera = _canvas != null && _canvas.renderMode != RenderMode.ScreenSpaceOverlay
                 ? _canvas.worldCamera : null;
             // z > 0 rules out points behind the camera, which would otherwise land mirrored on the
-            // screen.
+            // screen. The point must also fall within the frame, not only on its plane.
             return screen.z > 0f
-                && RectTransformUtility.ScreenPointToLocalPointInRectangle(frame, screen, ui_camera, out in_frame);
+                && RectTransformUtility.ScreenPointToLocalPointInRectangle(frame, screen, ui_camera, out in_frame)
+                && frame.rect.Contains(in_frame);
         }
     }
 }

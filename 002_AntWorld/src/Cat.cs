@@ -164,7 +164,8 @@ namespace AntWorld
             // Max keeps eyes that something else has opened wider.
             yield return Over(0.4f, t => _eye = Mathf.Max(_eye, 0.45f * t));
             yield return Wait(1.1f);
-            yield return Over(0.5f, t => _eye = Mathf.Min(_eye, 0.45f * (1f - t)));
+            // A scene that has begun meanwhile has the eyes now, and they are left to it.
+            yield return Over(0.5f, t => { if (!Acting) _eye = Mathf.Min(_eye, 0.45f * (1f - t)); });
         }
 
         IEnumerator Flex()

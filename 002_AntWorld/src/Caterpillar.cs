@@ -235,9 +235,11 @@ namespace AntWorld
                 rings[i].localPosition = _ringRest[i] + new Vector3(0f, breath + nap * 0.5f, 0f);
                 rings[i].localScale = _ringSize[i] * (1f + nap);
 
-                // Each ring runs 22 degrees behind the one before, so at `_turn` 100 the rings sit
-                // at 100, 78, 56, 34, 12 and 0. The clamp at 360 lets them all finish level.
-                float turns = Mathf.Clamp(_turn - i * 22f, 0f, 360f); // the turn, each ring a little behind the one before
+                // Each ring runs 22 degrees behind the one before. The turn is stretched by the last
+                // ring's lag, so at `_turn` 360 even the last ring has come full round; with six
+                // rings, `_turn` 100 gives 131, 109, 87, 65, 43 and 21. The clamp at 360 lets them
+                // all finish level.
+                float turns = Mathf.Clamp(_turn * (1f + (rings.Length - 1) * 22f / 360f) - i * 22f, 0f, 360f); // the turn, each ring a little behind the one before
                 rings[i].localRotation = _ringTurn[i] * Quaternion.Euler(
                     i == 0 ? -30f * (1f - _settle) - 28f * _startle + _knead * Mathf.Sin(Clock * 11f) * 12f : 0f,
                     i == 0 ? _grumble * Mathf.Sin(Clock * 17f) * 15f : 0f,

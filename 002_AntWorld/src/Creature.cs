@@ -280,7 +280,7 @@ namespace AntWorld
             // So the ant's centre is shifted back and tested against the creature's still
             // colliders.
             Vector3 aiming = from - step;
-            float pad = ahead.rideHeight - Mathf.Max(0.1f, 2f * step.magnitude);
+            float pad = Mathf.Max(0f, ahead.rideHeight - Mathf.Max(0.1f, 2f * step.magnitude));
             foreach (Collider part in _solid)
             {
                 if ((part.ClosestPoint(aiming) - aiming).sqrMagnitude >= pad * pad) continue;

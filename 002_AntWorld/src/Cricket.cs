@@ -146,9 +146,10 @@ namespace AntWorld
             // One round lasts 7.5 s, and he sings for its first 32%, about 2.4 s.
             float phase = (_habit % Round) / Round;
             bool sings = phase < 0.32f;
-            // This starts the clip as the round wraps back to zero, and only in the Shy stage.
-            // Other stages still move as if singing, with no sound.
-            if (sings && phase - dt / Round < 0.001f && voice != null && song != null && Stage == Shy)
+            // This starts the clip as the round wraps back to zero, once: on the frame that takes
+            // the round from its start (or from before it) past it. Only in the Shy stage; other
+            // stages still move as if singing, with no sound.
+            if (sings && phase > 0f && phase - dt / Round <= 0f && voice != null && song != null && Stage == Shy)
                 voice.PlayOneShot(song, 0.55f);
             _sing = sings ? Mathf.Min(1f, Arc(phase / 0.32f) * 2f) : Mathf.MoveTowards(_sing, 0, dt * 4);
         }

@@ -100,6 +100,7 @@ namespace AntWorld
             foreach (var c in changes)
             {
                 if (c.onTakeoff || c.onLeave || c.from != State) continue;
+                if (c.needs.Length > 0 && (story == null || story[c.needs] < c.needsAtLeast)) continue;
                 // An empty who matches anybody.
                 if (c.who.Length == 0 || c.who == who) return c;
             }

@@ -34,7 +34,7 @@ namespace AntWorld
             /// <summary>
             /// Turns paired with places by slot. A missing turn is the identity.
             /// </summary>
-            public Quaternion[] turns = new Quaternion[3];
+            public Quaternion[] turns = { Quaternion.identity, Quaternion.identity, Quaternion.identity };
             /// The mark at the place, which pulses when somebody arrives, and its three small dots: the ant's, Roll's, Snip's.
             [Tooltip("The mark at the place, which pulses when somebody arrives, and its three small dots: the ant's, Roll's, Snip's.")]
             public Transform marker;

@@ -95,7 +95,7 @@ namespace AntWorld
         /// <summary>
         /// A held view keeps the camera working even while the exterior is not active.
         /// </summary>
-        bool Active => exterior != null && (exterior.Active || _holding > 0f) && party != null && party.view != null && party.view.target != null;
+        bool Active => exterior != null && (exterior.Active || _holding > 0f || _held > 0f) && party != null && party.view != null && party.view.target != null;
         public Exterior exterior;
         public Party party;
 

@@ -183,8 +183,8 @@ namespace AntWorld
 			Set(silk,  haveHook);
 			Set(thorn, haveHook);
 			// The first glued leaf is the left wing (the rust one); the second is the right wing.
-			Set(wings[0].gameObject, glued >= 1);
-			Set(wings[1].gameObject, glued >= 2);
+			if (wings.Length > 0 && wings[0] != null) Set(wings[0].gameObject, glued >= 1);
+			if (wings.Length > 1 && wings[1] != null) Set(wings[1].gameObject, glued >= 2);
 
 			// The order must match the ghosts: spar, swab, hook, left leaf, right leaf. Ghosts
 			// show only after the design is known, and only before assembly starts.

@@ -204,6 +204,8 @@ namespace AntWorld
             // Update calls this every frame. Returning on the same plan keeps the pictures from
             // being rebuilt each time.
             if (now == null || now == _plan) return;
+            // What of the old plan was still being drawn in counts as there, as on Close.
+            if (_plan != null) foreach (int number in _waiting) _shown[number] = 255;
             _plan = now;
             drawing.texture = _plan.lines;
             ((Graphic)drawing).rectTransform.sizeDelta = _plan.onSheet;

@@ -324,6 +324,8 @@ namespace AntWorld
         void Aim(PartyMember member, bool glide)
         {
             if (view == null) return;
+            // A glide of the distance still under way would undo the new one.
+            if (_radius != null) StopCoroutine(_radius);
             // How far the camera is from the one it goes to.
             float to = (member.cameraTarget.position - view.transform.position).magnitude;
             if (!glide)
@@ -335,7 +337,6 @@ namespace AntWorld
             else if (to <= glideWithin || curtain == null)
             {
                 view.Retarget(member.controller, member.cameraTarget, glideSeconds);
-                if (_radius != null) StopCoroutine(_radius);
                 _radius = StartCoroutine(Reach(member.cameraRadius, glideSeconds));
             }
             else StartCoroutine(Blink(member));

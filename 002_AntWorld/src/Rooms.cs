@@ -76,7 +76,7 @@ namespace AntWorld
             Show();
         }
 
-        int _both;
+        int _both, _chapterShown;
         bool _kitchenShown;
 
         public bool InBedroom => Chapter == 1;
@@ -109,7 +109,9 @@ namespace AntWorld
             Set(outside, both || chapter >= 1);
             Set(bedroomFromOutside, both || chapter >= 1);
             Set(ledge, both || chapter == 2);
-            // Kept so Update can tell when the way outside brings the kitchen in or out.
+            // Kept so Update can tell when the way outside brings the kitchen in or out, or the
+            // chapter changes.
+            _chapterShown = chapter;
             _kitchenShown = both || KitchenSeen();
             Set(kitchen, _kitchenShown);
             // The outside stops throwing shadows only in chapter 3.
@@ -122,7 +124,7 @@ namespace AntWorld
         {
             // While a scene shows every place, the kitchen is shown anyway. Show sets the shading
             // too, hence the return.
-            if (_both == 0 && KitchenSeen() != _kitchenShown) { Show(); return; }
+            if (_both == 0 && (KitchenSeen() != _kitchenShown || Chapter != _chapterShown)) { Show(); return; }
             // The chapter can change without Show being called, so the shading follows it here.
             if (_shadeOff != (Chapter == 3)) Shade(Chapter == 3);
         }

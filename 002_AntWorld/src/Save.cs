@@ -33,7 +33,7 @@ namespace AntWorld
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
         static void BeforeTheGameReads()
         {
-            ReadOnly = false; FileOverride = "";
+            ReadOnly = false; FileOverride = ""; OutsideRestarted = false;
             _foundAs = null;
             _found = null;
             var args = Environment.GetCommandLineArgs();
@@ -55,7 +55,7 @@ namespace AntWorld
         /// Reads the save file once and says what, if anything, was wrong with it.
         public static SaveGame Open(Vector3 checkpoint, Quaternion facing, out Problem problem)
         {
-            problem = Problem.None; _foundAs = null; _found = null;
+            problem = Problem.None; _foundAs = null; _found = null; OutsideRestarted = false;
             string text;
             // A missing file returns null with Problem.None and records nothing.
             try { if (!File.Exists(FilePath)) return null; text = File.ReadAllText(FilePath); }

@@ -50,6 +50,8 @@ namespace AntWorld
 
         private void Awake()
         {
+            // Show may have run it already, and the card may no longer be at home.
+            if (_card != null) return;
             _card = (RectTransform)transform;
             _home = _card.anchoredPosition;
             if (group != null) group.alpha = 0f;

@@ -62,7 +62,7 @@ namespace AntWorld
             // An anchor must move more than 0.01 units to count: the threshold is on the squared
             // distance, 1e-8 squared units.
             for (var i = 0; !moved && i < anchors.Length; i++)
-                if (anchors[i] != null && (anchors[i].position - _was[i]).sqrMagnitude > 1e-8f) moved = true;
+                if (((anchors[i] != null ? anchors[i].position : Vector3.zero) - _was[i]).sqrMagnitude > 1e-8f) moved = true;
             for (var i = 0; !moved && i < sag.Length; i++)
                 if (!Mathf.Approximately(sag[i], _sagWas[i])) moved = true;
             if (moved) Rebuild();

@@ -185,9 +185,9 @@ namespace AntWorld
             foreach (var c in lowerColliders)
             {
                 if (c == null) continue;
-                // Its lower part is held, not climbed
+                // Its lower part is held, not climbed, until it has slipped
                 foreach (var surface in c.GetComponents<Surface>())
-                    surface.climbable = false;
+                    surface.climbable = Slipped;
             }
         }
 

@@ -75,6 +75,8 @@ namespace AntWorld
                 }
                 catch (Exception)
                 {
+                    // A process that never started has no exit status for Send to read.
+                    service = null;
                     state = "error";
                     detail = "The updater could not start. Reinstall Ant World to repair it.";
                 }

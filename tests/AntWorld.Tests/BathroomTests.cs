@@ -144,7 +144,17 @@ namespace AntWorld.Tests
             s.Inventory.Give(offered);
             s.Offer(offered);
             s.UseOn(caterpillar);
-            s.RunWhile(() => caterpillar.Scene != null);
+            // Turning round, his last ring comes full round with the others, so it never snaps back.
+            var last = caterpillar.rings[2];
+            Quaternion was = last.localRotation;
+            float snap = 0f;
+            s.RunWhile(() =>
+            {
+                snap = Mathf.Max(snap, Quaternion.Angle(was, last.localRotation));
+                was = last.localRotation;
+                return caterpillar.Scene != null;
+            });
+            Assert.True(snap < 20f, "his last ring turned " + snap + " degrees in a frame");
             Assert.Equal(stage, s.Story["caterpillar"]);
             if (stage == Caterpillar.Awake_)
             {

@@ -14,6 +14,12 @@ namespace AntWorld.Tests
         public void PartsBroughtRollHoldingSnipAssemblingAndFlickInspectingReadyTheGlider()
         {
             using var room = new Room(("design", 1), ("flick", Moth.Free));
+            using var log = new Log();
+            // The left wing's slot left empty in the scene: the right wing still shows only once its leaf is on.
+            var right = room.glider.wings[1].gameObject;
+            room.glider.wings[0] = null;
+            room.Run(Room.Step);
+            Assert.False(right.activeSelf);
             foreach (var part in new[] { "bedroom.spar", "swab", "hook", "bedroom.leaf", "bedroom.leaf" }) room.bag.Give(part);
             room.bag.Equip(room.bag.Kind("bedroom.leaf")); // a leaf offered goes to the first wing, then the second
             room.Stand(room.ant, new Vector3(0f, 0f, -2.5f));
@@ -24,6 +30,7 @@ namespace AntWorld.Tests
             }
             Assert.Equal(new[] { 1, 1, 1, 2 }, new[] { room.story["site.spar"], room.story["site.swab"], room.story["site.hook"], room.story["site.leaf"] });
             Assert.Empty(room.bag.ItemIds());
+            Assert.True(right.activeSelf);
 
             room.Be(room.roll, new Vector3(1f, 0f, -2f));
             room.Use(room.roll, room.site);
@@ -42,6 +49,7 @@ namespace AntWorld.Tests
             Assert.Equal(Moth.AtTheSite, room.story["flick"]);
             Assert.Equal(room.site.flickStands, room.flick.transform.position);
             Assert.Same(room.flick.bubbles[3], room.flick.LastBubble); // the balance is right
+            Assert.Empty(log.Errors);
         }
 
         [Fact]

@@ -43,6 +43,8 @@ namespace AntWorld.Tests
         HouseMouse _pip;
         readonly Dictionary<string, GameObject> _carried = new Dictionary<string, GameObject>();
         Machine _machine;
+        Strand _string;
+        Rooms _rooms;
         Material[] _pages;
         KitchenPoint _tape, _spoon, _knot;
 
@@ -77,6 +79,13 @@ namespace AntWorld.Tests
             foreach (var place in new[] { _tape, _spoon, _knot }) Assert.False(place.Open);
             Assert.True(RunUntil(() => !_pip.Busy, 3f));
             Assert.True(_pip.Open);
+            Assert.False(_rooms.ledge[0].activeSelf);                                   // the ledge is behind them now
+
+            // The machine's string, taut over three anchors; one is taken away, and it runs straight on past it.
+            Assert.Equal(3 * _string.sides, _string.GetComponent<MeshFilter>().sharedMesh.vertices.Length);
+            UnityEngine.Object.Destroy(_string.anchors[1].gameObject);
+            Run(0.1f);
+            Assert.Equal(2 * _string.sides, _string.GetComponent<MeshFilter>().sharedMesh.vertices.Length);
         }
 
         [Fact]
@@ -429,6 +438,10 @@ namespace AntWorld.Tests
             _flow.inventory = _bag;
             _flow.kitchen = _kitchen;
             _flow.toBeContinued = _card;
+            _rooms = new GameObject("Rooms").AddComponent<Rooms>();
+            _rooms.story = _story;
+            _rooms.ledge = new[] { new GameObject("What is left of the glider") };
+            _flow.rooms = _rooms;
             Menu(_flow, canvas);
             _flow.titleFadeIn = _flow.titleHold = _flow.titleFadeOut = 0f;
             _kitchen.flow = _flow;
@@ -491,6 +504,10 @@ namespace AntWorld.Tests
             for (int i = 0; i < _pages.Length; i++) _pages[i] = new Material((Shader)null) { name = "Page " + i };
             _machine.sketchPages = _pages;
             _machine.toyWheels = new[] { Child("Wheel", _machine.Pivot("Toy"), Vector3.zero) };
+            _string = Child("String", _machine.transform, Vector3.zero).gameObject.AddComponent<Strand>();
+            _string.anchors = new[] { Child("Hook", _machine.transform, Vector3.zero), Child("Peg", _machine.transform, new Vector3(0f, 3f, 0f)),
+                Child("Nail", _machine.transform, new Vector3(2f, 3f, 0f)) };
+            _machine.strands = new[] { _string };
 
             // The places, each with the stand of the one whose work it is.
             _tape = Place("tape", 0, new Vector3(-4f, 0f, 6f));

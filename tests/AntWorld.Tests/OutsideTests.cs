@@ -63,13 +63,12 @@ namespace AntWorld.Tests
 
             _window = new GameObject("Change window").AddComponent<ChangeWindow>();
             var sign = new GameObject("Saved", typeof(RectTransform));
-            sign.SetActive(false);
+            sign.SetActive(false);                                                              // off until a test switches it on
             _sign = sign.AddComponent<SavedSign>();
             _sign.group = sign.AddComponent<CanvasGroup>();
             _sign.face = new GameObject("Face", typeof(RectTransform)).AddComponent<Image>();
             _sign.ring = new GameObject("Ring", typeof(RectTransform)).AddComponent<Image>();
             _sign.changeWindow = _window;
-            sign.SetActive(true);
 
             _exterior = new GameObject("Exterior").AddComponent<Exterior>();
             _flow = LeastFlow("Game");
@@ -117,6 +116,10 @@ namespace AntWorld.Tests
             Assert.True(_sign.Showing);
             Assert.Same(_ant.portrait, _sign.face.sprite);
             Assert.Equal(_exterior.dotColours[0], _sign.ring.color);
+            // The sign was off as it was shown: switched on, it slides in to its own place, not one it was put out at.
+            _sign.gameObject.SetActive(true);
+            Run(0.5f);
+            Assert.Equal(Vector2.zero, ((RectTransform)_sign.transform).anchoredPosition);
             Assert.True(RunUntil(() => !_sign.Showing, 4f));
 
             // Back on the ledge: a checkpoint further back does not take the place of the one reached, nor is it saved.
@@ -220,6 +223,10 @@ namespace AntWorld.Tests
             push.crossing = pot;
             var cut = Point("Stay", ExteriorPoint.Kind.Cut, new Vector3(-3f, 0.5f, -2.5f));
             cut.crossing = stay;
+            // Far off, a gate of Roll's whose change needs the stay cut first.
+            var gate = MakeCrossing("gate", new Crossing.Change { from = 0, to = 1, who = "roll", needs = "ext.stay", seconds = 0.6f });
+            var lift = Point("Gate", ExteriorPoint.Kind.Push, new Vector3(15f, 0.5f, 0f));
+            lift.crossing = gate;
             _snip.transform.position = new Vector3(-3f, 0f, 2f);
             _roll.transform.position = new Vector3(-1f, 0f, 3.5f);
             Begin();
@@ -234,6 +241,7 @@ namespace AntWorld.Tests
             Assert.True(_snip.hands.Busy);
             Assert.True(RunUntil(() => !_snip.hands.Busy, 3f));
             Assert.Equal(0, pot.State);
+            Assert.False(lift.Open);
 
             // Backed up to the stay, hers: no face, and she cuts it.
             InputHost.Press(S);
@@ -246,6 +254,7 @@ namespace AntWorld.Tests
             Assert.Equal(1, stay.State);
             Assert.Equal(1, _story["ext.stay"]);
             Assert.False(cut.Waiting);
+            Assert.True(lift.Open);
 
             // Roll at the pot pushes it.
             Be("roll");
@@ -278,6 +287,11 @@ namespace AntWorld.Tests
             vine.watchArea = new Bounds(new Vector3(0f, 8f, 1f), new Vector3(8f, 12f, 4f));
             vine.watchFrom = new Vector3(0f, 6f, -10f);
             vine.watchAt = new Vector3(0f, 6f, 1f);
+            // Its lower part's collider (off, out of everyone's way here) and what it is to climb.
+            var bark = lower.gameObject.AddComponent<Surface>();
+            var stem = lower.gameObject.AddComponent<BoxCollider>();
+            stem.enabled = false;
+            vine.lowerColliders = new Collider[] { stem };
             _exterior.vine = vine;
             var knot = Point("Knot", ExteriorPoint.Kind.CutVine, new Vector3(3f, 0.5f, 4f));
             knot.vine = vine;
@@ -285,6 +299,7 @@ namespace AntWorld.Tests
             _roll.transform.SetPositionAndRotation(new Vector3(-3f, 0f, 1f), Quaternion.Euler(0f, 90f, 0f));
             Begin();
 
+            Assert.False(bark.climbable);                                                       // tied, it is held
             Be("snip");
             Run(0.2f);
             Assert.Same(knot, _snip.hands.Target);
@@ -327,6 +342,7 @@ namespace AntWorld.Tests
             InputHost.Release(W);
             Assert.True(RunUntil(() => vine.Slipped && !vine.Holds(_roll), 5f));
             Assert.Equal(2, _story["ext.vine"]);
+            Assert.True(bark.climbable);                                                        // slipped, it is climbed
             Run(0.2f);
             Grounded(_roll, vine.sagTo);
         }

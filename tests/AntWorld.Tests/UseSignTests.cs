@@ -135,6 +135,12 @@ namespace AntWorld.Tests
             Assert.Same(caterpillar.bubbles[0], game.Bubbles.Showing);
             Assert.Same(caterpillar, game.Ant.hands.Target);
             Assert.Equal(0f, hud.signGroup.alpha);
+
+            // Off the side of the window, though still before the camera, he is not seen, nor is what he says.
+            caterpillar.transform.position = new Vector3(60, 0, 2f);
+            game.Frames(0.1f);
+            Assert.Same(caterpillar.bubbles[0], game.Bubbles.Showing);
+            Assert.Equal(0f, game.Bubbles.group.alpha);
             Assert.Empty(game.Errors);
         }
     }
