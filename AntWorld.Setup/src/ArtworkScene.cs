@@ -45,7 +45,7 @@ internal sealed class ArtworkScene : FrameworkElement
     {
         IsHitTestVisible = false;
         // The fixed seed gives the same mote layout on every run.
-        for (int i = 0; i < motes.Length; i++) { motes[i] = new System.Windows.Point(random.NextDouble()*1160, random.NextDouble()*740); sizes[i] = 1 + random.NextDouble()*2.1; }
+        for (int i = 0; i < motes.Length; i++) { motes[i] = new System.Windows.Point(random.NextDouble()*Design.Width, random.NextDouble()*Design.Height); sizes[i] = 1 + random.NextDouble()*2.1; }
         shade = new LinearGradientBrush { StartPoint=new(0,.5), EndPoint=new(1,.5), GradientStops=new GradientStopCollection { new(Color.FromArgb(247,17,39,28),0), new(Color.FromArgb(228,24,47,29),.37), new(Color.FromArgb(90,35,57,29),.65), new(Color.FromArgb(0,35,57,29),1) } }; shade.Freeze();
         bottomShade = new LinearGradientBrush(Color.FromArgb(0,18,33,20), Color.FromArgb(215,17,36,22), 90); bottomShade.Freeze();
     }
@@ -70,7 +70,7 @@ internal sealed class ArtworkScene : FrameworkElement
         // the right edge.
         if (page == Page.Splash) dc.DrawRectangle(new SolidColorBrush(Color.FromArgb(70,28,51,24)), null, new Rect(0,0,Design.Width,Design.Height));
         else dc.DrawRectangle(shade, null, new Rect(0,0,Design.Width,Design.Height));
-        dc.DrawRectangle(bottomShade,null,new Rect(0,490,1160,250));
+        dc.DrawRectangle(bottomShade,null,new Rect(0,490,Design.Width,250));
         // Motes rise at 7–13 px/s. The double modulo keeps y in [0,800) even when negative, and
         // −30 makes them wrap just outside the frame. Alpha pulses between 35 and 155.
         for (int i=0;i<motes.Length;i++) { double depth = 7+i%7; double y = ((motes[i].Y - t*depth)%800+800)%800 - 30; double x = motes[i].X + Math.Sin(t*.4+i*1.7)*24; byte a=(byte)(35+120*Math.Pow(Math.Sin(t*.65+i),2)); dc.DrawEllipse(new SolidColorBrush(Color.FromArgb(a,255,243,181)),null,new System.Windows.Point(x,y),sizes[i],sizes[i]); }
