@@ -48,12 +48,12 @@ namespace AntWorld.Setup
             session = setup;
             // A null path falls back to the session default.
             InstallPath = installPath ?? setup.DefaultInstallPath;
-            Width = 1160; Height = 740;
+            Width = Design.Width; Height = Design.Height;
             UseLayoutRounding = true; SnapsToDevicePixels = true;
             TextOptions.SetTextFormattingMode(this, TextFormattingMode.Display);
 
             // The clip gives the whole view 24 px rounded corners to match the window shape.
-            var root = new Grid { Clip = new RectangleGeometry(new Rect(0, 0, 1160, 740), 24, 24) };
+            var root = new Grid { Clip = new RectangleGeometry(new Rect(0, 0, Design.Width, Design.Height), 24, 24) };
             root.Children.Add(Scene);
             root.Children.Add(overlay);
             Content = root;
@@ -396,7 +396,7 @@ namespace AntWorld.Setup
         {
             // Layout is forced at the fixed window size so ActualHeight is valid without the view
             // being shown.
-            Measure(new Size(1160, 740)); Arrange(new Rect(0,0,1160,740)); UpdateLayout();
+            Measure(new Size(Design.Width, Design.Height)); Arrange(new Rect(0,0,Design.Width,Design.Height)); UpdateLayout();
             var bottom = Canvas.GetTop(content) + content.ActualHeight;
             // The splash content may reach 671, just above the footer at 677. Other pages must
             // stay above the step row at 650, with margin to spare.
