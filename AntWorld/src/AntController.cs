@@ -371,13 +371,13 @@ namespace AntWorld
             _forward = Quaternion.AngleAxis(_help * dt, _up) * _forward;
 
             // With much still to turn: slower, down to a stop.
-            var sharpness =
+            var speedShare =
                 1f - Mathf.InverseLerp(slowDownAngle, pivotAngle, Mathf.Abs(path));
             var top = sprint ? runSpeed : walkSpeed;
             // Fully crouched, the top speed becomes crouchSpeed; Min keeps a top that is already
             // slower from being raised to it.
             top = Mathf.Lerp(top, Mathf.Min(top, crouchSpeed), Crouch);
-            var goal = wanted * (top * sharpness);
+            var goal = wanted * (top * speedShare);
             _drive = Vector2.MoveTowards(_drive, goal,
                 (goal.sqrMagnitude > _drive.sqrMagnitude ? acceleration : deceleration) * dt);
 
@@ -1026,7 +1026,7 @@ namespace AntWorld
         /// </summary>
         private bool KeepOffCreatures()
         {
-            var wore = false;
+            var pushed = false;
             for (var part = 0; part < 2; part++)
             {
                 var radius = part == 0 ? noseRadius : tailRadius;
@@ -1061,15 +1061,15 @@ namespace AntWorld
                         push + Skin, groundMask, QueryTriggerInteraction.Ignore))
                         push = Mathf.Min(push, Mathf.Max(0f, way.distance - Skin));
                     _centre += from * push;
-                    var push2 = -Vector3.Dot(_velocity, from);
+                    var closing = -Vector3.Dot(_velocity, from);
                     // Only the part of the velocity that goes into the creature is taken out.
-                    if (push2 > 0f) _velocity += from * push2;
+                    if (closing > 0f) _velocity += from * closing;
                     _heldBy += from;
-                    wore = true;
+                    pushed = true;
                 }
             }
 
-            return wore;
+            return pushed;
         }
 
         /// <summary>
@@ -1164,9 +1164,9 @@ namespace AntWorld
             {
                 var my = OwnParts[i];
                 var their = TheirParts[j];
-                var answer = my.Into(their, 0.4f, out var way);
-                if (answer <= depth) continue;
-                depth = answer;
+                var overlap = my.Into(their, 0.4f, out var way);
+                if (overlap <= depth) continue;
+                depth = overlap;
                 // With no way out between the balls, away from the middle of the other's body.
                 away = way != Vector3.zero ? way : (_centre - (body.position + body.up * rideHeight)).normalized;
             }
@@ -1242,10 +1242,10 @@ namespace AntWorld
         {
             // The velocity along the surface, in the body's own right and forward, capped at
             // runSpeed, becomes its drive on landing.
-            var outward = Vector3.ProjectOnPlane(_velocity, normal);
+            var alongSurface = Vector3.ProjectOnPlane(_velocity, normal);
             var drive = Vector2.ClampMagnitude(new Vector2(
-                Vector3.Dot(outward, Vector3.Cross(_up, _forward)),
-                Vector3.Dot(outward, _forward)), runSpeed);
+                Vector3.Dot(alongSurface, Vector3.Cross(_up, _forward)),
+                Vector3.Dot(alongSurface, _forward)), runSpeed);
 
             // For a moment after landing the body leans fully onto what it lands on.
             _alignFreelyUntil = Time.time + 0.3f;
