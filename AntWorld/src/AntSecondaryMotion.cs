@@ -431,13 +431,13 @@ namespace AntWorld
                 Vector3 above = seen.up * 0.8f + aside * 0.6f;
                 // a wall between the head and the antenna's base: the antenna stays further out of it, the
                 // deeper the base lies in it.
-                bool inWall = Physics.Linecast(seen.position, baseBone.position, out RaycastHit sees, mask, QueryTriggerInteraction.Ignore);
+                bool inWall = Physics.Linecast(seen.position, baseBone.position, out RaycastHit wall, mask, QueryTriggerInteraction.Ignore);
                 // Three times the depth of the base behind the wall. A base 0.02 in adds 0.06 to
                 // the clearance.
-                float minds = inWall ? 3f * Mathf.Max(0f, Vector3.Dot(sees.point - baseBone.position, sees.normal)) : 0f;
+                float wallClearance = inWall ? 3f * Mathf.Max(0f, Vector3.Dot(wall.point - baseBone.position, wall.normal)) : 0f;
                 Vector3 wayHave = first / firstLength;
-                Vector3 wayHas = WayClear(baseBone.position, wayHave, firstLength, girth + minds, above, aside,
-                    mask, inWall, sees.point, sees.normal, antennaFeelsAhead, antennaUpAndOut, seen);
+                Vector3 wayHas = WayClear(baseBone.position, wayHave, firstLength, girth + wallClearance, above, aside,
+                    mask, inWall, wall.point, wall.normal, antennaFeelsAhead, antennaUpAndOut, seen);
                 Quaternion chosen = Quaternion.FromToRotation(wayHave, wayHas);
                 // the world space turn, carried into the parent's space.
                 Quaternion space = baseBone.parent.rotation;
@@ -448,7 +448,7 @@ namespace AntWorld
                 {
                     Vector3 wayUsed = chosen * elbowBone.forward;
                     Vector3 wayCan = WayClear(baseBone.position + wayHas * firstLength, wayUsed,
-                        reach, girth, above, aside, mask, inWall, sees.point, sees.normal, antennaFeelsAhead, antennaUpAndOut, seen);
+                        reach, girth, above, aside, mask, inWall, wall.point, wall.normal, antennaFeelsAhead, antennaUpAndOut, seen);
                     Quaternion spaceW = baseBone.rotation;
                     // The base's world rotation as it will be once the first turn is applied;
                     // wrapping the world space turn of the far half in it expresses that turn in
@@ -458,8 +458,8 @@ namespace AntWorld
             }
             // These hold the pose LateUpdate wrote this frame, so each frame the eased turn is put
             // on top of a fresh pose and never piles up.
-            Quaternion first_old = baseBone.localRotation;
-            Quaternion whip_old = elbowBone.localRotation;
+            Quaternion firstPose = baseBone.localRotation;
+            Quaternion whipPose = elbowBone.localRotation;
             // whether what is wanted now is turned less far than last frame: then it is coming back, slowly.
             bool comingIn = Quaternion.Angle(Quaternion.identity, wantedFirst) + Quaternion.Angle(Quaternion.identity, wantedWhip)
                           < Quaternion.Angle(Quaternion.identity, _firstAway[i]) + Quaternion.Angle(Quaternion.identity, _whipAway[i]);
@@ -472,8 +472,8 @@ namespace AntWorld
             {
                 Quaternion firstTurn = Quaternion.Slerp(_firstAway[i], wantedFirst, share);
                 Quaternion whipTurn = Quaternion.Slerp(_whipAway[i], wantedWhip, share);
-                baseBone.localRotation = firstTurn * first_old;
-                elbowBone.localRotation = whipTurn * whip_old;
+                baseBone.localRotation = firstTurn * firstPose;
+                elbowBone.localRotation = whipTurn * whipPose;
                 // The turn is kept once the base to elbow segment and the far half, out to
                 // `reach`, hit nothing. It is also kept without checking when not giving way,
                 // since the wanted turns are then identity and it is only easing back.
@@ -653,12 +653,12 @@ namespace AntWorld
                     continue;
                 }
                 Vector3 across = way - Met[m] * along;
-                Vector3 across2 = Vector3.ProjectOnPlane(rather, Met[m]);
+                Vector3 ratherAcross = Vector3.ProjectOnPlane(rather, Met[m]);
                 // round along the surface towards the way it would rather go.
                 Vector3 raise = across;
-                if (across2.sqrMagnitude > 1e-6f)
+                if (ratherAcross.sqrMagnitude > 1e-6f)
                 {
-                    Vector3 want = across2.normalized + across * 0.35f;
+                    Vector3 want = ratherAcross.normalized + across * 0.35f;
                     if (across.sqrMagnitude < 1e-6f)
                     {
                         raise = want;
