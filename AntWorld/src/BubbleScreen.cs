@@ -288,29 +288,29 @@ namespace AntWorld
         public bool Covers(Vector3 world, float margin)
         {
             if (Showing == null || _shown <= 0f || group.alpha <= 0f) return false;
-            if (!OnScreen(world, out Vector2 in_frame)) return false;
+            if (!OnScreen(world, out Vector2 inFrame)) return false;
             Vector2 half = bubble.sizeDelta * 0.5f;
             // The card's pivot is its lower edge, so its centre is half its height above that
             // edge.
             Vector2 center = bubble.anchoredPosition + new Vector2(0f, half.y);
-            return Mathf.Abs(in_frame.x - center.x) < half.x + margin
-                && Mathf.Abs(in_frame.y - center.y) < half.y + margin;
+            return Mathf.Abs(inFrame.x - center.x) < half.x + margin
+                && Mathf.Abs(inFrame.y - center.y) < half.y + margin;
         }
 
-        bool OnScreen(Vector3 world, out Vector2 in_frame)
+        bool OnScreen(Vector3 world, out Vector2 inFrame)
         {
-            in_frame = default;
+            inFrame = default;
             if (_camera == null) _camera = Camera.main;
             if (_camera == null) return false;
             Vector3 screen = _camera.WorldToScreenPoint(world);
             // An overlay canvas takes a null camera. Other modes take the canvas's own camera.
-            Camera ui_camera = _canvas != null && _canvas.renderMode != RenderMode.ScreenSpaceOverlay
+            Camera uiCamera = _canvas != null && _canvas.renderMode != RenderMode.ScreenSpaceOverlay
                 ? _canvas.worldCamera : null;
             // z > 0 rules out points behind the camera, which would otherwise land mirrored on the
             // screen. The point must also fall within the frame, not only on its plane.
             return screen.z > 0f
-                && RectTransformUtility.ScreenPointToLocalPointInRectangle(frame, screen, ui_camera, out in_frame)
-                && frame.rect.Contains(in_frame);
+                && RectTransformUtility.ScreenPointToLocalPointInRectangle(frame, screen, uiCamera, out inFrame)
+                && frame.rect.Contains(inFrame);
         }
     }
 }
