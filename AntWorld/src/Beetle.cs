@@ -59,7 +59,7 @@ namespace AntWorld
         /// <summary>
         /// He is content once his track is clear.
         /// </summary>
-        public override bool Content => Stage >= 1;
+        public override bool Content => Stage >= Running;
         /// <summary>
         /// True once he has said at least one thing.
         /// </summary>
@@ -89,7 +89,7 @@ namespace AntWorld
             _look = 0;
             _lookUntil = -1;
             _asked = 0;
-            bool done = Stage >= 1;
+            bool done = Stage >= Running;
             transform.SetPositionAndRotation(home, homeTurn);
             if (marble != null)
             {
@@ -128,7 +128,7 @@ namespace AntWorld
         // --- Offering the marble ---------------------------------------------
 
         public override bool PointOpen(StoryPoint point)
-            => point == marblePoint && Stage == 0 && Heard && !Acting;
+            => point == marblePoint && Stage == Stuck && Heard && !Acting;
 
         public override string PointNeeds(StoryPoint point, Interactor who)
             => who.Who == "roll" ? "" : "roll";
@@ -136,7 +136,7 @@ namespace AntWorld
         public override void AtPoint(StoryPoint point, Interactor who)
         {
             // Nothing starts while he acts or once the track is clear.
-            if (Acting || Stage != 0) return;
+            if (Acting || Stage != Stuck) return;
             if (who.Who == "roll" && who.member != null)
             {
                 Act(Cleared(who));
@@ -151,7 +151,7 @@ namespace AntWorld
 
         protected override void Meet(Interactor player, string offered)
         {
-            if (Stage == 0)
+            if (Stage == Stuck)
             {
                 // Only Roll, as a party member, who has heard him and offers nothing, clears the
                 // track; any offer is refused; otherwise he shows the trouble, shorter and with a
@@ -175,7 +175,7 @@ namespace AntWorld
         {
             float dt = Time.deltaTime;
             _walking = Mathf.MoveTowards(_walking, 0, dt * 4);
-            if (Stage >= 1 && train != null && !Acting)
+            if (Stage >= Running && train != null && !Acting)
             {
                 _lookAt = train.Engine.position;
                 // Renewed every frame by 0.3 seconds, so he watches the train while it runs and
@@ -199,7 +199,7 @@ namespace AntWorld
             _habit += dt;
             // Where he is in his 6.4 second habit, from 0 to 1: after 8 seconds, 1.6 / 6.4 = 0.25.
             float c = (_habit % Round) / Round;
-            if (Stage == 0)
+            if (Stage == Stuck)
             {
                 _peer = c < 0.3f ? Arc(c / 0.3f) : 0;
                 // Three taps within the window from 0.12 to 0.28.
@@ -224,7 +224,7 @@ namespace AntWorld
             yield return Over(0.3f, t => _point = Smooth(t));
             _lookAt = marbleAt;
             _lookUntil = Time.time + 1.4f;
-            Say(0, -1);
+            Say(Blocked, -1);
             yield return Wait(again ? 0.7f : 1.2f);
             if (again) yield return Over(0.5f, t => _shake = Arc(t));
             yield return Over(0.3f, t => _point = 1 - Smooth(t));
@@ -239,7 +239,7 @@ namespace AntWorld
             yield return Over(0.3f, t => _peer = 0.5f * Arc(t));
             yield return Over(0.6f, t => _shake = Arc(t));
             yield return Wait(0.2f);
-            Say(Stage == 0 ? 0 : 1, -1);
+            Say(Stage == Stuck ? Blocked : Glad, -1);
             yield return TurnTo(homeTurn, 300);
         }
 
@@ -248,7 +248,7 @@ namespace AntWorld
             Calm();
             Vector3 lead = Lead != null ? Lead.transform.position : transform.position + transform.forward;
             yield return TurnTo(lead, 360);
-            Say(1, -1);
+            Say(Glad, -1);
             yield return Over(0.8f, t =>
             {
                 _bounce = Arc(t * 2 % 1);
@@ -298,7 +298,7 @@ namespace AntWorld
             // The spar is thrown only after the train is running, and hidden only once it lies on
             // the floor; Stage turns to 1 between, as Settle expects: spar hidden once done.
             yield return Toss();
-            Stage = 1;
+            Stage = Running;
             if (spar != null) spar.gameObject.SetActive(false);
             yield return Over(0.9f, t =>
             {
