@@ -490,11 +490,11 @@ namespace AntWorld
             }
 
             // His eyes blink, narrow when he sags and widen when he bounces.
-            float eyes = Blink() * (1 - 0.35f * _sag) * (1 + 0.2f * _bounce);
-            for (int i = 0; i < this.eyes.Length; i++)
+            float open = Blink() * (1 - 0.35f * _sag) * (1 + 0.2f * _bounce);
+            for (int i = 0; i < eyes.Length; i++)
             {
                 // Only the height of each eye changes, from its rest scale.
-                this.eyes[i].localScale = Vector3.Scale(_eyeRest[i], new Vector3(1, eyes, 1));
+                eyes[i].localScale = Vector3.Scale(_eyeRest[i], new Vector3(1, open, 1));
             }
         }
 
