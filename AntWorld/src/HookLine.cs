@@ -65,7 +65,7 @@ namespace AntWorld
                         // A hook at the tie gives no direction, so the last pose is kept.
                         if (length < 0.0001f) return;
 
-                        float yours = Mathf.Max(transform.lossyScale.y, 0.0001f);
+                        float scale = Mathf.Max(transform.lossyScale.y, 0.0001f);
 
                         line.position   = from;
                         // Near vertical (|y| over 0.99 of the length, within about 8°) up would be
@@ -74,7 +74,7 @@ namespace AntWorld
                                 Mathf.Abs(to.y) > 0.99f * length ? Vector3.forward : Vector3.up);
                         // Divided by the item's y scale so the inherited scale is undone: a length
                         // of 0.84 at scale 2 gives a local z of 0.42.
-                        line.localScale = new Vector3(1f, 1f, length / yours);
+                        line.localScale = new Vector3(1f, 1f, length / scale);
 
                         hook.position = hookAt;
                         var flat = Vector3.ProjectOnPlane(transform.forward, Vector3.up);
