@@ -251,9 +251,9 @@ namespace AntWorld
         static bool WentDown(bool down, bool pressedThisFrame, ref bool wasDown)
         {
             // Either way counts, so a key that went down between reads is still caught.
-            var twice = pressedThisFrame || (down && !wasDown);
+            var pressed = pressedThisFrame || (down && !wasDown);
             wasDown = down;
-            return twice;
+            return pressed;
         }
 
         /// <summary>
