@@ -231,7 +231,7 @@ namespace AntWorld
                 {
                         _busy = true;
                         var who   = _holder;
-                        var roll  = who != null ? who.GetComponent<Woodlouse>() : (Woodlouse)null;
+                        var roll  = who != null ? who.GetComponent<Woodlouse>() : null;
                         if (roll != null)
                                 yield return Over(0.3f, t => roll.Braced = 1f - Smooth(t));
                         _holder = null;
