@@ -303,7 +303,7 @@ namespace AntWorld
                         if (flick != null)
                         {
                                 yield return flick.FlyTo(flickStands, flickTurn, 4.5f);
-                                flick.Became(2);
+                                flick.Became(Moth.AtTheSite);
                                 flick.LookAt(glider.transform.position, 2f);
                                 yield return flick.ShowBalance();
                         }
