@@ -112,14 +112,14 @@ namespace AntWorld
             // GameSettings.ReadOnly: likewise, a report must not overwrite what a player has set.
             GameSettings.ReadOnly = true;
             // If -frames is the last argument it is ignored, and a picture is taken instead.
-            int film = Array.IndexOf(arguments, FramesOption);
-            if (film >= 0 && film + 1 < arguments.Length) glancer._frames = arguments[film + 1];
+            int frames = Array.IndexOf(arguments, FramesOption);
+            if (frames >= 0 && frames + 1 < arguments.Length) glancer._frames = arguments[frames + 1];
             int opening = Array.IndexOf(arguments, OpeningOption);
             // A value that is not a number leaves _opening at -1, which means no opening. A value
             // below zero is held at 0.
             if (opening >= 0 && opening + 1 < arguments.Length &&
-                float.TryParse(arguments[opening + 1], NumberStyles.Float, CultureInfo.InvariantCulture, out float at2))
-                glancer._opening = Mathf.Max(0f, at2);
+                float.TryParse(arguments[opening + 1], NumberStyles.Float, CultureInfo.InvariantCulture, out float seconds))
+                glancer._opening = Mathf.Max(0f, seconds);
             int view = Array.IndexOf(arguments, ViewOption);
             // From here on only _view is left to set, so these returns skip nothing else.
             if (view < 0 || view + 1 >= arguments.Length) return;
