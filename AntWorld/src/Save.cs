@@ -95,22 +95,22 @@ namespace AntWorld
             }
 
             // Revision 0 or below goes through the full migration.
-            SaveGame seen = null;
+            SaveGame converted = null;
             try
             {
-                seen = SaveMigration.Convert(game, checkpoint, facing, out string what);
+                converted = SaveMigration.Convert(game, checkpoint, facing, out string what);
                 Debug.Log("AntWorld: saved game brought up to date. " + what);
             }
             catch (Exception e) { Debug.LogWarning("AntWorld: could not bring the saved game up to date. " + e.Message); }
 
-            if (seen == null) { problem = Problem.NotConverted; Remember(text, "not-converted"); return null; }
+            if (converted == null) { problem = Problem.NotConverted; Remember(text, "not-converted"); return null; }
 
             // The copy is recorded before writing, so Write keeps the pre-update text before
             // replacing it.
             Remember(text, "before-revision-" + SaveGame.CurrentRevision);
             // In read-only mode the converted game is returned without being written.
-            if (!ReadOnly && !seen.Write()) { problem = Problem.NotConverted; return null; }
-            return seen;
+            if (!ReadOnly && !converted.Write()) { problem = Problem.NotConverted; return null; }
+            return converted;
         }
 
         public enum Problem
