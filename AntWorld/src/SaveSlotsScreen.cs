@@ -244,8 +244,8 @@ namespace AntWorld
                 card.tag.color = selected ? Honey : Teal;
                 card.motion.chosen = selected;
             }
-            var selected2 = Slot(SelectedIndex);
-            bool usable = selected2 != null && selected2.Usable;
+            var slot = Slot(SelectedIndex);
+            bool usable = slot != null && slot.Usable;
             // Saving may target any slot. Loading needs a readable one.
             action.interactable = saving || usable;
             actionFace.color = action.interactable ? Honey : new Color(0.77f, 0.76f, 0.66f);
