@@ -25,7 +25,7 @@ namespace AntWorld
         static readonly Color Teal = new Color(0.24f, 0.43f, 0.4f);
         static readonly Color Quiet = new Color(0.48f, 0.4f, 0.29f);
 
-        readonly Card[] cards = new Card[6];
+        readonly Card[] cards = new Card[SaveSlots.Count];
         GameFlow flow;
         RectTransform root, board;
         CanvasGroup group;
