@@ -508,12 +508,10 @@ namespace AntWorld
                 navigation.selectOnDown = i < 3 ? cards[i + 3].button : i == 3 ? cancel : action;
                 cards[i].button.navigation = navigation;
             }
-            var cancelNavigation = new Navigation { mode = Navigation.Mode.Explicit, selectOnUp = cards[3].button, selectOnRight = action };
-            cancel.navigation = cancelNavigation;
+            cancel.navigation = new Navigation { mode = Navigation.Mode.Explicit, selectOnUp = cards[3].button, selectOnRight = action };
             // This up target is only a starting value; DrawSelection replaces it whenever the
             // selection changes.
-            var actionNavigation = new Navigation { mode = Navigation.Mode.Explicit, selectOnUp = cards[5].button, selectOnLeft = cancel };
-            action.navigation = actionNavigation;
+            action.navigation = new Navigation { mode = Navigation.Mode.Explicit, selectOnUp = cards[5].button, selectOnLeft = cancel };
         }
 
         void BuildConfirmation()
