@@ -14,7 +14,7 @@ namespace AntWorld
         /// </summary>
         public override bool Open => inventory != null
             && inventory.OfferedId == "swab"
-            && Swab.State != 1;
+            && Swab.State != Swab.Wet;
 
         public override void Use(Interactor ant)
         {
@@ -25,14 +25,14 @@ namespace AntWorld
         {
             if (ant.motion != null) ant.motion.Dip(1, 34f);
             yield return new WaitForSeconds(0.4f);
-            if (Swab.State == 2 && ant.motion != null)
+            if (Swab.State == Swab.Dirty && ant.motion != null)
             {
                 ant.motion.Scrub(1, 0.7f);
                 yield return new WaitForSeconds(0.7f);
             }
 
             // The state changes while the swab is still lowered, before it lifts back to depth 0.
-            Swab.State = 1;
+            Swab.State = Swab.Wet;
             yield return new WaitForSeconds(0.35f);
             if (ant.motion != null) ant.motion.Dip(1, 0f);
             yield return new WaitForSeconds(0.2f);
