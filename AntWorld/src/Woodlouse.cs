@@ -308,14 +308,14 @@ namespace AntWorld
                 default:
                     // Swab state 1 is the clean drink. State 2 counts as dirty for TryIt. The
                     // fringe and cotton always make him cough.
-                    if (offered == "swab" && Swab.State == 1)
+                    if (offered == "swab" && Swab.State == Swab.Wet)
                     {
                         Act(Drink(player));
                         break;
                     }
                     if (offered == "swab" || offered == "cotton" || offered == "fringe")
                     {
-                        Act(TryIt(player, offered == "swab" && Swab.State == 2));
+                        Act(TryIt(player, offered == "swab" && Swab.State == Swab.Dirty));
                         break;
                     }
                     // An empty string means nothing was offered. Offered must not be null here.
@@ -736,7 +736,7 @@ namespace AntWorld
             for (var i = 0; i < 3; i++) yield return Over(0.42f, t => _sip = Arc(t));
             _sip = 0;
             // The drink uses up the clean swab.
-            Swab.State = 0;
+            Swab.State = Swab.Dry;
             yield return Over(0.9f, t => _stretch = Arc(t));
             _stretch = 0;
             // Within 1 unit of the seal he does not walk the way again.
