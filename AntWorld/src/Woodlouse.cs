@@ -141,7 +141,7 @@ namespace AntWorld
         private Vector3[] _eyeRest;
 
         /// <summary>Done once the seal is wedged open.</summary>
-        public override bool Content => Stage >= 4;
+        public override bool Content => Stage >= WayOpen;
 
         /// <summary>
         /// While he travels with the party, the map shows him at his rest.
