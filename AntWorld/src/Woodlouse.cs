@@ -123,7 +123,7 @@ namespace AntWorld
         private float _brace;
         private float _crank = -1f;
         private float _clap;
-        private float _start;
+        private float _startle;
         private float _nod;
         private float _look;
         private UnityEngine.Vector3 _lookAt;
@@ -185,7 +185,7 @@ namespace AntWorld
         {
             _stride = _walking = _rear = _strain = _brow = _sip = _stretch = _wave = _nap = _cough
                     = _shake = _toss = 0;
-            _flat = _tuck = _brace = _clap = _start = _nod = _look = _bum = _wobble = 0;
+            _flat = _tuck = _brace = _clap = _startle = _nod = _look = _bum = _wobble = 0;
             _crank = _lookUntil = _noUntil = _nodUntil = -1f;
             _asked = 0;
             Seated = false;
@@ -221,10 +221,10 @@ namespace AntWorld
             var dt = Time.deltaTime;
 
             // How far he walks is read from the party member doing the moving.
-            var on = Member;
-            if (on != null && on.gameObject.activeInHierarchy)
+            var member = Member;
+            if (member != null && member.gameObject.activeInHierarchy)
             {
-                var speed = on.Velocity.magnitude;
+                var speed = member.Velocity.magnitude;
                 if (!Acting)
                 {
                     _stride += speed * dt;
@@ -238,8 +238,8 @@ namespace AntWorld
                 {
                     // The crouch and jump poses follow the member in 0.12 s. A nap fades in a
                     // third of a second once he travels.
-                    _flat = Mathf.MoveTowards(_flat, on.Crouch, dt / 0.12f);
-                    _tuck = Mathf.MoveTowards(_tuck, on.Airborne ? 1f : 0f, dt / 0.12f);
+                    _flat = Mathf.MoveTowards(_flat, member.Crouch, dt / 0.12f);
+                    _tuck = Mathf.MoveTowards(_tuck, member.Airborne ? 1f : 0f, dt / 0.12f);
                     _nap = Mathf.MoveTowards(_nap, 0f, dt * 3f);
                 }
             }
@@ -439,8 +439,8 @@ namespace AntWorld
         {
             // The jump rises over the first 62.5% of the half second and then holds Arc(1). The
             // whole thing is damped to 60% by the end.
-            yield return Over(0.5f, t => _start = Arc(Mathf.Min(1f, t * 1.6f)) * (1f - t * 0.4f));
-            _start = 0;
+            yield return Over(0.5f, t => _startle = Arc(Mathf.Min(1f, t * 1.6f)) * (1f - t * 0.4f));
+            _startle = 0;
         }
 
         // A slow stretch along his length.
@@ -489,7 +489,7 @@ namespace AntWorld
         public void Strike(string look)
         {
             _stride = _walking = _rear = _strain = _brow = _sip = _stretch = _wave = _nap = _cough = 0;
-            _shake = _toss = _flat = _tuck = _brace = _clap = _start = _nod = _look = _bum = _wobble = 0;
+            _shake = _toss = _flat = _tuck = _brace = _clap = _startle = _nod = _look = _bum = _wobble = 0;
             _crank = -1f;
             if (look == "rest") _nap = 1f;
             else if (look == "drink") _sip = 0.7f;
@@ -521,7 +521,7 @@ namespace AntWorld
             }
 
             // A tremble of about 6 per second while he strains, scaled by the strain.
-            var drop = _strain * Mathf.Sin(Clock * 38f);
+            var tremble = _strain * Mathf.Sin(Clock * 38f);
             var breath = Mathf.Sin(Clock * 1.7f) * 0.012f;
             var step = gait.Step * Mathf.PI * 2f;
             var moving = gait.Going;
@@ -531,12 +531,12 @@ namespace AntWorld
             var rise = 1f - 0.34f * _flat;
 
             body.localPosition = new Vector3(0, bodyHeight * (1f - 0.12f * _nap) * rise
-                                             + breath + Mathf.Sin(step * 2) * 0.012f * moving + 0.16f * _start, 0);
+                                             + breath + Mathf.Sin(step * 2) * 0.012f * moving + 0.16f * _startle, 0);
             body.localRotation = Quaternion.Euler(
-                  -_rear * 21f + drop * 0.6f - 9f * _brace - 14f * _start + 10f * _tuck + 13f * _bum,
+                  -_rear * 21f + tremble * 0.6f - 9f * _brace - 14f * _startle + 10f * _tuck + 13f * _bum,
                    _shake * Mathf.Sin(Clock * 21f) * 10f + Mathf.Cos(step) * 1.5f * moving
                    + _wobble * Mathf.Sin(Clock * 9f) * 8f,
-                   drop * 1.4f + Mathf.Sin(step) * 2.2f * moving
+                   tremble * 1.4f + Mathf.Sin(step) * 2.2f * moving
                    + _wobble * Mathf.Sin(Clock * 13f) * 15f);
 
             body.localScale = new Vector3(1f, 1f, 1f + 0.16f * _stretch);
@@ -557,13 +557,13 @@ namespace AntWorld
 
             head.localRotation = _headRest * Quaternion.Euler(
                    _nap * 12f - _rear * 14f + _sip * 24f - _cough * 30f - _toss * 20f
-                 + _nod * 22f - _start * 16f + 12f * _flat, _look, 0);
+                 + _nod * 22f - _startle * 16f + 12f * _flat, _look, 0);
 
             for (var a = 0; a < antennae.Length; a++)
             {
                 antennae[a].localRotation = _antennaRest[a] * Quaternion.Euler(
                     Mathf.Sin(Clock * (2.6f + _walking * 7f) + a * 2f) * 11f
-                    + _nap * 28f - _start * 30f + _tuck * 24f, Mathf.Sin(Clock * 2.1f + a) * 9f, 0);
+                    + _nap * 28f - _startle * 30f + _tuck * 24f, Mathf.Sin(Clock * 2.1f + a) * 9f, 0);
             }
 
             for (var l = 0; l < arms.Length; l++)
@@ -608,7 +608,7 @@ namespace AntWorld
 
             // His eyes: narrowed while he naps, blinking, wider when straining or startled.
             var open = Mathf.Lerp(1f, 0.32f, _nap) * Blink()
-                     * (1f + 0.25f * _strain + 0.5f * _start);
+                     * (1f + 0.25f * _strain + 0.5f * _startle);
             // Fully napping, the eyes close to 32%. Strain and startle open them up to 1.75 times
             // their rest height.
             for (var e = 0; e < eyes.Length; e++)
@@ -838,7 +838,7 @@ namespace AntWorld
         /// <summary>
         /// Crank, nap, cough, shake, look and the gait values are not cleared here.
         /// </summary>
-        protected override void Rest() { _rear = _strain = _sip = _wave = _toss = _start = _stretch = _brow = 0f; _flat = _tuck = _brace = _clap = _nod = _bum = _wobble = 0f; }
+        protected override void Rest() { _rear = _strain = _sip = _wave = _toss = _startle = _stretch = _brow = 0f; _flat = _tuck = _brace = _clap = _nod = _bum = _wobble = 0f; }
 
         // He lowers the seal and backs out from under it.
         IEnumerator LetGoOfIt()
