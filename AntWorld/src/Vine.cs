@@ -298,8 +298,8 @@ namespace AntWorld
             // This is a pendulum step. The restoring pull is (pull / length)·sin(angle) in radians
             // a second squared, turned into degrees. With pull 60 and length 12, at 90° that is 5
             // rad/s², about 286°/s².
-            float speed = -(pull / length) * Mathf.Sin(u) * Mathf.Rad2Deg - slowing * _speed + pump * keys * Mathf.Rad2Deg;
-            _speed += speed * dt;
+            float acceleration = -(pull / length) * Mathf.Sin(u) * Mathf.Rad2Deg - slowing * _speed + pump * keys * Mathf.Rad2Deg;
+            _speed += acceleration * dt;
             _angle += _speed * dt;
             // It swings no farther than its limit, and bounces back a little off it
             if (Mathf.Abs(_angle) > most)
@@ -679,14 +679,14 @@ namespace AntWorld
         bool Blocked(Vector3 from, Vector3 straight, float reach, float bend)
         {
             float share = reach / tipParts.Length;
-            float along = 0;
+            float angle = 0;
             Vector3 at = from;
             for (int i = 0; i < tipParts.Length; i++)
             {
                 // The bend adds up part by part. With three parts and a bend of 60, the parts
                 // point 10°, 30° and 60° from straight.
-                along += bend * TipShare(i);
-                Vector3 dir = along == 0 ? straight : Quaternion.AngleAxis(along, _axis) * straight;
+                angle += bend * TipShare(i);
+                Vector3 dir = angle == 0 ? straight : Quaternion.AngleAxis(angle, _axis) * straight;
                 Vector3 to = at + dir * share;
                 // The first part starts a little down its own way, so that it is not met by the stem's own collider
                 Vector3 start = i == 0 ? at + dir * Mathf.Min(tipRadius + 0.08f, share * 0.9f) : at;
