@@ -144,11 +144,11 @@ namespace AntWorld
                     // If the carried axis lay along the line, projecting it leaves nothing, so one
                     // is made afresh.
                     if (across.sqrMagnitude < 0.5f) across = Vector3.Cross(dir, Vector3.right).normalized;
-                    var still = Vector3.Cross(dir, across);
+                    var binormal = Vector3.Cross(dir, across);
                     for (var j = 0; j < sides; j++)
                     {
                         var f = j * Mathf.PI * 2 / sides;
-                        var outward = across * Mathf.Cos(f) + still * Mathf.Sin(f);
+                        var outward = across * Mathf.Cos(f) + binormal * Mathf.Sin(f);
                         // The line is in world space but the mesh is drawn through this transform,
                         // so points and normals are turned into local space.
                         _vertices.Add(transform.InverseTransformPoint(_line[i] + outward * radius));
