@@ -324,20 +324,20 @@ namespace AntWorld
             _back = Mathf.Max(0f, -lo.z);
             _from = lo.x; _to = hi.x;
             if (_ball != null) return;      // the directions are the same every time: built once
-            var b2 = new List<Vector3> { Vector3.up, Vector3.down };
+            var directions = new List<Vector3> { Vector3.up, Vector3.down };
             for (int i = 1; i < 10; i++)
             {
                 // The polar angles are pi*i/10 for i from 1 to 9, which is 18 to 162 degrees, with
                 // 18 points 20 degrees apart on each ring. With the poles that makes 164
                 // directions. Changing ComingDegrees changes this spacing too.
-                float Cap = Mathf.PI * i / ComingDegrees, sc = Mathf.Sin(Cap);
+                float polar = Mathf.PI * i / ComingDegrees, ring = Mathf.Sin(polar);
                 for (int j = 0; j < 18; j++)
                 {
-                    float Tt = 2f * Mathf.PI * j / 18f;
-                    b2.Add(new Vector3(sc * Mathf.Cos(Tt), Mathf.Cos(Cap), sc * Mathf.Sin(Tt)));
+                    float around = 2f * Mathf.PI * j / 18f;
+                    directions.Add(new Vector3(ring * Mathf.Cos(around), Mathf.Cos(polar), ring * Mathf.Sin(around)));
                 }
             }
-            _ball = b2.ToArray();
+            _ball = directions.ToArray();
         }
 
         private void Turn()
