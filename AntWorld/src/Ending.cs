@@ -204,7 +204,7 @@ namespace AntWorld
             // The follow camera is told where the ant is now, and the view
             // blends back to it.
             flow.view.Snap();
-            ((CinemachineVirtualCameraBase)flow.followCamera).PreviousStateIsValid = false;
+            flow.followCamera.PreviousStateIsValid = false;
             // The return to the follow camera is the one timed blend. The hold lasts 0.1 s longer,
             // so with handsOver at 1.3 the blend has finished after 1.4 s, before the saved blend
             // comes back.
@@ -245,7 +245,7 @@ namespace AntWorld
             party.Regroup();
 
             flow.view.Snap();
-            ((CinemachineVirtualCameraBase)flow.followCamera).PreviousStateIsValid = false;
+            flow.followCamera.PreviousStateIsValid = false;
             // No timed blend here. The follow camera comes back with the blend that was in use
             // before the scene.
             brain.DefaultBlend = _glide;
