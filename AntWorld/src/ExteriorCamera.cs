@@ -192,24 +192,24 @@ namespace AntWorld
         /// <summary>When the one it follows stands up a wall, the camera comes round to look over its back (out from the wall, at the orbit's tilt) and turns upright again.</summary>
         void OnAWall(Vector3 target, ref Vector3 eye, ref Quaternion turn, ref Vector3 up)
         {
-            var hold = party.view.transform.up;
+            var followedUp = party.view.transform.up;
             // None of it while its up has y of 0.75 or more (about 41 degrees off upright), all of
             // it at 0.35 or less (about 70 degrees); y 0.55 gives half.
-            float sideOver = Mathf.InverseLerp(0.75f, 0.35f, hold.y);
+            float sideOver = Mathf.InverseLerp(0.75f, 0.35f, followedUp.y);
             if (sideOver <= 0f) return;
             // The flat part of its up points out from the wall it stands on.
-            var out_ = Vector3.ProjectOnPlane(hold, Vector3.up);
+            var outward = Vector3.ProjectOnPlane(followedUp, Vector3.up);
             // With no flat part, out is the way the camera looks from; with none there either it
             // stays as it is.
-            if (out_.sqrMagnitude < 0.0001f) out_ = Vector3.ProjectOnPlane(-(turn * Vector3.forward), Vector3.up);
-            if (out_.sqrMagnitude < 0.0001f) return;
-            out_.Normalize();
+            if (outward.sqrMagnitude < 0.0001f) outward = Vector3.ProjectOnPlane(-(turn * Vector3.forward), Vector3.up);
+            if (outward.sqrMagnitude < 0.0001f) return;
+            outward.Normalize();
             var distance = (eye - target).magnitude;
             // The orbit's vertical axis in degrees, or 20 without an orbit.
             float tip = (orbit != null ? orbit.VerticalAxis.Value : 20f) * Mathf.Deg2Rad;
             // Same distance, out and up by the tip: 5 units at 20 degrees is about 4.70 out and
             // 1.71 up.
-            var over = (out_ * Mathf.Cos(tip) + Vector3.up * Mathf.Sin(tip)) * distance;
+            var over = (outward * Mathf.Cos(tip) + Vector3.up * Mathf.Sin(tip)) * distance;
             var overTurn = Quaternion.LookRotation(-over, Vector3.up);
             float t = Mathf.SmoothStep(0f, 1f, sideOver);
             // Slerp of the offset swings it round the one it follows at its own distance rather
