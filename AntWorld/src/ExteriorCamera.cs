@@ -311,11 +311,11 @@ namespace AntWorld
             // All layers are asked and only the house's walls kept, so obstacles plays no part
             // here. The overlap catches a wall the start of the cast already touches, which the
             // cast does not report.
-            int nn = Physics.OverlapSphereNonAlloc(from, room, _near, ~0, QueryTriggerInteraction.Ignore);
-            for (int i = 0; i < nn; i++) if (_walls.Contains(_near[i])) return nearest;
+            int touching = Physics.OverlapSphereNonAlloc(from, room, _near, ~0, QueryTriggerInteraction.Ignore);
+            for (int i = 0; i < touching; i++) if (_walls.Contains(_near[i])) return nearest;
             float reach = distance;
-            int na = Physics.SphereCastNonAlloc(from, room, direction, _hits, distance - nearest, ~0, QueryTriggerInteraction.Ignore);
-            for (int i = 0; i < na; i++)
+            int hits = Physics.SphereCastNonAlloc(from, room, direction, _hits, distance - nearest, ~0, QueryTriggerInteraction.Ignore);
+            for (int i = 0; i < hits; i++)
                 if (_walls.Contains(_hits[i].collider)) reach = Mathf.Min(reach, nearest + _hits[i].distance);
             return reach;
         }
@@ -357,8 +357,8 @@ namespace AntWorld
         {
             if (_walls == null || _walls.Count != walls.Length) _walls = new HashSet<Collider>(walls);
             // A wall within room of the point counts.
-            int na = Physics.OverlapSphereNonAlloc(point, room, _near, ~0, QueryTriggerInteraction.Ignore);
-            for (int i = 0; i < na; i++) if (_walls.Contains(_near[i])) return true;
+            int touching = Physics.OverlapSphereNonAlloc(point, room, _near, ~0, QueryTriggerInteraction.Ignore);
+            for (int i = 0; i < touching; i++) if (_walls.Contains(_near[i])) return true;
             return false;
         }
 
