@@ -163,9 +163,8 @@ namespace AntWorld
             if (_steadiness > 0.001f && VineView(out var wantFrom, out var wantAt))
             {
                 float t = Mathf.SmoothStep(0f, 1f, _steadiness);
-                Vector3 wantEye = eye;
                 // The vine's view is set: where the camera is and where it looks come together, with the held eye's own distance.
-                var wantTurn = Quaternion.LookRotation(Vector3.Lerp(wantEye + (turn * Vector3.forward) *
+                var wantTurn = Quaternion.LookRotation(Vector3.Lerp(eye + (turn * Vector3.forward) *
                     (target - eye).magnitude, wantAt, t) - Vector3.Lerp(eye, wantFrom, t), Vector3.up);
                 eye = Vector3.Lerp(eye, wantFrom, t);
                 turn = wantTurn;
