@@ -552,8 +552,8 @@ namespace AntWorld
                     : area.center + Vector3.Scale(half * 0.8f,
                         new Vector3((corner & 1) != 0 ? 1f : -1f, (corner & 2) != 0 ? 1f : -1f, (corner & 4) != 0 ? 1f : -1f));
                 asked++;
-                Vector3 in_frame = cam.WorldToViewportPoint(point);
-                bool framed = in_frame.z > 0.1f && in_frame.x > 0.08f && in_frame.x < 0.92f && in_frame.y > 0.08f && in_frame.y < 0.92f;
+                Vector3 viewport = cam.WorldToViewportPoint(point);
+                bool framed = viewport.z > 0.1f && viewport.x > 0.08f && viewport.x < 0.92f && viewport.y > 0.08f && viewport.y < 0.92f;
                 if (framed && Unhidden(cam.transform.position, point, area)) { inside++; continue; }
                 // A hidden or unframed centre fails at once, whatever the corners show.
                 if (corner < 0) return false;          // the centre has to be seen
