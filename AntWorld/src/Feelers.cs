@@ -86,8 +86,8 @@ namespace AntWorld
             Transform b = bases[i];
             Transform e = elbows[i];
             float whip = _whipLength[i];
-            var theirs = Quaternion.identity;   // of the first part, in the body's terms
-            var selfsame = Quaternion.identity; // of the whip
+            var wantedFirst = Quaternion.identity;   // of the first part, in the body's terms
+            var wantedWhip = Quaternion.identity; // of the whip
 
             Vector3 span = e.position - b.position;
             float spanned = span.magnitude;
@@ -98,31 +98,31 @@ namespace AntWorld
             if (spanned > 0.0001f && b.parent != null)
             {
                 // Which way is clear for the antenna, as the head is turned: up, and out to this side.
-                Vector3 out_ = eyes.right * (i == 0 ? -1f : 1f);
-                Vector3 where = eyes.up * 0.8f + out_ * 0.6f;
+                Vector3 aside = eyes.right * (i == 0 ? -1f : 1f);
+                Vector3 where = eyes.up * 0.8f + aside * 0.6f;
 
                 // A wall between the head and the antenna's base: keep that much further from it.
                 Vector3 lookAt = Vector3.zero, wallSays = Vector3.zero;
-                bool wall = Physics.Linecast(eyes.position, b.position, out RaycastHit wall0, layers, QueryTriggerInteraction.Ignore);
+                bool wall = Physics.Linecast(eyes.position, b.position, out RaycastHit wallHit, layers, QueryTriggerInteraction.Ignore);
                 // How far the base lies past the wall along its normal, three times over, is added
                 // to the clearance: a base 0.02 in keeps 0.06 further off.
-                float given = wall ? 3f * Mathf.Max(0f, Vector3.Dot(wall0.point - b.position, wall0.normal)) : 0f;
+                float given = wall ? 3f * Mathf.Max(0f, Vector3.Dot(wallHit.point - b.position, wallHit.normal)) : 0f;
 
                 Vector3 way = span / spanned;
-                Vector3 outTo = AntSecondaryMotion.WayClear(b.position, way, spanned, clearance + given, where, out_, layers, wall, wall0.point, wall0.normal, feelsAhead, upAndOut, eyes);
+                Vector3 outTo = AntSecondaryMotion.WayClear(b.position, way, spanned, clearance + given, where, aside, layers, wall, wallHit.point, wallHit.normal, feelsAhead, upAndOut, eyes);
                 var turn = Quaternion.FromToRotation(way, outTo);
                 Quaternion mine = b.parent.rotation;
                 // The turn is in world terms. It is put into the terms of the base's parent so it
                 // can go in front of the base's own local turn.
-                theirs = Quaternion.Inverse(mine) * turn * mine;
+                wantedFirst = Quaternion.Inverse(mine) * turn * mine;
                 // The whip is felt for from where the elbow would point after the first part
                 // turns.
                 Vector3 was = turn * e.forward;
                 if (whip > 0.0001f)
                 {
-                    Vector3 outAgain = AntSecondaryMotion.WayClear(b.position + outTo * spanned, was, whip, clearance, where, out_, layers, wall, wall0.point, wall0.normal, feelsAhead, upAndOut, eyes);
+                    Vector3 outAgain = AntSecondaryMotion.WayClear(b.position + outTo * spanned, was, whip, clearance, where, aside, layers, wall, wallHit.point, wallHit.normal, feelsAhead, upAndOut, eyes);
                     Quaternion now = turn * b.rotation;
-                    selfsame = Quaternion.Inverse(now) * Quaternion.FromToRotation(was, outAgain) * now;
+                    wantedWhip = Quaternion.Inverse(now) * Quaternion.FromToRotation(was, outAgain) * now;
                 }
             }
 
@@ -130,7 +130,7 @@ namespace AntWorld
             var elbow = e.localRotation;
             // It is coming back when the turn it wants, both parts together, is smaller than the
             // turn it holds now.
-            bool back = Quaternion.Angle(Quaternion.identity, theirs) + Quaternion.Angle(Quaternion.identity, selfsame)
+            bool back = Quaternion.Angle(Quaternion.identity, wantedFirst) + Quaternion.Angle(Quaternion.identity, wantedWhip)
                 < Quaternion.Angle(Quaternion.identity, _firstAway[i]) + Quaternion.Angle(Quaternion.identity, _whipAway[i]);
             // Eased the same at any frame rate. At 60 frames a second, givesWay 60 pulls about 63%
             // of the way each frame and comesBack 12 about 18%.
@@ -140,16 +140,16 @@ namespace AntWorld
             // not, so the loop always ends by then.
             for (int attempt = back ? 0 : 1; ; attempt++)
             {
-                Quaternion way = Quaternion.Slerp(_firstAway[i], theirs, t);
-                Quaternion out_ = Quaternion.Slerp(_whipAway[i], selfsame, t);
-                b.localRotation = way * local;
-                e.localRotation = out_ * elbow;
+                Quaternion firstTurn = Quaternion.Slerp(_firstAway[i], wantedFirst, t);
+                Quaternion whipTurn = Quaternion.Slerp(_whipAway[i], wantedWhip, t);
+                b.localRotation = firstTurn * local;
+                e.localRotation = whipTurn * elbow;
                 // Never into anything, whatever else it costs.
                 if (attempt>1 || (!Physics.Linecast(b.position, e.position, layers, QueryTriggerInteraction.Ignore)
                     && (whip <= 0.0001f || !Physics.Raycast(e.position, e.forward, whip, layers, QueryTriggerInteraction.Ignore))))
                 {
-                    _firstAway[i] = way;
-                    _whipAway[i] = out_;
+                    _firstAway[i] = firstTurn;
+                    _whipAway[i] = whipTurn;
                     return;
                 }
                 t = attempt == 0 ? 1f - Mathf.Exp(-givesWay * dt) : 1f;
