@@ -72,22 +72,22 @@ namespace AntWorld
                 = _search = _nod = _shake = _look = _low = _tuck = _lean = _habit = _amused = 0;
             _lookUntil = _noUntil = _nodUntil = -1;
             if (strandHeld != null) strandHeld.SetActive(false);
-            bool seamIs = Stage >= Mended;
-            if (seamOpen != null) seamOpen.gameObject.SetActive(!seamIs);
+            bool sewn = Stage >= Mended;
+            if (seamOpen != null) seamOpen.gameObject.SetActive(!sewn);
             if (seamMended != null)
             {
-                seamMended.gameObject.SetActive(seamIs);
+                seamMended.gameObject.SetActive(sewn);
                 // Repair hides the stitches and shows them one at a time, so a scene cut short
                 // could leave some hidden. Settling shows them all again.
                 foreach (Transform st in seamMended) st.gameObject.SetActive(true);
             }
             // Idle and Repair both shrink the open seam, so its scale is reset here.
             if (seamOpen != null) seamOpen.localScale = Vector3.one;
-            if (seamIs && story != null && story["party.snip"] == 0) story["party.snip"] = 1;
+            if (sewn && story != null && story["party.snip"] == 0) story["party.snip"] = 1;
             // A line she has already said is remembered as the one for her present stage.
             if (story != null && story[id + ".says"] > 0)
-                story[id + ".says"] = (seamIs ? Mended : Torn) + 1;
-            if (!seamIs) transform.SetPositionAndRotation(home, homeTurn);
+                story[id + ".says"] = (sewn ? Mended : Torn) + 1;
+            if (!sewn) transform.SetPositionAndRotation(home, homeTurn);
         }
 
         /// <summary>
