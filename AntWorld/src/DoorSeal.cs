@@ -74,11 +74,11 @@ namespace AntWorld
             // Without a story or a travelling woodlouse, no one is named.
             if (story == null || roll == null || !roll.Travels)
                 return "";
-            int st = story["roll"];
+            int step = story["roll"];
             bool rolled = who.member != null && who.member == roll.Member;
-            if (st == 2 && !rolled)
+            if (step == 2 && !rolled)
                 return "roll";
-            if (st == 3 && rolled)
+            if (step == 3 && rolled)
                 return "ant";
             return "";
         }
@@ -227,14 +227,14 @@ namespace AntWorld
         public override void Use(Interactor who)
         {
             if (Left) return;
-            int st = story != null ? story["roll"] : 0;
-            if (st >= 4)
+            int step = story != null ? story["roll"] : 0;
+            if (step >= 4)
             {
                 who.Think(duck);
                 if (who.hud != null) who.hud.Tip(DuckTip, 4.5f);
                 return;
             }
-            if (st == 3 || st == 2)
+            if (step == 3 || step == 2)
             {
                 if (roll != null) roll.AtTheSeal(who);
                 return;
@@ -263,7 +263,7 @@ namespace AntWorld
             // the flap's meshes change.
             if (_long < 0f) Measure();
             Transform side = hinge.parent;
-            Vector3 sa = hinge.localPosition;
+            Vector3 hingeAt = hinge.localPosition;
             float reach = Mathf.Max(_thick, _back);
             // This is the diagonal to the flap's far corner: hanging 0.4 with a reach of 0.3 gives
             // 0.5.
@@ -279,7 +279,7 @@ namespace AntWorld
                 {
                     // The directions are unit vectors, so the samples lie on the ellipsoid inside
                     // each mesh's bounds, not on its corners.
-                    Vector3 p = m.MultiplyPoint3x4(b.center + Vector3.Scale(b.extents, e)) - sa;
+                    Vector3 p = m.MultiplyPoint3x4(b.center + Vector3.Scale(b.extents, e)) - hingeAt;
                     if (p.x < _from || p.x > _to) continue; // beside the flap, not under it
                     // The flap hangs along -y and swings toward -z as its x angle grows, so up and
                     // y place the point in that plane.
