@@ -111,10 +111,10 @@ namespace AntWorld
                 Vector3 way = span / spanned;
                 Vector3 outTo = AntSecondaryMotion.WayClear(b.position, way, spanned, clearance + given, where, aside, layers, wall, wallHit.point, wallHit.normal, feelsAhead, upAndOut, eyes);
                 var turn = Quaternion.FromToRotation(way, outTo);
-                Quaternion mine = b.parent.rotation;
+                Quaternion parentTurn = b.parent.rotation;
                 // The turn is in world terms. It is put into the terms of the base's parent so it
                 // can go in front of the base's own local turn.
-                wantedFirst = Quaternion.Inverse(mine) * turn * mine;
+                wantedFirst = Quaternion.Inverse(parentTurn) * turn * parentTurn;
                 // The whip is felt for from where the elbow would point after the first part
                 // turns.
                 Vector3 was = turn * e.forward;
