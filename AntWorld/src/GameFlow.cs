@@ -896,7 +896,7 @@ namespace AntWorld
         static SaveSlots.Slot[] ReadSaveSlots()
         {
             // Six slots, 0 to 5 here and 1 to 6 to the player.
-            var slots = new SaveSlots.Slot[6];
+            var slots = new SaveSlots.Slot[SaveSlots.Count];
             for (int index = 0; index < slots.Length; index++) slots[index] = SaveSlots.Read(index);
             return slots;
         }
