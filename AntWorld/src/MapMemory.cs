@@ -239,10 +239,10 @@ namespace AntWorld
                     int grown = Mathf.RoundToInt(Mathf.Clamp01((1f - far / reach) * 2.2f) * 255f);
                     // The grid is row by row along x, and its length is wide × high, as the save
                     // checks.
-                    int square2 = row * plan.wide + column;
+                    int cell = row * plan.wide + column;
                     // A square only ever gets darker, so walking past again at a distance never
                     // fades what was worn before.
-                    if (grown > plan.walked[square2]) { plan.walked[square2] = (byte)grown; any = true; }
+                    if (grown > plan.walked[cell]) { plan.walked[cell] = (byte)grown; any = true; }
                 }
             if (any)
                 Changes++;
