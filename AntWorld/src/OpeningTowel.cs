@@ -148,7 +148,7 @@ namespace AntWorld
             float wentUp = height / _down[Steps]; // how much of the length is off the ground
 
             // The hands going back as it is lifted.
-            float dips = pull * Ease((seconds - 0.4f) / 3.5f);
+            float pulled = pull * Ease((seconds - 0.4f) / 3.5f);
 
             float y, thrown, x;
             float angle;
@@ -185,7 +185,7 @@ namespace AntWorld
             // Full gather where it hangs from the edge, none on the ground. With gatherTo 0.2
             // fully eased and hanging 0.5: fold ≈ 0.57, gather ≈ 1 − 0.8 × 0.57 ≈ 0.54.
             float gather = 1f - (1f - Mathf.Lerp(1f, gatherTo, Ease((seconds - 0.2f) / 2.2f))) * fold;
-            float across2 = across * gather;
+            float gathered = across * gather;
             // `folds` whole waves across the width, deeper the more it is gathered.
             float waist = (1f - gather) * foldDepth
                           * Mathf.Sin(across / width * folds * 2f * Mathf.PI + 0.9f + 0.5f * Mathf.Sin(seconds * 1.3f));
@@ -202,7 +202,7 @@ namespace AntWorld
 
             // A side-to-side swing of the lifted part, fading.
             float into = (down < wentUp ? (1f - hanging) * Mathf.Clamp01(wentUp / length) : 0f);
-            float swing = across2
+            float swing = gathered
                           + sway * Mathf.Sin(seconds * 2.6f) * Mathf.Exp(-0.3f * seconds) * into
                             * Ease(seconds / 1.2f);
 
@@ -216,7 +216,7 @@ namespace AntWorld
             float withCamera = swing * turn + thrown * turnc;
 
             // Positive `thrown` moves towards −z, matching z − down at rest.
-            return new Vector3(outward, y + thickness / 2f, z + dips - withCamera);
+            return new Vector3(outward, y + thickness / 2f, z + pulled - withCamera);
         }
 
         // Where a point of the cloth is at `seconds`, in world space, which way its
