@@ -150,7 +150,7 @@ namespace AntWorld
             // The hands going back as it is lifted.
             float pulled = pull * Ease((seconds - 0.4f) / 3.5f);
 
-            float y, thrown, x;
+            float y, thrown;
             float angle;
             if (down < wentUp)
             {
