@@ -309,7 +309,7 @@ namespace AntWorld
                 yield return Wait(0.6f);
             }
 
-            Say(Free);
+            Say(Design);
 
             // And she points with her wing for a while.
             yield return Over(0.4f, t => _point = Smooth(t));
@@ -322,7 +322,7 @@ namespace AntWorld
         IEnumerator ShowDesign(Interactor player)
         {
             yield return Over(0.4f, t => _point = Smooth(t));
-            Say(Free);
+            Say(Design);
             yield return Wait(1.2f);
             yield return Over(0.4f, t => _point = 1f - Smooth(t));
         }
