@@ -112,8 +112,8 @@ namespace AntWorld
                 // clear is the gap between the two axes at their nearest points. away points from
                 // the other's axis towards this one's, and is zero when the axes are under 0.001
                 // apart, since no way away can be told then.
-                float clear = Nearest(from, to, other.from, other.to, out Vector3 from2, out Vector3 to2);
-                away = clear > 0.001f ? (from2 - to2) / clear : Vector3.zero;
+                float clear = Nearest(from, to, other.from, other.to, out Vector3 nearHere, out Vector3 nearOther);
+                away = clear > 0.001f ? (nearHere - nearOther) / clear : Vector3.zero;
                 // Above zero means too close by that much: radii 0.5 and 0.3, apart 0.4 (Legroom)
                 // and axes 1.0 apart give 0.2 to move.
                 return radius + other.radius + apart - clear;
@@ -193,8 +193,8 @@ namespace AntWorld
                     // body can be asked for where it is about to be. Only lossyScale comes from
                     // the transform.
                     Vector3 centre = position + rotation * Vector3.Scale(s, cap.center);
-                    Vector3 d2 = rotation * along * half;
-                    into[n++] = new BodyPart { from = centre - d2, to = centre + d2, radius = radius };
+                    Vector3 halfAxis = rotation * along * half;
+                    into[n++] = new BodyPart { from = centre - halfAxis, to = centre + halfAxis, radius = radius };
                 }
                 else if (c is SphereCollider sp)
                 {
