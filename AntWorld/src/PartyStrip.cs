@@ -194,7 +194,7 @@ namespace AntWorld
             var side = column ? new Vector2(1, 1) : new Vector2(0, foot ? 1 : 0);
             // The pointer stands off the card's right side in a column. In a row it stands off the
             // side away from the edge: above for the foot, below for the top.
-            var out_ = column ? Vector2.right : new Vector2(0, d);
+            var outward = column ? Vector2.right : new Vector2(0, d);
             for (int i = 0; i < places.Length; i++)
             {
                 var p = places[i];
@@ -213,14 +213,14 @@ namespace AntWorld
                     var pt = p.pointer;
                     // Anchored at the middle of the card's edge on that side, e.g. (1, 0.5) in a
                     // column.
-                    pt.anchorMax = pt.anchorMin = new Vector2(0.5f, 0.5f) + out_ * 0.5f;
+                    pt.anchorMax = pt.anchorMin = new Vector2(0.5f, 0.5f) + outward * 0.5f;
                     pt.pivot = new Vector2(0.5f, 0.5f);
                     // The pointer's art points down; this turns it to point back at the card.
-                    pt.localRotation = Quaternion.FromToRotation(Vector3.down, -out_);
-                    p.pointerOut = out_;
+                    pt.localRotation = Quaternion.FromToRotation(Vector3.down, -outward);
+                    p.pointerOut = outward;
                     // Half its own height out, plus 10 pixels: a pointer 20 tall stands 20 from
                     // the edge. LateUpdate bobs it about this place.
-                    p.pointerAt = out_ * (pt.sizeDelta.y * 0.5f + 10f);
+                    p.pointerAt = outward * (pt.sizeDelta.y * 0.5f + 10f);
                     pt.anchoredPosition = p.pointerAt;
                 }
             }
