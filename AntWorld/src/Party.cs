@@ -325,7 +325,7 @@ namespace AntWorld
         {
             if (view == null) return;
             // A glide of the distance still under way would undo the new one.
-            if (_radius != null) StopCoroutine(_radius);
+            if (_radiusGlide != null) StopCoroutine(_radiusGlide);
             // How far the camera is from the one it goes to.
             float to = (member.cameraTarget.position - view.transform.position).magnitude;
             if (!glide)
@@ -337,7 +337,7 @@ namespace AntWorld
             else if (to <= glideWithin || curtain == null)
             {
                 view.Retarget(member.controller, member.cameraTarget, glideSeconds);
-                _radius = StartCoroutine(Reach(member.cameraRadius, glideSeconds));
+                _radiusGlide = StartCoroutine(Reach(member.cameraRadius, glideSeconds));
             }
             else StartCoroutine(Blink(member));
         }
@@ -350,8 +350,8 @@ namespace AntWorld
             if (member == null) member = Selected;
             if (view == null || member == null || view.target == member.cameraTarget) return;
             view.Retarget(member.controller, member.cameraTarget, glideSeconds);
-            if (_radius != null) StopCoroutine(_radius);
-            _radius = StartCoroutine(Reach(member.cameraRadius, glideSeconds));
+            if (_radiusGlide != null) StopCoroutine(_radiusGlide);
+            _radiusGlide = StartCoroutine(Reach(member.cameraRadius, glideSeconds));
         }
 
         /// <summary>
@@ -363,18 +363,18 @@ namespace AntWorld
             view.Watch(at, glide ? glideSeconds : 0f);
             // Back from a thing, the distance of the one the player is.
             float to = at != null ? radius : Selected != null ? Selected.cameraRadius : radius;
-            if (_radius != null) StopCoroutine(_radius);
+            if (_radiusGlide != null) StopCoroutine(_radiusGlide);
             // Cleared so a later StopCoroutine does not reach a finished run.
-            _radius = null;
+            _radiusGlide = null;
             if (!glide)
             {
                 if (orbit != null) orbit.Radius = to;
                 if (followCamera != null) followCamera.PreviousStateIsValid = false;
             }
-            else _radius = StartCoroutine(Reach(to, glideSeconds));
+            else _radiusGlide = StartCoroutine(Reach(to, glideSeconds));
         }
 
-        Coroutine _radius;
+        Coroutine _radiusGlide;
 
         IEnumerator Reach(float radius, float seconds)
         {
@@ -665,12 +665,12 @@ namespace AntWorld
             // Only a leader that is not walking onto the trail from aside, whose arc lies on the
             // trail, and who stands within 3 units (9 squared) of that arc's spot, counts as on
             // the trail.
-            bool isStill = !member.aside
+            bool onTrail = !member.aside
                 && member.arc >= first.arc - 0.01f
                 && member.arc <= Head + 0.01f
                 && (At(member.arc).position - member.transform.position).sqrMagnitude < 9f;
 
-            if (isStill)
+            if (onTrail)
             {
                 int from = IndexOf(member.arc);
                 float time = _trail[_trail.Count - 1].time;
@@ -782,16 +782,16 @@ namespace AntWorld
             for (int i = _trail.Count - 1, looked = 0; i >= 0 && looked < 8; i--)
             {
                 var crumb = _trail[i];
-                var here2 = crumb.position - here;
-                if (crumb.air || here2.sqrMagnitude > across * across) continue;
+                var toCrumb = crumb.position - here;
+                if (crumb.air || toCrumb.sqrMagnitude > across * across) continue;
                 if (Vector3.Dot(crumb.rotation * Vector3.up, up) < 0.94f) continue;
-                if (Mathf.Abs(Vector3.Dot(here2, up)) > 0.3f) continue;
+                if (Mathf.Abs(Vector3.Dot(toCrumb, up)) > 0.3f) continue;
 
                 looked++;
                 if (!ClearWay(member, here, crumb.position, up, lift)) continue;
 
                 best = i;
-                bestDist = here2.sqrMagnitude;
+                bestDist = toCrumb.sqrMagnitude;
                 break;
             }
 
@@ -846,8 +846,8 @@ namespace AntWorld
         {
             if (!member.aside || arc >= member.asideArc) return At(arc);
 
-            var fromCrumb = At(member.asideArc);
-            var to = fromCrumb.position - member.asideFrom;
+            var target = At(member.asideArc);
+            var to = target.position - member.asideFrom;
             float span = to.magnitude;
             // t runs 0 to 1 over the straight walk. For example, 1.5 short of asideArc on a 3-unit
             // walk gives t = 0.5.
@@ -859,15 +859,15 @@ namespace AntWorld
             var walking = flat.sqrMagnitude > 1e-4f ? Quaternion.LookRotation(flat.normalized, up) : member.asideFacing;
             // InverseLerp(0.75, 1, t) leaves the facing on the walking direction until three
             // quarters of the way, then turns it to the trail's way.
-            var facing = t <= 1e-4f ? member.asideFacing : Quaternion.Slerp(walking, fromCrumb.rotation, Mathf.InverseLerp(0.75f, 1f, t));
+            var facing = t <= 1e-4f ? member.asideFacing : Quaternion.Slerp(walking, target.rotation, Mathf.InverseLerp(0.75f, 1f, t));
 
             return new Crumb
             {
-                position = Vector3.Lerp(member.asideFrom, fromCrumb.position, t),
+                position = Vector3.Lerp(member.asideFrom, target.position, t),
                 rotation = facing,
                 arc = arc,
-                time = fromCrumb.time,
-                crouch = fromCrumb.crouch * t,
+                time = target.time,
+                crouch = target.crouch * t,
                 air = false,
             };
         }
@@ -942,16 +942,16 @@ namespace AntWorld
                 // The along-trail distance while at the flank, growing 0.9 per place in the line.
                 // For example, with behind and ahead 0.5 and spacing 0.7, the first follower gets
                 // (0.5 + 0.5 + 0.7) * 0.7 = 1.19.
-                float o = (Selected.behind + member.ahead + spacing) * flank + i * 0.9f;
+                float flankAlong = (Selected.behind + member.ahead + spacing) * flank + i * 0.9f;
                 float t = Mathf.Clamp01(Mathf.Abs(member.side) / wanted);
                 // Smoothstep of how far out to the side it is, so the change from behind to flank
                 // eases in and out.
                 t *= t * (3f - 2f * t);
-                float want = Mathf.Lerp(row, Mathf.Min(row, o), t);
+                float want = Mathf.Lerp(row, Mathf.Min(row, flankAlong), t);
                 // The gap measured straight to the one in front is the diagonal of that distance
                 // and the side offset, but never more than the on-trail gap. For example, 1.19
                 // along and 1.45 across gives 1.88, capped at 1.7.
-                float gapAt = Mathf.Lerp(gap, Mathf.Min(gap, Mathf.Sqrt(o * o + wanted * wanted)), t);
+                float gapAt = Mathf.Lerp(gap, Mathf.Min(gap, Mathf.Sqrt(flankAlong * flankAlong + wanted * wanted)), t);
 
                 // Never backed into the one behind it.
                 var behindThem = i + 1 < _order.Count ? _order[i + 1] : null;
@@ -1010,8 +1010,8 @@ namespace AntWorld
             // The ray reaches 0.3 below ride height and the hit must land within CrumbEvery of it.
             // For example, with lift 0.5, hits between 0.28 and 0.72 count. The normal must be
             // within about 21° of up, and a creature is not ground.
-            return Physics.Raycast(from, -up, out var up_, lift + 0.3f, ~0, QueryTriggerInteraction.Ignore) && Mathf.Abs(up_.distance - lift) < CrumbEvery
-                && Vector3.Dot(up_.normal, up) > 0.93f && up_.collider.GetComponentInParent<Creature>() == null;
+            return Physics.Raycast(from, -up, out var hit, lift + 0.3f, ~0, QueryTriggerInteraction.Ignore) && Mathf.Abs(hit.distance - lift) < CrumbEvery
+                && Vector3.Dot(hit.normal, up) > 0.93f && hit.collider.GetComponentInParent<Creature>() == null;
         }
 
         /// <summary>
@@ -1070,15 +1070,15 @@ namespace AntWorld
                     member.turnedBack = false;
                     // Before a jump it stops at its foot, unless where it wants to be is already past its top.
                     float upTo = want;
-                    int atC = IndexOf(member.arc);
-                    if (atC + 1 < _trail.Count && _trail[atC + 1].air)
+                    int atCrumb = IndexOf(member.arc);
+                    if (atCrumb + 1 < _trail.Count && _trail[atCrumb + 1].air)
                     {
-                        int top = atC + 1;
+                        int top = atCrumb + 1;
                         while (top < _trail.Count - 1 && _trail[top].air) top++;
                         // top ends at the first crumb after the air run, or the last crumb. Unless
                         // want is past it, the follower holds at the crumb before the air run, so
                         // it never stops partway through a jump.
-                        upTo = want >= _trail[top].arc ? Mathf.Max(want, _trail[atC + 1].arc + 0.01f) : Mathf.Min(want, _trail[atC].arc);
+                        upTo = want >= _trail[top].arc ? Mathf.Max(want, _trail[atCrumb + 1].arc + 0.01f) : Mathf.Min(want, _trail[atCrumb].arc);
                     }
                     // Faster the further behind it is.
                     float sped = Mathf.Clamp((want - member.arc) * 3f, 0.8f, followTop);
@@ -1093,17 +1093,17 @@ namespace AntWorld
             where = Where(member, member.arc);
 
             // Beside the trail where there is room, on its own side, or on the other side while dodging.
-            float dodgeSide = member.aside ? 0f : SideRoom(member, sign, full, false) * sign;
+            float sideWanted = member.aside ? 0f : SideRoom(member, sign, full, false) * sign;
             bool dodging = !member.aside && !where.air && Time.time < member.dodgeUntil;
-            if (dodging && dodgeSide == 0f)
-                dodgeSide = SideRoom(member, -sign, full, true) * -sign;
+            if (dodging && sideWanted == 0f)
+                sideWanted = SideRoom(member, -sign, full, true) * -sign;
             // In the air the side offset may shrink but not grow.
-            if (where.air && Mathf.Abs(dodgeSide) > Mathf.Abs(member.side))
-                dodgeSide = member.side;
+            if (where.air && Mathf.Abs(sideWanted) > Mathf.Abs(member.side))
+                sideWanted = member.side;
 
             // Quicker to get back onto the line than to set off off it.
-            member.side = Mathf.MoveTowards(member.side, dodgeSide,
-                (Mathf.Abs(dodgeSide) < Mathf.Abs(member.side) ? 7f : dodging ? 6f : WaitPace) * dt);
+            member.side = Mathf.MoveTowards(member.side, sideWanted,
+                (Mathf.Abs(sideWanted) < Mathf.Abs(member.side) ? 7f : dodging ? 6f : WaitPace) * dt);
 
             var target = where.position + where.rotation * Vector3.right * member.side;
 
@@ -1427,7 +1427,7 @@ namespace AntWorld
             {
                 int own = member.Body(at + push, facing, _ownParts);
                 float deepest = 0.002f;
-                var out_ = Vector3.zero;
+                var wayOut = Vector3.zero;
 
                 void OutOf(int theirs, Vector3 them)
                 {
@@ -1453,7 +1453,7 @@ namespace AntWorld
                             if (way.sqrMagnitude < 1e-4f) continue;
 
                             deepest = overlap;
-                            out_ = way.normalized * ((overlap + 0.02f) / length);
+                            wayOut = way.normalized * ((overlap + 0.02f) / length);
                         }
                 }
 
@@ -1469,8 +1469,8 @@ namespace AntWorld
                 foreach (var walker in Walkers)
                     if (walker != null && walker.Here) OutOf(walker.Body(_theirParts), walker.transform.position);
 
-                if (out_ == Vector3.zero) break;         // clear of everyone
-                push += out_;
+                if (wayOut == Vector3.zero) break;         // clear of everyone
+                push += wayOut;
             }
             if (push == Vector3.zero) return push;
 
@@ -1688,7 +1688,7 @@ namespace AntWorld
             // Stop every camera job and lift the curtain, so nothing half-done stays on.
             StopAllCoroutines();
             _blinking = false;
-            _radius = null;
+            _radiusGlide = null;
             if (curtain != null) curtain.alpha = 0f;
 
             // Forces the first look, so Show runs and nobody is rejoined from old trail state.
