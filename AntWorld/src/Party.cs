@@ -1439,7 +1439,7 @@ namespace AntWorld
                         {
                             // Each pass takes only the single deepest overlap, up to five passes;
                             // overlaps under 0.002 are ignored.
-                            float overlap = _ownParts[o].Into(_theirParts[t], 0.4f, out var apart);
+                            float overlap = _ownParts[o].Into(_theirParts[t], PartyMember.Legroom, out var apart);
                             if (overlap <= deepest) continue;
 
                             var way = Vector3.ProjectOnPlane(apart, up);
