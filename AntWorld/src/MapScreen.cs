@@ -208,7 +208,7 @@ namespace AntWorld
             if (_plan != null) foreach (int number in _waiting) _shown[number] = 255;
             _plan = now;
             drawing.texture = _plan.lines;
-            ((Graphic)drawing).rectTransform.sizeDelta = _plan.onSheet;
+            drawing.rectTransform.sizeDelta = _plan.onSheet;
             _material.SetTexture(OwnersPicture, _plan.owners);
             _material.SetFloat(RoomNumber, _plan.roomNumber);
             if (title != null) title.text = _plan.title;
@@ -443,7 +443,7 @@ namespace AntWorld
         private Vector2 OnPaper(Vector3 place)
         {
             Rect area = _plan.area;
-            Rect paper = ((Graphic)drawing).rectTransform.rect;
+            Rect paper = drawing.rectTransform.rect;
             // The room's x runs across the paper and its z runs up it. For example, an area
             // starting at x = 10 with width 20, with a place at x = 15, gives 0.25 − 0.5 = −0.25;
             // on paper 400 wide that is −100 from the middle.
