@@ -1164,7 +1164,7 @@ namespace AntWorld
             {
                 var my = OwnParts[i];
                 var their = TheirParts[j];
-                var overlap = my.Into(their, 0.4f, out var way);
+                var overlap = my.Into(their, PartyMember.Legroom, out var way);
                 if (overlap <= depth) continue;
                 depth = overlap;
                 // With no way out between the balls, away from the middle of the other's body.
