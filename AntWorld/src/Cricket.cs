@@ -176,13 +176,13 @@ namespace AntWorld
             if (point == audience)
             {
                 if (who.IsAnt) Act(Rehearse(who));
-                else who.Do(who.Fail(((Component)audience).transform.position, "ant"));
+                else who.Do(who.Fail(audience.transform.position, "ant"));
             }
             else if (point == crank)
             {
                 // Roll winding the box gives the lesson only while Chirp waits on the shelf.
                 // Otherwise it is just the box playing.
-                if (who.Who != "roll") who.Do(who.Fail(((Component)crank).transform.position, "roll"));
+                if (who.Who != "roll") who.Do(who.Fail(crank.transform.position, "roll"));
                 else if (Stage == Learned) Act(Lesson(who));
                 else Act(Hint(who));
             }
