@@ -544,8 +544,7 @@ namespace AntWorld
             var b = flight[i];
             var c = flight[Mathf.Min(flight.Length - 1, i + 1)];
             var d = flight[Mathf.Min(flight.Length - 1, i + 2)];
-            Vector3 point = 0.5f * (2f * b + (-a + c) * f + (2f * a - 5f * b + 4f * c - d) * f * f + (-a + 3f * b - 3f * c + d) * f * f * f);
-            return point;
+            return 0.5f * (2f * b + (-a + c) * f + (2f * a - 5f * b + 4f * c - d) * f * f + (-a + 3f * b - 3f * c + d) * f * f * f);
         }
 
         // The chase camera: behind the glider, above it and off to one side,
@@ -691,8 +690,7 @@ namespace AntWorld
                 var along = glider.transform.rotation;
                 var from = body.position;
                 // Along the nose to its tip, turning to the glider's heading.
-                var at = tip - from;
-                float length = at.magnitude;
+                float length = (tip - from).magnitude;
                 for (float done = 0f; done < length; done += 2.8f * Time.deltaTime)
                 {
                     var was = body.position;
