@@ -112,7 +112,7 @@ namespace AntWorld
             if (offered.Length > 0) { Act(TurnAway()); return; }
 
             _asked++;
-            Say(_asked > 1 ? 1 : 0, -1);
+            Say(_asked > 1 ? Fluff : Tired, -1);
         }
 
         /// He takes the offered stuff and gives the bristle: his pillow appears,
@@ -159,7 +159,7 @@ namespace AntWorld
             yield return Over(0.6f, t => bristle.localPosition = _bristleRest + new Vector3(0f, 0f, 1.1f * Smooth(t)));
             bristle.gameObject.SetActive(false);
             player.Show("bristle");
-            Say(2, -1);
+            Say(Asleep, -1);
 
         }
 
@@ -173,7 +173,7 @@ namespace AntWorld
             yield return Over(0.3f, t => { _settle = settle * (1f - t); _startle = startle * (1f - t); });
             yield return Over(0.8f, t => { _grumble = Arc(t); _turn = 360f * Smooth(t); }); // turns his whole body round
             _turn = _grumble = 0f;
-            Say(Awake_, -1);
+            Say(Tired, -1);
             yield return Wait(0.6f);
             // 5.168 = 0.68 × 7.6 s, which is the start of the second settling in his round.
             _habit = 5.168f; // back into his round, settling on his bristle
@@ -183,7 +183,7 @@ namespace AntWorld
         IEnumerator Stir()
         {
             yield return Over(0.4f, t => _sleep = 1f - 0.6f * t);
-            Say(2, -1);
+            Say(Asleep, -1);
             yield return Wait(1.1f);
             yield return Over(0.6f, t => _sleep = 0.4f + 0.6f * t);
         }
