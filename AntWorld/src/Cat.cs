@@ -199,11 +199,11 @@ namespace AntWorld
             // This takes off the same lying turn that Pose gives the head, Lerp(-28 × lying, 0,
             // up), so `_look` is only the extra turn. Lying with his head down, a target 10
             // degrees right of the body gives 10 + 28 = 38 degrees.
-            float standing = 1f - _stand;
-            float head_up = Mathf.Max(_head, _stand);
+            float lying = 1f - _stand;
+            float headUp = Mathf.Max(_head, _stand);
             // less the turn his head already has while it lies.
             float local = Vector3.SignedAngle(body, to, Vector3.up)
-                - Mathf.Lerp(-28f * standing, 0f, head_up);
+                - Mathf.Lerp(-28f * lying, 0f, headUp);
             return Mathf.Clamp(local, -75f, 75f);
         }
 
@@ -370,14 +370,14 @@ namespace AntWorld
             float walk = Mathf.Max(front.Going, hind.Going);
 
             // The whole body.
-            var r0 = spine[0];
+            var chest = spine[0];
             // Body height goes from 7 lying to 19 standing, which is 13 at half up. A crouch
             // lowers it by 5, but only while he stands.
-            r0.localPosition = new Vector3(0f,
+            chest.localPosition = new Vector3(0f,
                 Mathf.Lerp(lieHeight, standHeight, _stand) + breath * 0.3f + Mathf.Sin(wave * 2f) * 0.4f * walk - 5f * _crouch * _stand,
                 0f);
             // Turned to the side when he lies; `_stretch` arches it flat; `_crouch` points it down.
-            r0.localRotation = _spineRest[0] * Quaternion.Euler(
+            chest.localRotation = _spineRest[0] * Quaternion.Euler(
                 -6f * _stretch + 8f * _crouch * _stand,
                 34f * away,
                 Mathf.Sin(wave) * 2f * walk);
@@ -407,8 +407,8 @@ namespace AntWorld
             {
                 float side = i == 0 ? -1f : 1f;
                 float twitch = (i == 1 ? _flick : _flick * 0.3f) * Mathf.Sin(Clock * 40f) * 14f;
-                float head_down = -10f * _head ;
-                ears[i].localRotation = _earRest[i] * Quaternion.Euler(head_down + twitch, side * (14f * away - 6f * _head), side * twitch * 0.5f);
+                float headLift = -10f * _head ;
+                ears[i].localRotation = _earRest[i] * Quaternion.Euler(headLift + twitch, side * (14f * away - 6f * _head), side * twitch * 0.5f);
             }
 
             // Whiskers: a slight quiver, more when he yawns.
@@ -449,38 +449,38 @@ namespace AntWorld
             }
 
             // Each paw: where it lies curled, or under the leg when he stands.
-            int i2 = 0;
-            // `i2` counts legs across both gaits, front then hind, in the order of `lyingFeet`.
-            foreach (var q in new[] { front, hind })
-                for (int k = 0; k < q.uppers.Length && k < q.lowers.Length; k++, i2++)
+            int leg = 0;
+            // `leg` counts legs across both gaits, front then hind, in the order of `lyingFeet`.
+            foreach (var gait in new[] { front, hind })
+                for (int k = 0; k < gait.uppers.Length && k < gait.lowers.Length; k++, leg++)
                 {
-                    // Legs beyond `lyingFeet` are skipped, and the loop still advances `i2`.
-                    if (i2 >= lyingFeet.Length) continue;
+                    // Legs beyond `lyingFeet` are skipped, and the loop still advances `leg`.
+                    if (leg >= lyingFeet.Length) continue;
                     // Only the x scale is used, so the cat is taken as uniformly scaled.
                     float s = transform.lossyScale.x;
-                    var lo = q.lowers[k];
+                    var lower = gait.lowers[k];
                     // This is where the gait has the paw: the far end of the lower bone.
-                    Vector3 upright_bend = lo.position + lo.forward * q.lowerLength * s * lo.localScale.z;
+                    Vector3 upright = lower.position + lower.forward * gait.lowerLength * s * lower.localScale.z;
 
                     // The paw as he lies, the front right one flexing now and then.
-                    Vector3 flat = transform.TransformPoint(lyingFeet[i2]
-                        + (i2 < 2 && i2 == 1 ? new Vector3(0f, 0.6f * _pawFlex, 1.2f * _pawFlex) : Vector3.zero));
-                    Vector3 rest = Vector3.Lerp(flat, upright_bend, _stand);
+                    Vector3 flat = transform.TransformPoint(lyingFeet[leg]
+                        + (leg < 2 && leg == 1 ? new Vector3(0f, 0.6f * _pawFlex, 1.2f * _pawFlex) : Vector3.zero));
+                    Vector3 rest = Vector3.Lerp(flat, upright, _stand);
 
                     // On a bat the paw of this strike's side reaches out in front.
-                    if (i2 < 2 && _bat > 0.001f) // front legs only
+                    if (leg < 2 && _bat > 0.001f) // front legs only
                     {
-                        float this_side = (k == 0 ? -1f : 1f);
+                        float pawSide = (k == 0 ? -1f : 1f);
                         // The striking paw reaches 3 to its side, 9 up and 24 in front, in his own
                         // measure.
-                        if (this_side == _batSide) rest = Vector3.Lerp(rest, transform.TransformPoint(new Vector3(_batSide * 3f, 9f, 24f)), _bat);
+                        if (pawSide == _batSide) rest = Vector3.Lerp(rest, transform.TransformPoint(new Vector3(_batSide * 3f, 9f, 24f)), _bat);
                     }
 
-                    float side_x = k == 0 ? -1f : 1f; // `k = 0` is his left
+                    float side = k == 0 ? -1f : 1f; // `k = 0` is his left
                     // This is the knee hint: front knees point back and hind knees forward, both a
                     // little out and up.
-                    Vector3 how_leg_sits = transform.TransformDirection(new Vector3(side_x * 0.2f, 0.3f, q == front ? -1f : 1f));
-                    Reach(q.uppers[k], q.lowers[k], q.upperLength, q.lowerLength, rest, how_leg_sits);
+                    Vector3 bend = transform.TransformDirection(new Vector3(side * 0.2f, 0.3f, gait == front ? -1f : 1f));
+                    Reach(gait.uppers[k], gait.lowers[k], gait.upperLength, gait.lowerLength, rest, bend);
                 }
         }
     }
