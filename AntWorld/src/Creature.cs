@@ -146,10 +146,10 @@ namespace AntWorld
             // Time.deltaTime follows the time scale, so blinking stops while the game is paused.
             Clock += Time.deltaTime;
             // The ant has come up to it: that is meeting it.
-            AntController ear = Lead;
+            AntController lead = Lead;
             // A creature that is itself the leader never meets itself.
-            if (!Met && ear != null && ear.transform != transform && story != null &&
-                (ear.Centre - Point).sqrMagnitude < meetAt * meetAt)
+            if (!Met && lead != null && lead.transform != transform && story != null &&
+                (lead.Centre - Point).sqrMagnitude < meetAt * meetAt)
                 story[id + ".met"] = 1;
             Idle();
             // Pose runs after Idle every frame, so whatever it sets for a part wins over Idle's
@@ -279,11 +279,11 @@ namespace AntWorld
             // Moving the creature by step brings it as close as moving the ant back by step would.
             // So the ant's centre is shifted back and tested against the creature's still
             // colliders.
-            Vector3 aiming = from - step;
+            Vector3 shifted = from - step;
             float pad = Mathf.Max(0f, ahead.rideHeight - Mathf.Max(0.1f, 2f * step.magnitude));
             foreach (Collider part in _solid)
             {
-                if ((part.ClosestPoint(aiming) - aiming).sqrMagnitude >= pad * pad) continue;
+                if ((part.ClosestPoint(shifted) - shifted).sqrMagnitude >= pad * pad) continue;
                 // It only counts if the step heads towards the ant, so a creature touching the ant
                 // can still step away from it.
                 if (Vector3.Dot(step, from - part.ClosestPoint(from)) > 0f) return true;
@@ -296,10 +296,10 @@ namespace AntWorld
         {
             while (true)
             {
-                Vector3 to_go = to - transform.position;
-                float left = to_go.magnitude;
+                Vector3 toGo = to - transform.position;
+                float left = toGo.magnitude;
                 float step = speed * Time.deltaTime;
-                Vector3 aim = Vector3.ProjectOnPlane(backwards ? -to_go : to_go, Vector3.up);
+                Vector3 aim = Vector3.ProjectOnPlane(backwards ? -toGo : toGo, Vector3.up);
                 // 0.0004 is 0.02 units squared; nearer than that, the look direction is too small
                 // to trust and the facing is held.
                 if (aim.sqrMagnitude > 0.0004f)
@@ -307,7 +307,7 @@ namespace AntWorld
                                                                   Quaternion.LookRotation(aim.normalized, Vector3.up),
                                                                   420f * Time.deltaTime);
                 bool arrives = left <= step;
-                Vector3 next = arrives ? to_go : to_go / left * step;
+                Vector3 next = arrives ? toGo : toGo / left * step;
                 // While blocked it waits a frame without moving, but it has already turned towards
                 // its goal.
                 if (AntInTheWay(next)) { yield return null; continue; }
@@ -381,17 +381,17 @@ namespace AntWorld
             // Stretch starts at 99.5% of full reach, so the knee never locks exactly straight.
             // Example: bones 1 and 1, parent scale 1, foot 3 away: stretch = 3 / 1.99 ≈ 1.508.
             float stretch = Mathf.Max(1f, dist / ((upperLength + lowerLength) * own * 0.995f));
-            float milli = upperLength * own * stretch, min = lowerLength * own * stretch;
+            float upperSpan = upperLength * own * stretch, lowerSpan = lowerLength * own * stretch;
             // Law of cosines: this is the cosine of the angle at the shoulder between the
             // shoulder-to-foot line and the upper bone. It is clamped so the square root below
             // never takes a negative number.
-            float along = Mathf.Clamp((milli * milli + dist * dist - min * min) / (2f * milli * dist), -1f, 1f);
+            float along = Mathf.Clamp((upperSpan * upperSpan + dist * dist - lowerSpan * lowerSpan) / (2f * upperSpan * dist), -1f, 1f);
             var straight = wish / dist;
             // Only the part of the bend at right angles to the reach counts. Where bend runs along
             // the reach, the knee bends towards world up.
             var off = bend - straight * Vector3.Dot(bend, straight);
             off = off.sqrMagnitude > 1e-4f ? off.normalized : Vector3.up;
-            var knee = shoulder + (straight * along + off * Mathf.Sqrt(1f - along * along)) * milli;
+            var knee = shoulder + (straight * along + off * Mathf.Sqrt(1f - along * along)) * upperSpan;
             upper.rotation = Quaternion.LookRotation(knee - shoulder, off);
             // Both bones are lengthened along local z, the axis LookRotation points at the target,
             // by the same factor as the lengths above.
