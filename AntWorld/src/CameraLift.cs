@@ -103,17 +103,17 @@ namespace AntWorld
             // While the rise is still under way to a clear view, the camera keeps its full distance.
             bool rising = done && Mathf.Abs(wanted - _rise) > 0.01f;
             tilt = Mathf.Min(tilt + _rise, highest);
-            Vector3 back_to_the_ant = Tipped(level, up, tilt);
+            Vector3 outward = Tipped(level, up, tilt);
 
             // If the camera can stand 2.4 units out of 4, share is 0.6.
-            float share = rising ? 1f : Reach(target, back_to_the_ant,
+            float share = rising ? 1f : Reach(target, outward,
                 distance, 1f, _tight) / distance;
             if (deltaTime < 0f || share < _share) _share = share;   // Pulled in at once, only eased back out.
             else _share = Mathf.Lerp(_share, share, 1f - Mathf.Exp(-easeBack * deltaTime));
             // With almost no rise and the full distance, the Body stage's position is left
             // untouched.
             if (_rise >= 0.05f || _share < 0.999f)
-                state.RawPosition = target + back_to_the_ant * (distance * _share);
+                state.RawPosition = target + outward * (distance * _share);
 
             // The camera's up tilts with it.
             state.ReferenceUp = Tipped(up, -level, tilt);
@@ -197,9 +197,9 @@ namespace AntWorld
             float thinnest = width * 0.2f;
             float reach = distance;
             if (Physics.CheckSphere(start, thinnest, obstacles, QueryTriggerInteraction.Ignore)) return nearest;
-            if (Physics.SphereCast(start, thinnest, direction, out RaycastHit nothing,
+            if (Physics.SphereCast(start, thinnest, direction, out RaycastHit firstHit,
                 distance - nearest, obstacles, QueryTriggerInteraction.Ignore))
-                reach = nearest + nothing.distance;
+                reach = nearest + firstHit.distance;
             float where = reach;
             // From the first thing the narrow look meets, steps towards the ant one width at a
             // time, stopping at the first spot with full room. Reaching 3 with width 0.28, it
