@@ -341,11 +341,11 @@ namespace AntWorld
             int s = Mathf.Clamp(Shown, 0, p.positions.Length - 1);
             // World down in the parent's space, so the part sinks straight down however the parent
             // is turned.
-            Vector3 d2 = p.pivot.parent != null
+            Vector3 down = p.pivot.parent != null
                 ? p.pivot.parent.InverseTransformDirection(Vector3.down) : Vector3.down;
             // The pose is rebuilt from the state's own pose every frame, so the dip never builds
             // up.
-            p.pivot.localPosition = p.positions[s] + d2 * (dipDown * _dip);
+            p.pivot.localPosition = p.positions[s] + down * (dipDown * _dip);
             p.pivot.localRotation = Quaternion.Euler(p.angles[s]) * Quaternion.Euler(dipAngles * _dip);
             Physics.SyncTransforms();
         }
