@@ -569,7 +569,7 @@ namespace AntWorld
             var frame = glider.transform;
             var hit = frame.position;
             var turn = frame.rotation;
-            var out_ = -(turn * Vector3.forward);
+            var back = -(turn * Vector3.forward);
             if (line != null) line.gameObject.SetActive(true);
             glider.Tear();
 
@@ -589,7 +589,7 @@ namespace AntWorld
 
             // Thrown back from the hit, turned on its side with the nose dropping.
             var thrown = turn * Quaternion.Euler(-8f, 16f, -12f);
-            var recoil = hit + out_ * 0.8f + Vector3.down * 0.3f;
+            var recoil = hit + back * 0.8f + Vector3.down * 0.3f;
             yield return Tween(0.22f, t =>
             {
                 float a = Mathf.Sin(t * Mathf.PI * 0.5f);
@@ -610,8 +610,8 @@ namespace AntWorld
                 float shudder = Mathf.Sin(t * Mathf.PI * 2.5f) * (1f - t);
                 Vector3 over = new Vector3(Mathf.Lerp(recoil.x, landed.x, u), Mathf.Lerp(recoil.y, landed.y, e), Mathf.Lerp(recoil.z, landed.z, u));
                 over += Vector3.left * shudder * 1.2f;
-                var over2 = Quaternion.Slerp(thrown, landedTurn, t * t * (3f - 2f * t));
-                frame.SetPositionAndRotation(over, over2 * Quaternion.Euler(0f, 0f, shudder * 14f));
+                var overTurn = Quaternion.Slerp(thrown, landedTurn, t * t * (3f - 2f * t));
+                frame.SetPositionAndRotation(over, overTurn * Quaternion.Euler(0f, 0f, shudder * 14f));
                 Stretch();
             });
             if (line != null) line.gameObject.SetActive(false);
@@ -669,10 +669,10 @@ namespace AntWorld
             // 1.6 beyond the nose tip, at the glider's own zero height.
             Vector3 down = frame.TransformPoint(new Vector3(0f, 0f, glider.noseTip + 1.6f));
             // Roll, where he steadies the others, faces the foot of the nose.
-            var toCabinet = Vector3.ProjectOnPlane(down - steady, Vector3.up);
+            var toFoot = Vector3.ProjectOnPlane(down - steady, Vector3.up);
             // The fallback, Roll's own ledge turn, is used when steady is within 0.01 of straight
             // above or below the foot of the nose.
-            var faced = toCabinet.sqrMagnitude > 1e-4f ? Quaternion.LookRotation(toCabinet.normalized, Vector3.up) : onLedgeTurn[1];
+            var faced = toFoot.sqrMagnitude > 1e-4f ? Quaternion.LookRotation(toFoot.normalized, Vector3.up) : onLedgeTurn[1];
             // The count must be reset before the three climbers start.
             _outOfIt = 0;
             StartCoroutine(ClimbOut(roll, after: 0f, tip, down, steady, faced, steadies: true));
